@@ -1,0 +1,70 @@
+using System;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace ResSync
+{
+    /// <summary>
+    /// Runs the splash on its own STA thread with its own message loop so it stays animated while
+    /// the main thread loads.
+    /// </summary>
+    internal static class LoadingHost
+    {
+        private static LoadingForm _form;
+        private static Thread _thread;
+
+        public static void Start()
+        {
+            try
+            {
+                // Only one splash thread at a time.
+                if (_thread != null && _thread.IsAlive) return;
+                _thread = new Thread(delegate ()
+                {
+                    try
+                    {
+                        _form = new LoadingForm();
+                        Application.Run(_form);
+                    }
+                    catch { }
+                });
+                _thread.SetApartmentState(ApartmentState.STA);
+                // Background thread so a lingering splash never keeps the process alive.
+                _thread.IsBackground = true;
+                _thread.Start();
+            }
+            catch { }
+        }
+
+        public static void Stop()
+        {
+            try
+            {
+                LoadingForm form = _form;
+                Thread thread = _thread;
+                // Fields cleared first so a later Start creates a fresh splash.
+                _thread = null;
+                _form = null;
+                if (form != null && !form.IsDisposed)
+                {
+                    // The form belongs to the splash thread, so its methods must be marshalled
+                    // there with BeginInvoke.
+                    form.BeginInvoke(new Action(delegate
+                    {
+                        try { form.SlideOutAndClose(); } catch { }
+                    }));
+                }
+                if (thread != null && thread.IsAlive)
+                {
+                    // Wait for the splash thread off the caller's thread so Stop returns without
+                    // blocking for up to 3 s.
+                    ThreadPool.QueueUserWorkItem(delegate
+                    {
+                        try { thread.Join(3000); } catch { }
+                    });
+                }
+            }
+            catch { }
+        }
+    }
+}
