@@ -5,7 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Threading;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
-using ProSettings;
+using static ResSync.ProSettings;
 
 namespace ResSync
 {

@@ -22,7 +22,7 @@ namespace ResSync {
             get {
                 // Both Chinese UI languages use the Chinese text. Every other language, including
                 // Japanese, Korean and the European ones, falls back to English.
-                bool cn = Lang.Current == LangType.ZH || Lang.Current == LangType.TW;
+                bool cn = Lang.Current == LangType.CN || Lang.Current == LangType.TW;
                 StringBuilder sb = new StringBuilder();
                 foreach (string[] e in Entries) {
                     // Entries are separated by one blank line. They are printed in array order, so

@@ -85,9 +85,9 @@ namespace ResSync
         {
             if (id < 0 || id >= ThemeCount) id = DEFAULT_THEME;
             var d = Themes[id];
-            // The Chinese name is used for both ZH and TW. Every other language gets the English
+            // The Chinese name is used for both CN and TW. Every other language gets the English
             // name.
-            return (Lang.Current == LangType.ZH || Lang.Current == LangType.TW) ? d.CN : d.EN;
+            return (Lang.Current == LangType.CN || Lang.Current == LangType.TW) ? d.CN : d.EN;
         }
 
 

@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ResSync.Tests
+{
+    /// <summary>
+    /// Test helpers: a private HOME per test run, mail.cfg next to the assembly, and access to the
+    /// forms' private members.
+    /// </summary>
+    static class TestEnv
+    {
+        public static readonly string Home;
+
+        static TestEnv()
+        {
+            Home = Path.Combine(Path.GetTempPath(), "ressync-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Home);
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+            ResSync.Lang.Current = ResSync.LangType.EN;
+        }
+
+        public static string AppData { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ResSync"); } }
+
+        /// <summary>Writes mail.cfg beside the assembly and makes AppConfig read it again.</summary>
+        public static void MailCfg(params string[] lines)
+        {
+            string p = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mail.cfg");
+            File.WriteAllLines(p, lines);
+            ResSync.AppConfig.Reload();
+        }
+
+        public static T Get<T>(object o, string name)
+        {
+            Type t = o as Type ?? o.GetType();
+            object target = o is Type ? null : o;
+            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+            for (; t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(name, all);
+                if (f != null) return (T)f.GetValue(target);
+                PropertyInfo p = t.GetProperty(name, all);
+                if (p != null) return (T)p.GetValue(target, null);
+            }
+            throw new MissingMemberException(name);
+        }
+
+        public static object Call(object o, string name, params object[] args)
+        {
+            Type t = o as Type ?? o.GetType();
+            object target = o is Type ? null : o;
+            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+            for (; t != null; t = t.BaseType)
+                foreach (MethodInfo m in t.GetMethods(all))
+                    if (m.Name == name && m.GetParameters().Length == args.Length && m.DeclaringType == t)
+                        return m.Invoke(target, args);
+            throw new MissingMethodException(name);
+        }
+    }
+}
+
+namespace ResSync.Tests
+{
+    /// <summary>Touching TestEnvReady.Now runs TestEnv's static set-up first.</summary>
+    sealed class TestEnvReady
+    {
+        public static readonly TestEnvReady Now = new TestEnvReady();
+        TestEnvReady() { var h = TestEnv.Home; }
+    }
+}
