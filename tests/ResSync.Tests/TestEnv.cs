@@ -35,6 +35,15 @@ namespace ResSync.Tests
             ResSync.AppConfig.Reload();
         }
 
+        /// <summary>Sets up the display stand-in's monitors, one line each; returns the file.</summary>
+        public static string Display(params string[] monitors)
+        {
+            string p = Path.Combine(Home, "display.txt");
+            File.WriteAllLines(p, monitors);
+            Environment.SetEnvironmentVariable("RESSYNC_DISPLAY", p);
+            return p;
+        }
+
         public static T Get<T>(object o, string name)
         {
             Type t = o as Type ?? o.GetType();

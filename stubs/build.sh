@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds the native stand-ins in stubs/ into stubs/out (gcc).
+set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+mkdir -p "$here/out"
+gcc -shared -fPIC -O2 -Wall -o "$here/out/libuser32.so" "$here/display/user32.c"
