@@ -44,6 +44,21 @@ namespace ResSync.Tests
             return p;
         }
 
+        /// <summary>Runs a stand-in script from stubs/ (e.g. "game/game.sh", "start", "1280x960") and waits for it.</summary>
+        public static void Stub(string script, params string[] args)
+        {
+            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
+            var psi = new System.Diagnostics.ProcessStartInfo("bash", "\"" + Path.Combine(root, "stubs", script) + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
+            { UseShellExecute = false, RedirectStandardOutput = true };
+            psi.EnvironmentVariables["RESSYNC_STANDIN_DIR"] = Path.Combine(Home, "standin");
+            using (var p = System.Diagnostics.Process.Start(psi))
+            {
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new InvalidOperationException(script + " failed: " + p.ExitCode);
+            }
+        }
+
         public static T Get<T>(object o, string name)
         {
             Type t = o as Type ?? o.GetType();
