@@ -22,7 +22,92 @@ namespace ResSync.Tests
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+            Environment.SetEnvironmentVariable("RESSYNC_STANDIN_DIR", Path.Combine(Home, "standin"));
+            Environment.SetEnvironmentVariable("SMTP_PORT", FreePort().ToString());
+            Environment.SetEnvironmentVariable("POP3_PORT", FreePort().ToString());
+            Environment.SetEnvironmentVariable("HTTP_PORT", FreePort().ToString());
+            Environment.SetEnvironmentVariable("RESSYNC_WATCH_PID", System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
             ResSync.Lang.Current = ResSync.LangType.EN;
+            AppDomain.CurrentDomain.ProcessExit += delegate { if (_servers != null) try { Stub("servers/start.sh", "stop"); } catch { } };
+        }
+
+        static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        static string[] _servers;
+        public static string Spool { get { return Path.Combine(Home, "standin", "spool"); } }
+
+        /// <summary>Starts the server stand-ins once and returns the mail.cfg lines that point at them.</summary>
+        public static string[] Servers()
+        {
+            if (_servers == null)
+            {
+                string dir = Path.Combine(Home, "cfg");
+                Stub("servers/start.sh", dir);
+                _servers = File.ReadAllLines(Path.Combine(dir, "mail.cfg"));
+            }
+            return _servers;
+        }
+
+        // ---- one UI thread for every form the tests make ----
+        static System.Threading.Thread _ui;
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> _uiWork = new System.Collections.Concurrent.BlockingCollection<Action>();
+        /// <summary>Texts of the message boxes that were shown and closed by the tests' auto-closer.</summary>
+        public static readonly System.Collections.Generic.List<string> Dialogs = new System.Collections.Generic.List<string>();
+
+        /// <summary>Runs the action on the tests' UI thread and waits; exceptions come back to the caller.</summary>
+        public static void Ui(Action a)
+        {
+            if (_ui == null)
+            {
+                _ui = new System.Threading.Thread(() =>
+                {
+                    var closer = new System.Windows.Forms.Timer { Interval = 50 };
+                    closer.Tick += delegate
+                    {
+                        foreach (System.Windows.Forms.Form f in new System.Collections.ArrayList(System.Windows.Forms.Application.OpenForms))
+                            if (f is ResSync.CustomMessageBox && f.Visible) { Dialogs.Add(AllText(f)); f.Close(); }
+                    };
+                    closer.Start();
+                    foreach (Action w in _uiWork.GetConsumingEnumerable()) w();
+                }) { IsBackground = true };
+                _ui.SetApartmentState(System.Threading.ApartmentState.STA);
+                _ui.Start();
+            }
+            Exception err = null;
+            using (var done = new System.Threading.ManualResetEventSlim())
+            {
+                _uiWork.Add(() => { try { a(); } catch (Exception ex) { err = ex; } finally { done.Set(); } });
+                done.Wait();
+            }
+            if (err is TargetInvocationException && err.InnerException != null) err = err.InnerException;
+            if (err != null) throw new Exception(err.Message, err);
+        }
+
+        /// <summary>On the UI thread: pumps messages until the condition holds or the time is up.</summary>
+        public static bool PumpUntil(Func<bool> until, int ms = 15000)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            while (!until())
+            {
+                if (sw.ElapsedMilliseconds > ms) return false;
+                System.Windows.Forms.Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            return true;
+        }
+
+        static string AllText(System.Windows.Forms.Control c)
+        {
+            string s = c.Text ?? "";
+            foreach (System.Windows.Forms.Control k in c.Controls) s += "\n" + AllText(k);
+            return s;
         }
 
         public static string AppData { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ResSync"); } }
@@ -50,7 +135,6 @@ namespace ResSync.Tests
             string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
             var psi = new System.Diagnostics.ProcessStartInfo("bash", "\"" + Path.Combine(root, "stubs", script) + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
             { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["RESSYNC_STANDIN_DIR"] = Path.Combine(Home, "standin");
             using (var p = System.Diagnostics.Process.Start(psi))
             {
                 p.StandardOutput.ReadToEnd();
