@@ -19,19 +19,25 @@ namespace ResSync
             {
                 // Only one splash thread at a time.
                 if (_thread != null && _thread.IsAlive) return;
+                ManualResetEvent shown = new ManualResetEvent(false);
                 _thread = new Thread(delegate ()
                 {
                     try
                     {
                         _form = new LoadingForm();
+                        _form.Shown += delegate { shown.Set(); };
                         Application.Run(_form);
                     }
                     catch { }
+                    finally { shown.Set(); }
                 });
                 _thread.SetApartmentState(ApartmentState.STA);
                 // Background thread so a lingering splash never keeps the process alive.
                 _thread.IsBackground = true;
                 _thread.Start();
+                // The main window is built only once the splash is up: two threads building
+                // windows at once is unsafe on some hosts (Mono's X11 driver).
+                shown.WaitOne(3000);
             }
             catch { }
         }

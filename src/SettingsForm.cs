@@ -135,12 +135,12 @@ namespace ResSync
         }
 
         /// <summary>允许作为全局热键的虚拟键：F1–F12、数字 0–9、字母 A–Z。</summary>
-        private static bool HotkeyAllowed(int vk)
+        internal static bool HotkeyAllowed(int vk)
         {
             return (vk >= 0x70 && vk <= 0x7B) || (vk >= 0x30 && vk <= 0x39) || (vk >= 0x41 && vk <= 0x5A);
         }
 
-        private static string VkDisplayName(int vk)
+        internal static string VkDisplayName(int vk)
         {
             if (vk >= 0x70 && vk <= 0x7B) return "F" + (vk - 0x6F);
             return ((Keys)vk).ToString();
