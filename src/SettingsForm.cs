@@ -894,7 +894,7 @@ namespace ResSync
                         var results = new System.Collections.Concurrent.ConcurrentBag<string>();
                         var cts = new System.Threading.CancellationTokenSource();
                         var tasks = new System.Collections.Generic.List<System.Threading.Tasks.Task>();
-                        foreach (string url in UPDATE_URLS)
+                        foreach (string url in UpdateChecker.Sources(UPDATE_URLS))
                         {
                             var u = url;
                             tasks.Add(System.Threading.Tasks.Task.Run(() =>

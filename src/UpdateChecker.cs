@@ -23,6 +23,16 @@ namespace ResSync
             "https://ghfast.top/https://raw.githubusercontent.com/rensaLix/ResSync/main/version.txt"
         };
 
+        /// <summary>
+        /// Where version.txt is read: mail.cfg's update_url when set, otherwise the built-in
+        /// mirrors given.
+        /// </summary>
+        public static string[] Sources(string[] builtIn)
+        {
+            string u = AppConfig.Get("update_url", "");
+            return u.Length > 0 ? new string[] { u } : builtIn;
+        }
+
         public static string FetchLatest(int timeoutMs)
         {
             try
@@ -32,7 +42,7 @@ namespace ResSync
                 var results = new ConcurrentBag<string>();
                 var cts = new CancellationTokenSource();
                 var tasks = new List<Task>();
-                foreach (string u in Urls)
+                foreach (string u in Sources(Urls))
                 {
                     string target = u;
                     Action attempt = delegate

@@ -33,6 +33,7 @@ fi
 cert-sync --quiet --user "$certs/ca.pem" >/dev/null 2>&1 || cert-sync --user "$certs/ca.pem" >/dev/null
 
 if ! { [ -f "$state/servers.pid" ] && kill -0 "$(cat "$state/servers.pid")" 2>/dev/null; }; then
+  export UPDATE_FILE=${UPDATE_FILE:-$dir/ResSync.exe}
   extras=()
   for f in "$here"/../site/*.py "$here"/../update/*.py; do [ -f "$f" ] && extras+=("$f"); done
   nohup /usr/bin/python3 "$here/servers.py" "$state/spool" "$certs/server.pem" "$certs/server.key" "${extras[@]}" \

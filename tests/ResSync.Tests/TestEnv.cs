@@ -26,6 +26,8 @@ namespace ResSync.Tests
             Environment.SetEnvironmentVariable("SMTP_PORT", FreePort().ToString());
             Environment.SetEnvironmentVariable("POP3_PORT", FreePort().ToString());
             Environment.SetEnvironmentVariable("HTTP_PORT", FreePort().ToString());
+            File.WriteAllBytes(Path.Combine(Home, "update.bin"), new byte[] { 0x4D, 0x5A, 1, 2, 3 });
+            Environment.SetEnvironmentVariable("UPDATE_FILE", Path.Combine(Home, "update.bin"));
             Environment.SetEnvironmentVariable("RESSYNC_WATCH_PID", System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
             ResSync.Lang.Current = ResSync.LangType.EN;
             AppDomain.CurrentDomain.ProcessExit += delegate { if (_servers != null) try { Stub("servers/start.sh", "stop"); } catch { } };
@@ -61,6 +63,9 @@ namespace ResSync.Tests
         /// <summary>Texts of the message boxes that were shown and closed by the tests' auto-closer.</summary>
         public static readonly System.Collections.Generic.List<string> Dialogs = new System.Collections.Generic.List<string>();
 
+        /// <summary>A test's own handling of the windows that come up; true when it took the window.</summary>
+        public static Func<System.Windows.Forms.Form, bool> OnDialog;
+
         /// <summary>Runs the action on the tests' UI thread and waits; exceptions come back to the caller.</summary>
         public static void Ui(Action a)
         {
@@ -72,7 +77,11 @@ namespace ResSync.Tests
                     closer.Tick += delegate
                     {
                         foreach (System.Windows.Forms.Form f in new System.Collections.ArrayList(System.Windows.Forms.Application.OpenForms))
-                            if (f is ResSync.CustomMessageBox && f.Visible) { Dialogs.Add(AllText(f)); f.Close(); }
+                        {
+                            if (!f.Visible || f.IsDisposed) continue;
+                            if (OnDialog != null && OnDialog(f)) continue;
+                            if (f is ResSync.CustomMessageBox || f is ResSync.ChoiceDialog) { Dialogs.Add(AllText(f)); f.Close(); }
+                        }
                     };
                     closer.Start();
                     foreach (Action w in _uiWork.GetConsumingEnumerable()) w();
@@ -103,7 +112,7 @@ namespace ResSync.Tests
             return true;
         }
 
-        static string AllText(System.Windows.Forms.Control c)
+        public static string AllText(System.Windows.Forms.Control c)
         {
             string s = c.Text ?? "";
             foreach (System.Windows.Forms.Control k in c.Controls) s += "\n" + AllText(k);

@@ -1,0 +1,209 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ResSync.Tests
+{
+    /// <summary>
+    /// The main window as Program creates it, on the display and game stand-ins: the switch and
+    /// restore, auto sync, the original resolution and its recovery, settings, the manual game
+    /// resolution and re-detection.
+    /// </summary>
+    public class MainFormTests : IDisposable
+    {
+        static TestEnvReady _ = TestEnvReady.Now;
+        const string Monitor = @"\\.\DISPLAY1 primary {0} 1920x1080@144 1920x1080@60 1600x1200@60 1440x1080@144 1280x960@144 1280x960@60";
+        string display;
+        MainForm form;
+
+        public MainFormTests()
+        {
+            foreach (string f in new[] { "app_settings.txt", "original_resolution.txt", "switch_pending.txt" })
+                File.Delete(Path.Combine(TestEnv.AppData, f));
+            display = TestEnv.Display(string.Format(Monitor, "1920x1080@144"));
+            DisplayApi.TargetDevice = "";
+            GameProfiles.CurrentId = 0;
+            GameDetector.AccountRegion = 0;
+            GameDetector.ClearAllManualGameResolution();
+            GameDetector.ClearAllUserConfigPath();
+            TestEnv.MailCfg(TestEnv.Servers());
+            TestEnv.Stub("game/game.sh", "set", "1280x960", "0");
+            GameDetector.ResetConfigScanCache();
+            GameDetector.InvalidateConfigCache();
+            TestEnv.OnDialog = null;
+        }
+
+        public void Dispose()
+        {
+            TestEnv.OnDialog = null;
+            TestEnv.Stub("game/game.sh", "stop");
+            if (form != null) Close(form);
+        }
+
+        static MainForm Open()
+        {
+            MainForm f = null;
+            TestEnv.Ui(() => { f = new MainForm(); f.Show(); TestEnv.PumpUntil(() => false, 300); });
+            return f;
+        }
+
+        /// <summary>Ends a window without its exit path (which stops the shared detection thread).</summary>
+        static void Close(MainForm f)
+        {
+            TestEnv.Ui(() =>
+            {
+                TestEnv.Get<Timer>(f, "updateTimer").Stop();
+                TestEnv.Get<Timer>(f, "healthCheckTimer").Stop();
+                f.Dispose();
+            });
+        }
+
+        string Current { get { return File.ReadAllText(display).Split(' ')[2]; } }
+
+        bool WaitFor(string mode, int ms = 15000)
+        {
+            bool ok = false;
+            TestEnv.Ui(() => ok = TestEnv.PumpUntil(() => Current == mode, ms));
+            return ok;
+        }
+
+        static void Hotkey(MainForm f, int id)
+        {
+            TestEnv.Ui(() =>
+            {
+                Message m = Message.Create(f.Handle, 0x0312, new IntPtr(id), IntPtr.Zero);
+                typeof(MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { m });
+            });
+        }
+
+        string Status { get { string s = null; TestEnv.Ui(() => s = TestEnv.Get<Label>(form, "lblStatus").Text); return s; } }
+
+        string PendingFile { get { return Path.Combine(TestEnv.AppData, "switch_pending.txt"); } }
+
+        [Fact]
+        public void HotkeysSwitchToTheGameResolutionAndRestoreTheOriginal()
+        {
+            form = Open();
+            Hotkey(form, 1);
+            Assert.Equal("1280x960@144", Current);
+            Assert.True(File.Exists(PendingFile));
+            Assert.Contains("1280×960", Status);
+
+            Hotkey(form, 2);
+            Assert.Equal("1920x1080@144", Current);
+            Assert.False(File.Exists(PendingFile));
+        }
+
+        [Fact]
+        public void AutoSyncSwitchesWhenTheGameStartsAndRestoresWhenItExits()
+        {
+            form = Open();
+            TestEnv.Ui(() => TestEnv.Call(TestEnv.Get<ValButton>(form, "btnSyncMaster"), "OnClick", EventArgs.Empty));
+            Assert.Contains("autoSync=True", File.ReadAllText(Path.Combine(TestEnv.AppData, "app_settings.txt")));
+
+            TestEnv.Stub("game/game.sh", "start", "1280x960", "0");
+            Assert.True(WaitFor("1280x960@144"), "no switch when the game started: " + Current);
+            TestEnv.Stub("game/game.sh", "stop");
+            Assert.True(WaitFor("1920x1080@144"), "no restore when the game exited: " + Current);
+        }
+
+        [Fact]
+        public void OriginalResolutionIsRecordedAndALeftOverSwitchIsUndoneAtStart()
+        {
+            form = Open();
+            Assert.Equal("1920,1080,144", File.ReadAllText(Path.Combine(TestEnv.AppData, "original_resolution.txt")));
+            Close(form);
+
+            // The last run ended while switched: the marker is there and the desktop is still at the game's size.
+            File.WriteAllText(PendingFile, "x");
+            File.WriteAllText(display, string.Format(Monitor, "1280x960@60"));
+            form = Open();
+            Assert.Equal("1920x1080@144", Current);
+            Assert.False(File.Exists(PendingFile));
+
+            // With the game still running the switch is kept, and so is the marker.
+            Close(form);
+            File.WriteAllText(PendingFile, "x");
+            File.WriteAllText(display, string.Format(Monitor, "1280x960@60"));
+            TestEnv.Stub("game/game.sh", "start", "1280x960", "0");
+            form = Open();
+            Assert.Equal("1280x960@60", Current);
+            Assert.True(File.Exists(PendingFile));
+            Assert.True(TestEnv.Get<bool>(form, "hasSwitched"));
+        }
+
+        [Fact]
+        public void SettingsAreSavedAndReadBack()
+        {
+            form = Open();
+            TestEnv.Ui(() =>
+            {
+                foreach (var kv in new (string, object)[] { ("autoDetectGame", true), ("noMidGameSwitch", false), ("animSpeed", 0.5), ("exitToTrayChoice", (bool?)true) })
+                    typeof(MainForm).GetField(kv.Item1, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, kv.Item2);
+                GameDetector.AccountRegion = 2;
+                GameProfiles.CurrentId = 3;
+                GameDetector.SetManualGameResolutionFor(3, 1440, 1080);
+                TestEnv.Call(form, "SaveAppSettings");
+            });
+            Close(form);
+            GameDetector.AccountRegion = 0;
+            GameProfiles.CurrentId = 0;
+            GameDetector.ClearAllManualGameResolution();
+
+            form = Open();
+            Assert.True(TestEnv.Get<bool>(form, "autoDetectGame"));
+            Assert.False(TestEnv.Get<bool>(form, "noMidGameSwitch"));
+            Assert.Equal(0.5, TestEnv.Get<double>(form, "animSpeed"));
+            Assert.True(TestEnv.Get<bool?>(form, "exitToTrayChoice"));
+            Assert.Equal(2, GameDetector.AccountRegion);
+            Assert.Equal(3, GameProfiles.CurrentId);
+            Assert.Equal(1440, GameDetector.GetManualGameResolution(3).Width);
+        }
+
+        [Fact]
+        public void RefreshButtonSetsTheGameResolutionByHand()
+        {
+            form = Open();
+            TestEnv.OnDialog = f =>
+            {
+                if (!(f is InputDialog)) return false;
+                TestEnv.Get<TextBox>(f, "txtWidth").Text = "1440";
+                TestEnv.Get<TextBox>(f, "txtHeight").Text = "1080";
+                TestEnv.Call(f, "TryConfirm");
+                return true;
+            };
+            TestEnv.Ui(() =>
+            {
+                Control refresh = TestEnv.Get<Panel>(form, "toolbar").Controls.Cast<Control>().First(c => c.Text == "⟳");
+                TestEnv.Call(refresh, "OnClick", EventArgs.Empty);
+            });
+            Assert.Equal(1440, GameDetector.ReadConfig().Width);
+            Assert.Contains("manualRes0=1440x1080", File.ReadAllText(Path.Combine(TestEnv.AppData, "app_settings.txt")));
+            Hotkey(form, 1);
+            Assert.Equal("1440x1080@144", Current);
+        }
+
+        [Fact]
+        public void RedetectDropsTheCachedConfigLocation()
+        {
+            form = Open();
+            Assert.Equal(1280, GameDetector.ReadConfig().Width);
+            // Another account's config appears; the scan result is cached until re-detection.
+            string other = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VALORANT", "Saved", "Config", "other-na", "Windows");
+            Directory.CreateDirectory(other);
+            File.WriteAllText(Path.Combine(other, "GameUserSettings.ini"), "ResolutionSizeX=1600\nResolutionSizeY=1200\nFullscreenMode=0\n");
+            File.SetLastWriteTime(Path.Combine(other, "GameUserSettings.ini"), DateTime.Now.AddMinutes(1));
+            try
+            {
+                Assert.Equal(1280, GameDetector.ReadConfig().Width);
+                TestEnv.Ui(() => TestEnv.Call(form, "ResetAndDetect"));
+                Assert.Equal(1600, TestEnv.Get<int>(form, "lastGameW"));
+                Assert.Contains("re-detect", Status, StringComparison.OrdinalIgnoreCase);
+            }
+            finally { Directory.Delete(Path.GetDirectoryName(other), true); }
+        }
+    }
+}
