@@ -240,7 +240,7 @@ def main():
         threading.Thread(target=watch_parent, args=(int(os.environ["RESSYNC_WATCH_PID"]),), daemon=True).start()
     for extra in sys.argv[4:]:  # more stand-ins: python files that add to ROUTES
         src = open(extra, encoding="utf-8").read()
-        exec(compile(src, extra, "exec"), {"ROUTES": ROUTES, "SPOOL": SPOOL, "HTTP_PORT": HTTP_PORT, "__name__": "standin"})
+        exec(compile(src, extra, "exec"), {"ROUTES": ROUTES, "SPOOL": SPOOL, "HTTP_PORT": HTTP_PORT, "__name__": "standin", "__file__": os.path.abspath(extra)})
     smtp = Controller(Store(), hostname="127.0.0.1", port=SMTP_PORT, tls_context=tls_context(),
                       require_starttls=True, authenticator=authenticate, auth_require_tls=True,
                       server_hostname="localhost")
