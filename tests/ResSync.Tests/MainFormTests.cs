@@ -205,5 +205,62 @@ namespace ResSync.Tests
             }
             finally { Directory.Delete(Path.GetDirectoryName(other), true); }
         }
+
+        [Fact]
+        public void BorderlessGameLeavesTheDesktopAloneUnlessTheGuardIsOff()
+        {
+            form = Open();
+            TestEnv.Ui(() => TestEnv.Call(form, "SetAutoSyncState", true));
+            TestEnv.Stub("game/game.sh", "start", "1280x960", "1");
+            TestEnv.Ui(() => TestEnv.PumpUntil(() => Status.Contains("Borderless fullscreen detected")));
+            Assert.Contains("Borderless fullscreen detected", Status);
+            Assert.Equal("1920x1080@144", Current);
+
+            typeof(MainForm).GetField("noMidGameSwitch", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, false);
+            Assert.True(WaitFor("1280x960@144"), "no switch with the guard off: " + Current);
+        }
+
+        [Fact]
+        public void LanguageMenuSwitchesSavesAndRetextsTheWindow()
+        {
+            form = Open();
+            TestEnv.OnDialog = f =>
+            {
+                if (!(f is LangMenuForm)) return false;
+                ((LangMenuForm)f).Picked = LangType.DE;
+                f.Close();
+                return true;
+            };
+            try
+            {
+                TestEnv.Ui(() => TestEnv.Call(form, "ShowLangMenu"));
+                Assert.Equal(LangType.DE, Lang.Current);
+                Assert.Contains("lang=6", File.ReadAllText(Path.Combine(TestEnv.AppData, "app_settings.txt")));
+                string texts = null;
+                TestEnv.Ui(() => texts = TestEnv.AllText(TestEnv.Get<Panel>(form, "sidebar")));
+                Assert.Contains("Einstellungen", texts);
+                Assert.Contains("Deutsch", texts);
+            }
+            finally { Lang.Current = LangType.EN; }
+        }
+
+        [Fact]
+        public void SettingsOutsideTheirRangesAreIgnored()
+        {
+            File.WriteAllLines(Path.Combine(TestEnv.AppData, "app_settings.txt"), new[]
+            {
+                "lang=12", "accountRegion=5", "gameProfile=42", "manualRes0=600x480", "manualRes1=1440x1080", "manualRes77=1440x1080",
+                "animSpeed=fast", "targetMonitor=\\\\.\\DISPLAY9", "winX=abc",
+            });
+            form = Open();
+            Assert.Equal(LangType.EN, Lang.Current);
+            Assert.Equal(0, GameDetector.AccountRegion);
+            Assert.Equal(0, GameProfiles.CurrentId);
+            Assert.Null(GameDetector.GetManualGameResolution(0));
+            Assert.Equal(1440, GameDetector.GetManualGameResolution(1).Width);
+            Assert.Equal(0.0, TestEnv.Get<double>(form, "animSpeed"));
+            Assert.Equal("", DisplayApi.TargetDevice);
+            UIAnim.Speed = 1.0;
+        }
     }
 }

@@ -30,7 +30,11 @@ namespace ResSync.Tests
             Environment.SetEnvironmentVariable("UPDATE_FILE", Path.Combine(Home, "update.bin"));
             Environment.SetEnvironmentVariable("RESSYNC_WATCH_PID", System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
             ResSync.Lang.Current = ResSync.LangType.EN;
-            AppDomain.CurrentDomain.ProcessExit += delegate { if (_servers != null) try { Stub("servers/start.sh", "stop"); } catch { } };
+            AppDomain.CurrentDomain.ProcessExit += delegate
+            {
+                if (_servers != null) try { Stub("servers/start.sh", "stop"); } catch { }
+                try { Directory.Delete(Home, true); } catch { }
+            };
         }
 
         static int FreePort()
@@ -89,6 +93,7 @@ namespace ResSync.Tests
                 _ui.SetApartmentState(System.Threading.ApartmentState.STA);
                 _ui.Start();
             }
+            if (System.Threading.Thread.CurrentThread == _ui) { a(); return; }
             Exception err = null;
             using (var done = new System.Threading.ManualResetEventSlim())
             {
