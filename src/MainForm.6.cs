@@ -241,8 +241,9 @@ namespace ResSync {
                 foreach (var line in File.ReadAllLines(file)) {
                     // The offset 5 is the length of "winX=" and "winY=". A value that fails to
                     // parse leaves the field unchanged.
-                    if (line.StartsWith("winX=")) int.TryParse(line.Substring(5).Trim(), out savedWinX);
-                    else if (line.StartsWith("winY=")) int.TryParse(line.Substring(5).Trim(), out savedWinY);
+                    int v;
+                    if (line.StartsWith("winX=")) { if (int.TryParse(line.Substring(5).Trim(), out v)) savedWinX = v; }
+                    else if (line.StartsWith("winY=")) { if (int.TryParse(line.Substring(5).Trim(), out v)) savedWinY = v; }
                 }
             } catch { }
         }

@@ -144,6 +144,7 @@ namespace ResSync
                     {
                         string[] lines = System.IO.File.ReadAllLines(cfgPath);
                         // 没有 themev2 标记的旧配置，主题编号要先迁移到新编号。
+                        sawThemeV2 = Array.Exists(lines, x => x.StartsWith("themev2="));
                         foreach (string l in lines)
                         {
                             int li;
@@ -154,11 +155,10 @@ namespace ResSync
                                 Lang.Current = (LangType)li;
                                 sawLang = true;
                             }
-                            // The themev2 flag only affects theme= lines read after it. With
-                            // "theme=3" before "themev2=1", 3 is still passed through
-                            // MigrateLegacyId. If several theme= lines appear, the last valid one
-                            // wins.
-                            if (l.StartsWith("themev2=")) sawThemeV2 = true;
+                            // The themev2 flag anywhere in the file marks every theme= line as a
+                            // new id, as LoadAppSettings reads it (SaveAppSettings writes theme=
+                            // before themev2=1). If several theme= lines appear, the last valid
+                            // one wins.
                             int n;
                             if (l.StartsWith("theme=") && int.TryParse(l.Substring(6), out n) && n >= 0 && n < ValTheme.ThemeCount)
                                 savedTheme = sawThemeV2 ? n : ValTheme.MigrateLegacyId(n);

@@ -250,7 +250,7 @@ namespace ResSync.Tests
             File.WriteAllLines(Path.Combine(TestEnv.AppData, "app_settings.txt"), new[]
             {
                 "lang=12", "accountRegion=5", "gameProfile=42", "manualRes0=600x480", "manualRes1=1440x1080", "manualRes77=1440x1080",
-                "animSpeed=fast", "targetMonitor=\\\\.\\DISPLAY9", "winX=abc",
+                "animSpeed=fast", "targetMonitor=\\\\.\\DISPLAY9", "winX=abc", "winY=100",
             });
             form = Open();
             Assert.Equal(LangType.EN, Lang.Current);
@@ -260,6 +260,7 @@ namespace ResSync.Tests
             Assert.Equal(1440, GameDetector.GetManualGameResolution(1).Width);
             Assert.Equal(0.0, TestEnv.Get<double>(form, "animSpeed"));
             Assert.Equal("", DisplayApi.TargetDevice);
+            Assert.Equal(FormStartPosition.CenterScreen, form.StartPosition);
             UIAnim.Speed = 1.0;
         }
     }
