@@ -28,7 +28,7 @@ namespace ResSync
         // ---------------- state (guarded by _lock) ----------------
         static readonly Dictionary<int, DisplayMode> _manual = new Dictionary<int, DisplayMode>();
         static Dictionary<int, string> _userPaths;
-        static string _scanPath; static bool _scanDone;
+        static string _scanPath; static bool _scanDone; static DateTime _scanAt;
         static GameConfig _cfgCache; static string _cfgCachePath; static DateTime _cfgCacheTime; static int _cfgCacheId;
         static DisplayMode _window; static DisplayMode _monitor; static DisplayMode _original;
         static int _switching;
@@ -146,8 +146,11 @@ namespace ResSync
                 string user;
                 if (UserPaths().TryGetValue(GameProfiles.CurrentId, out user) && !string.IsNullOrEmpty(user)) return user;
                 if (!GameProfiles.IsValorant) return null;
-                if (_scanDone && (_scanPath == null || File.Exists(_scanPath))) return _scanPath;
+                // A found file is kept while it exists; finding none is retried after 3 s, as the
+                // game writes its file on first start.
+                if (_scanDone && (_scanPath == null ? (DateTime.Now - _scanAt).TotalSeconds < 3 : File.Exists(_scanPath))) return _scanPath;
                 _scanDone = true;
+                _scanAt = DateTime.Now;
                 _scanPath = null;
                 try
                 {

@@ -38,8 +38,12 @@ namespace ResSync.Tests
         [Fact]
         public void ConfigFileGivesSizeModeAndPath()
         {
-            TestEnv.Stub("game/game.sh", "set", "1280x960", "1");
+            // Started before the game ever wrote its file: the file is found once it appears.
+            if (File.Exists(Ini)) File.Delete(Ini);
             Reset();
+            Assert.Equal(0, GameDetector.ReadConfig().Width);
+            TestEnv.Stub("game/game.sh", "set", "1280x960", "1");
+            Thread.Sleep(3100);
             GameConfig c = GameDetector.ReadConfig();
             Assert.Equal(1280, c.Width);
             Assert.Equal(960, c.Height);
