@@ -263,5 +263,33 @@ namespace ResSync.Tests
             Assert.Equal(FormStartPosition.CenterScreen, form.StartPosition);
             UIAnim.Speed = 1.0;
         }
+
+        [Fact]
+        public void ToolsOpenTheConfigAndDataFoldersInExplorer()
+        {
+            form = Open();
+            string log = Path.Combine(TestEnv.Home, "standin", "explorer.log");
+            File.Delete(log);
+            TestEnv.Ui(() => { TestEnv.Call(form, "OpenConfigFolder"); TestEnv.Call(form, "OpenAppDataDir"); });
+            TestEnv.Ui(() => TestEnv.PumpUntil(() => File.Exists(log) && File.ReadAllLines(log).Length >= 2, 5000));
+            string[] calls = File.ReadAllLines(log);
+            Assert.Contains(calls, l => l.StartsWith("/select,") && l.EndsWith("GameUserSettings.ini"));
+            Assert.Contains(calls, l => l.TrimEnd('/') == TestEnv.AppData);
+        }
+
+        [Fact]
+        public void SilentStartGoesToTheTrayWithAutoSyncOn()
+        {
+            AppRuntime.SilentBoot = true;
+            try { form = Open(); }
+            finally { AppRuntime.SilentBoot = false; }
+            TestEnv.Ui(() =>
+            {
+                Assert.False(form.Visible);
+                Assert.NotNull(TestEnv.Get<NotifyIcon>(form, "trayIcon"));
+                Assert.True(TestEnv.Get<bool>(form, "autoSync"));
+                TestEnv.Get<NotifyIcon>(form, "trayIcon").Dispose();
+            });
+        }
     }
 }

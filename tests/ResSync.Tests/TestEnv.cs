@@ -23,6 +23,7 @@ namespace ResSync.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
             Environment.SetEnvironmentVariable("RESSYNC_STANDIN_DIR", Path.Combine(Home, "standin"));
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "explorer") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("SMTP_PORT", FreePort().ToString());
             Environment.SetEnvironmentVariable("POP3_PORT", FreePort().ToString());
             Environment.SetEnvironmentVariable("HTTP_PORT", FreePort().ToString());
@@ -144,9 +145,12 @@ namespace ResSync.Tests
         }
 
         /// <summary>Runs a stand-in script from stubs/ (e.g. "game/game.sh", "start", "1280x960") and waits for it.</summary>
+        /// <summary>The checkout's root folder.</summary>
+        public static string Root { get { return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..")); } }
+
         public static void Stub(string script, params string[] args)
         {
-            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
+            string root = Root;
             var psi = new System.Diagnostics.ProcessStartInfo("bash", "\"" + Path.Combine(root, "stubs", script) + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
             { UseShellExecute = false, RedirectStandardOutput = true };
             using (var p = System.Diagnostics.Process.Start(psi))
