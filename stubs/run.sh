@@ -11,7 +11,7 @@ export RESSYNC_STANDIN_DIR=$state
 bash "$here/build.sh"
 dotnet build "$root/src/ResSync.csproj" -nologo -v q >/dev/null
 bin="$root/src/bin/Debug/net48"
-cp "$here/out/libuser32.so" "$bin/"
+cp "$here"/out/lib*.so "$bin/"
 mkdir -p "$state"
 if [ -z "${RESSYNC_DISPLAY:-}" ]; then
   export RESSYNC_DISPLAY="$state/display.txt"

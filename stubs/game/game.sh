@@ -36,9 +36,13 @@ run_as() {  # name pidfile
 stop_pid() { [ -f "$1" ] && kill "$(cat "$1")" 2>/dev/null || true; rm -f "$1"; }
 
 case "${1:-}" in
-  start) [ -n "${2:-}" ] && write_ini "$2" "${3:-0}"; stop_pid "$state/game.pid"; run_as "$proc" "$state/game.pid" ;;
+  start)
+    [ -n "${2:-}" ] && write_ini "$2" "${3:-0}"
+    stop_pid "$state/game.pid"; run_as "$proc" "$state/game.pid"
+    # Exclusive fullscreen is what the shell stand-in (stubs/display/shell32.c) reports.
+    if [ "${3:-0}" = 0 ]; then touch "$state/fullscreen"; else rm -f "$state/fullscreen"; fi ;;
   set) write_ini "$2" "${3:-0}" ;;
-  stop) stop_pid "$state/game.pid" ;;
+  stop) stop_pid "$state/game.pid"; rm -f "$state/fullscreen" ;;
   launcher)
     case "${2:-}" in
       stop)

@@ -67,5 +67,26 @@ namespace ResSync.Tests
             Assert.Equal("", DisplayApi.TargetDevice);
             Assert.Equal(1920, DisplayApi.GetCurrentMode().Width);
         }
+
+        [Fact]
+        public void MonitorDeviceTurnsOffAndOnAndExclusiveFullscreenIsSeen()
+        {
+            TestEnv.Display(@"\\.\DISPLAY1 primary 1920x1080@144 1920x1080@144");
+            Assert.False(DisplayApi.IsMonitorDeviceDisabled());
+            Assert.True(DisplayApi.SetMonitorDeviceEnabled(false));
+            Assert.True(DisplayApi.IsMonitorDeviceDisabled());
+            Assert.True(DisplayApi.SetMonitorDeviceEnabled(true));
+            Assert.False(DisplayApi.IsMonitorDeviceDisabled());
+
+            try
+            {
+                TestEnv.Stub("game/game.sh", "start", "1280x960", "1");
+                Assert.False(DisplayApi.IsExclusiveFullscreen());
+                TestEnv.Stub("game/game.sh", "start", "1280x960", "0");
+                Assert.True(DisplayApi.IsExclusiveFullscreen());
+            }
+            finally { TestEnv.Stub("game/game.sh", "stop"); }
+            Assert.False(DisplayApi.IsExclusiveFullscreen());
+        }
     }
 }
