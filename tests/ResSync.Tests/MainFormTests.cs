@@ -291,5 +291,24 @@ namespace ResSync.Tests
                 TestEnv.Get<NotifyIcon>(form, "trayIcon").Dispose();
             });
         }
+
+        [Fact]
+        public void ClosingGoesToTheTrayWhoseMenuSwitchesAndRestores()
+        {
+            form = Open();
+            TestEnv.Ui(() =>
+            {
+                typeof(MainForm).GetField("exitToTrayChoice", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, (bool?)true);
+                form.Close();
+                Assert.False(form.IsDisposed);
+                Assert.False(form.ShowInTaskbar);
+                NotifyIcon tray = TestEnv.Get<NotifyIcon>(form, "trayIcon");
+                TestEnv.Get<ToolStripMenuItem>(form, "trayItemSwitch").PerformClick();
+                Assert.Equal("1280x960@144", Current);
+                TestEnv.Get<ToolStripMenuItem>(form, "trayItemRestore").PerformClick();
+                Assert.Equal("1920x1080@144", Current);
+                tray.Dispose();
+            });
+        }
     }
 }
