@@ -28,6 +28,7 @@ write_ini() {  # WxH mode
 }
 
 run_as() {  # name pidfile
+  rm -f "$state/$1"  # a copy still running can't be overwritten, but can be replaced
   cp "$(command -v sleep)" "$state/$1"
   ( exec -a "$1" "$state/$1" 100000 ) >/dev/null 2>&1 &
   echo $! > "$2"

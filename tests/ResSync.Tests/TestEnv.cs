@@ -17,7 +17,18 @@ namespace ResSync.Tests
 
         static TestEnv()
         {
-            Home = Path.Combine(Path.GetTempPath(), "ressync-tests-" + Guid.NewGuid().ToString("N"));
+            // One folder per test process; those of finished runs are removed.
+            string all = Path.Combine(Path.GetTempPath(), "ressync-tests");
+            int me = System.Diagnostics.Process.GetCurrentProcess().Id;
+            if (Directory.Exists(all))
+                foreach (string d in Directory.GetDirectories(all))
+                {
+                    int pid;
+                    if (int.TryParse(Path.GetFileName(d), out pid) && pid != me && !Directory.Exists("/proc/" + pid))
+                        try { Directory.Delete(d, true); } catch { }
+                }
+            Home = Path.Combine(all, me.ToString());
+            if (Directory.Exists(Home)) Directory.Delete(Home, true);
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
@@ -34,7 +45,6 @@ namespace ResSync.Tests
             AppDomain.CurrentDomain.ProcessExit += delegate
             {
                 if (_servers != null) try { Stub("servers/start.sh", "stop"); } catch { }
-                try { Directory.Delete(Home, true); } catch { }
             };
         }
 
