@@ -88,6 +88,8 @@ namespace ResSync.Tests
             {
                 _ui = new System.Threading.Thread(() =>
                 {
+                    // As Application.Run would: awaits in the forms come back to this thread.
+                    System.Threading.SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
                     var closer = new System.Windows.Forms.Timer { Interval = 50 };
                     closer.Tick += delegate
                     {
