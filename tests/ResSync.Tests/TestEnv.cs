@@ -81,7 +81,11 @@ namespace ResSync.Tests
         /// <summary>A test's own handling of the windows that come up; true when it took the window.</summary>
         public static Func<System.Windows.Forms.Form, bool> OnDialog;
 
-        /// <summary>Runs the action on the tests' UI thread and waits; exceptions come back to the caller.</summary>
+        /// <summary>
+        /// Runs the action on the tests' UI thread and waits; exceptions come back to the caller.
+        /// Every form a test makes goes through here: Mono's WinForms posts (BeginInvoke, awaits)
+        /// to the thread that first made a window.
+        /// </summary>
         public static void Ui(Action a)
         {
             if (_ui == null)

@@ -13,6 +13,8 @@ namespace ResSync.Tests
         [Fact]
         public void CrossCheckFormDecodesAPastedCode()
         {
+            TestEnv.Ui(() =>
+            {
             using (var f = new CrossCheckForm())
             {
                 TestEnv.Get<TextBox>(f, "txtCode").Text = "0;s;1;P;c;5;o;1;d;1;z;3;0b;1;0l;4;0o;2;0a;1;0f;0;1b;0";
@@ -26,6 +28,7 @@ namespace ResSync.Tests
                 TestEnv.Get<TextBox>(f, "txtCode").Text = "hello world, not a code";
                 Assert.Null(TestEnv.Get<ProSettings.Cross>(f, "decoded"));
             }
+            });
         }
 
         [Fact]
