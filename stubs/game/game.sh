@@ -32,6 +32,8 @@ run_as() {  # name pidfile
   cp "$(command -v sleep)" "$state/$1"
   ( exec -a "$1" "$state/$1" 100000 ) >/dev/null 2>&1 &
   echo $! > "$2"
+  # Returns once the copy runs, so whoever started it sees the process at once.
+  for _ in $(seq 1 50); do [ "$(readlink "/proc/$!/exe" 2>/dev/null)" = "$state/$1" ] && break; sleep 0.02; done
 }
 
 stop_pid() { [ -f "$1" ] && kill "$(cat "$1")" 2>/dev/null || true; rm -f "$1"; }
