@@ -185,8 +185,10 @@ namespace ResSync {
                 // 工具箱以模态方式居中打开,关闭后刷新界面
                 _toolbox.StartPosition = FormStartPosition.CenterParent;
                 // This call blocks until the toolbox is hidden. The refreshes then show any
-                // changes made inside it.
+                // changes made inside it. Under Mono only a real close re-enables the owner that
+                // ShowDialog disabled, so a hidden toolbox would leave this window dead.
                 _toolbox.ShowDialog(this);
+                Enabled = true;
                 RefreshAll();
                 RefreshStatus();
             } catch { }
@@ -331,6 +333,8 @@ namespace ResSync {
                     BeginBusy(Lang.T("正在切换主题…", "Switching theme…", "正在切換主題…", "テーマを切り替え中…", "테마 전환 중…", "Changement de thème…", "Design wird gewechselt…", "Cambiando tema…", "Смена темы…"));
                     try {
                         ValTheme.ApplyTheme(s.PendingTheme);
+                        // The OK branch above saved the old theme over the one the dialog wrote.
+                        SaveAppSettings();
                         ReSkinVisuals();
                         try { if (_toolbox != null && !_toolbox.IsDisposed) _toolbox.Dispose(); } catch { }
                         _toolbox = null;

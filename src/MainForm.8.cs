@@ -27,8 +27,8 @@ namespace ResSync
             // this close is cancelled.
             try { UnregisterGlobalHotkeys(); } catch { }
 
-            // _forceClose is set by PlayCloseAnimation, so the re-entrant Close() it issues goes
-            // straight to cleanup.
+            // _forceClose is set by PlayCloseAnimation, so the Close() it posts goes straight to
+            // cleanup.
             if (!_forceClose)
             {
                 if (trayExplicitExit)
@@ -40,8 +40,10 @@ namespace ResSync
                 else if (exitToTrayChoice == true && e.CloseReason == System.Windows.Forms.CloseReason.UserClosing)
                 {
                     // Cancelling keeps the process alive. The bounds are stored before minimizing
-                    // so the window can be restored to its normal size and position.
+                    // so the window can be restored to its normal size and position, and saved, as
+                    // the choice below does, so a later exit from the tray keeps the position.
                     e.Cancel = true;
+                    SaveAppSettings();
                     _lastNormalBounds = Bounds;
                     WindowState = System.Windows.Forms.FormWindowState.Minimized;
                     ShowInTaskbar = false;
@@ -102,6 +104,9 @@ namespace ResSync
 
             try
             {
+                // The position is kept here, before auto sync is turned off, so the saved
+                // autoSync stays the user's own.
+                try { if (WindowState == System.Windows.Forms.FormWindowState.Normal) SaveAppSettings(); } catch { }
                 try { SetAutoSyncState(false); } catch { }
 
                 // The desktop is restored only if this app switched it. A Frequency of 0 means the
@@ -172,13 +177,14 @@ namespace ResSync
         }
 
         /// <summary>
-        /// Sets _forceClose before calling Close() so OnFormClosing takes the cleanup path instead
-        /// of cancelling again.
+        /// Sets _forceClose before posting Close() so OnFormClosing takes the cleanup path instead
+        /// of cancelling again. Posted, because a Close() from inside OnFormClosing closes the form
+        /// under Mono without raising FormClosing again, and the cleanup would never run.
         /// </summary>
         private void PlayCloseAnimation()
         {
             _forceClose = true;
-            try { Close(); } catch { }
+            try { BeginInvoke((Action)Close); } catch { }
         }
 
         private void PaintBackground(object s, System.Windows.Forms.PaintEventArgs e)

@@ -297,6 +297,9 @@ namespace ResSync
                 EnsureTrayIcon();
             }
             RebuildVisualsCore();
+            // The toolbox is rebuilt in the new language when next opened, as after a theme change.
+            try { if (_toolbox != null && !_toolbox.IsDisposed) _toolbox.Dispose(); } catch { }
+            _toolbox = null;
         }
 
         private void ToggleMaximize()

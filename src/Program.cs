@@ -176,6 +176,10 @@ namespace ResSync
                 AppRuntime.SilentBoot = silentStart;
                 DiagnosticsLog.Info("程序启动 (语言=" + Lang.CurrentName + ", 主题=" + ValTheme.ThemeDisplayName(ValTheme.ThemeId) + ", 静默=" + (silentStart ? "是" : "否") + ")");
 
+                // This thread owns the WinForms synchronization context before the splash's thread
+                // makes a window: under Mono awaits come back to the thread that made it first.
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+
                 // 静默自启时不显示启动动画。
                 if (!silentStart)
                     LoadingHost.Start();

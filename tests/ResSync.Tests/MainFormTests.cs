@@ -233,15 +233,89 @@ namespace ResSync.Tests
             };
             try
             {
+                TestEnv.Ui(() => TestEnv.Call(form, "EnsureToolbox"));
                 TestEnv.Ui(() => TestEnv.Call(form, "ShowLangMenu"));
                 Assert.Equal(LangType.DE, Lang.Current);
                 Assert.Contains("lang=6", File.ReadAllText(Path.Combine(TestEnv.AppData, "app_settings.txt")));
-                string texts = null;
+                string texts = null, toolbox = null;
                 TestEnv.Ui(() => texts = TestEnv.AllText(TestEnv.Get<Panel>(form, "sidebar")));
                 Assert.Contains("Einstellungen", texts);
                 Assert.Contains("Deutsch", texts);
+                TestEnv.Ui(() => { TestEnv.Call(form, "EnsureToolbox"); toolbox = TestEnv.AllText(TestEnv.Get<ToolboxForm>(form, "_toolbox")); });
+                Assert.Contains("Pro-Einstellungen", toolbox);
             }
             finally { Lang.Current = LangType.EN; }
+        }
+
+        [Fact]
+        public void ThemePickedInSettingsIsKept()
+        {
+            form = Open();
+            int before = ValTheme.ThemeId, pick = before == 2 ? 3 : 2;
+            bool picked = false;
+            TestEnv.OnDialog = f =>
+            {
+                if (!(f is SettingsForm)) return false;
+                // As the theme picker's button does: the choice is written and Settings ends with OK.
+                if (!picked) { picked = true; TestEnv.Call(f, "SwitchThemeAndRestart", pick); f.DialogResult = DialogResult.OK; }
+                return true;
+            };
+            try
+            {
+                TestEnv.Ui(() => TestEnv.Call(form, "ShowSettings"));
+                Assert.Equal(pick, ValTheme.ThemeId);
+                Assert.Contains("theme=" + pick, File.ReadAllLines(Path.Combine(TestEnv.AppData, "app_settings.txt")));
+            }
+            finally { ValTheme.ApplyTheme(before); }
+        }
+
+        [Fact]
+        public void ClosingTheToolboxLeavesTheMainWindowWorking()
+        {
+            form = Open();
+            bool closed = false;
+            TestEnv.OnDialog = f =>
+            {
+                if (!(f is ToolboxForm)) return false;
+                // One click on ✕; a second during the pop-out animation would close it for real.
+                if (!closed) { closed = true; f.Close(); }
+                return true;
+            };
+            TestEnv.Ui(() =>
+            {
+                TestEnv.Call(form, "ShowToolbox");
+                Assert.True(form.Enabled);
+            });
+        }
+
+        [Fact]
+        public void ExitRestoresTheDesktopAndKeepsTheWindowWhereItWas()
+        {
+            TestEnv.Stub("game/game.sh", "start", "1280x960", "0");
+            form = Open();
+            TestEnv.Ui(() => TestEnv.Call(form, "SetAutoSyncState", true));
+            Hotkey(form, 1);
+            Assert.Equal("1280x960@144", Current);
+            System.Threading.Thread.Sleep(100);   // past SafeChangeResolution's 90 ms throttle
+            TestEnv.Ui(() =>
+            {
+                typeof(MainForm).GetField("exitToTrayChoice", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, (bool?)false);
+                form.Location = new System.Drawing.Point(123, 77);
+                form.Close();
+                Assert.True(TestEnv.PumpUntil(() => form.IsDisposed, 5000));
+                form = null;
+            });
+            Assert.Equal("1920x1080@144", Current);
+            Assert.False(File.Exists(PendingFile));
+            string[] saved = File.ReadAllLines(Path.Combine(TestEnv.AppData, "app_settings.txt"));
+            Assert.Contains("winX=123", saved);
+            Assert.Contains("winY=77", saved);
+            Assert.Contains("autoSync=True", saved);
+
+            // The exit stopped the shared detection thread; the next window starts a new one.
+            FieldInfo thread = typeof(MainForm).Assembly.GetType("ResSync.DetectionService").GetField("_thread", BindingFlags.NonPublic | BindingFlags.Static);
+            ((System.Threading.Thread)thread.GetValue(null)).Join(5000);
+            thread.SetValue(null, null);
         }
 
         [Fact]
