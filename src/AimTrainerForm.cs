@@ -402,14 +402,16 @@ namespace ResSync
                 // Outside a round the camera does not turn. The repaint keeps the crosshair
                 // overlay current.
                 if (!running) { arena.Invalidate(); return; }
-                // Setting Cursor.Position raises its own MouseMove at the aim point. The warping
-                // flag swallows exactly that one event so it is not read as input.
-                if (warping) { warping = false; return; }   // el recolocado no es movimiento del usuario
+                // Setting Cursor.Position raises its own MouseMove at the aim point, under Mono
+                // more than one. The warping flag swallows the first, and a move that lands on the
+                // aim point itself is an echo too, so neither is read as input.
+                Point aim = new Point(arena.Width / 2, (int)(arena.Height * 0.42f));
+                if (warping || e.Location == aim) { warping = false; return; }   // el recolocado no es movimiento del usuario
                 mx = e.X;
                 my = e.Y;
 
-                float pdx = e.X - arena.Width * 0.5f;
-                float pdy = e.Y - arena.Height * 0.42f;
+                float pdx = e.X - aim.X;
+                float pdy = e.Y - aim.Y;
                 // The sensitivity is 0.003 rad per pixel. For example, 100 px to the right gives
                 // −0.3 rad of yaw.
                 camYaw -= pdx * 0.003f;
@@ -420,7 +422,7 @@ namespace ResSync
                 warping = true;
                 // Must come after warping is set, otherwise the synthetic move could arrive first
                 // and be counted as user movement.
-                Cursor.Position = arena.PointToScreen(new Point(arena.Width / 2, (int)(arena.Height * 0.42f)));
+                Cursor.Position = arena.PointToScreen(aim);
                 arena.Invalidate();
             }
             catch { }

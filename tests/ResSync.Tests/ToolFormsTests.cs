@@ -32,6 +32,29 @@ namespace ResSync.Tests
         }
 
         [Fact]
+        public void AimTrainerTurnsOnlyOnTheUsersOwnMouseMoves()
+        {
+            TestEnv.Ui(() =>
+            {
+                using (var f = new AimTrainerForm(new ProSettings.ProPlayer { Name = "t" }, new ProSettings.Cross()))
+                {
+                    f.Show();
+                    TestEnv.Call(f, "StartRound");
+                    var arena = TestEnv.Get<Panel>(f, "arena");
+                    var aim = new System.Drawing.Point(arena.Width / 2, (int)(arena.Height * 0.42f));
+                    System.Action<int, int> move = (x, y) => TestEnv.Call(f, "Arena_MouseMove", arena, new MouseEventArgs(MouseButtons.None, 0, x, y, 0));
+
+                    // The warp's echoes land on the aim point: the first is flagged, the next is not.
+                    move(aim.X + 100, aim.Y);
+                    move(aim.X, aim.Y);
+                    move(aim.X, aim.Y);
+                    Assert.Equal(-0.3f, TestEnv.Get<float>(f, "camYaw"), 4);
+                    Assert.Equal(0f, TestEnv.Get<float>(f, "camPitch"));
+                }
+            });
+        }
+
+        [Fact]
         public void CustomColourWinsAndOuterLinesTurnOnWithoutTheirSwitch()
         {
             var c = new ProSettings.Cross();
