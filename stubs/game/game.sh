@@ -54,7 +54,7 @@ case "${1:-}" in
         if [ -f "$roaming/ACLOS/logs/main.log" ]; then echo "$(date '+%F %T') logout" >> "$roaming/ACLOS/logs/main.log"; fi
         ;;
       asia|cn)
-        stop_pid "$state/launcher.pid"
+        stop_pid "$state/launcher.pid"; rm -f "$riot/Config/lockfile"  # the stopped one leaves no lockfile
         who=${3:-Player#0001}; name=${who%%#*}; tag=${who#*#}
         line="{\"game_name\":\"$name\",\"tag_line\":\"$tag\"}"
         if [ "$2" = asia ]; then

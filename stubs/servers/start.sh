@@ -5,6 +5,7 @@
 #
 #   start.sh DIR     start them (if not running) and write DIR/mail.cfg
 #   start.sh stop    stop them
+# FEEDBACK_SERVER=1 adds feedback_url (the /feedback endpoint) to that mail.cfg.
 # The TLS certificate is made once and trusted for Mono with `cert-sync --user` (this HOME).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -60,4 +61,5 @@ CFG
 for f in "$here"/../site/mail.cfg "$here"/../update/mail.cfg; do
   [ -f "$f" ] && sed "s/{HTTP_PORT}/$HTTP_PORT/g" "$f" >> "$dir/mail.cfg"
 done
+if [ -n "${FEEDBACK_SERVER:-}" ]; then echo "feedback_url=http://127.0.0.1:$HTTP_PORT/feedback" >> "$dir/mail.cfg"; fi
 echo "spool=$state/spool"

@@ -49,6 +49,41 @@ def field(name, label, value):
     return '<tr class="settings-field field-%s"><th>%s</th><td>%s</td></tr>' % (name, label, E(value))
 
 
+# The crosshair rows a player page shows beside the code: the code's primary (P) section read key by
+# key, with the game's defaults for keys the code leaves out, and colours as the program's decoder
+# numbers them (8 = the custom "u" colour).
+PALETTE = {1: "#FFFFFF", 2: "#00FF00", 3: "#AAFF00", 4: "#FFFF00", 5: "#00FFFF", 6: "#FF00FF", 7: "#FF0000"}
+ROWS = [("crosshaircolor", "Color", None, None), ("showinnerlines", "Inner Lines", "0b", "1"),
+        ("innerlinelength", "Inner Line Length", "0l", "6"), ("innerlinethickness", "Inner Line Thickness", "0t", "2"),
+        ("innerlineoffset", "Inner Line Offset", "0o", "3"), ("innerlineopacity", "Inner Line Opacity", "0a", "0.8"),
+        ("showouterlines", "Outer Lines", "1b", "1"), ("outerlinelength", "Outer Line Length", "1l", "2"),
+        ("outerlinethickness", "Outer Line Thickness", "1t", "2"), ("outerlineoffset", "Outer Line Offset", "1o", "10"),
+        ("outerlineopacity", "Outer Line Opacity", "1a", "0.35"), ("centerdot", "Center Dot", "d", "0"),
+        ("centerdotthickness", "Center Dot Thickness", "z", "2"), ("outlines", "Outlines", "h", "1"),
+        ("outlinethickness", "Outline Thickness", "t", "1"), ("outlineopacity", "Outline Opacity", "o", "0.5")]
+
+
+def crosshair_rows(code):
+    parts = code.split(";")
+    if "P" not in parts:
+        return []
+    keys, rest = {}, parts[parts.index("P") + 1:]
+    for k, v in zip(rest[::2], rest[1::2]):
+        if len(k) == 1 and k.isupper():
+            break  # the next section
+        keys.setdefault(k, v)
+    rows = []
+    for name, label, key, default in ROWS:
+        if key is None:
+            value = "#" + keys["u"][:6] if "u" in keys else PALETTE.get(int(keys.get("c", "1")), "#FFFFFF")
+        else:
+            value = keys.get(key, default)
+            if name.startswith("show") or name in ("centerdot", "outlines"):
+                value = "On" if value == "1" else "Off"
+        rows.append(field(name, label, value))
+    return rows
+
+
 def player_page(req, body):
     p = PLAYERS.get(slug_of(req, "/players/"))
     if not p:
@@ -62,7 +97,8 @@ def player_page(req, body):
            % (E(p["name"]), flag(req, p), t["slug"], b, t["slug"], b, t["slug"], b, t["slug"], E(t["name"])))
     table = "<table>%s</table>" % "".join([
         field("resolution", "Resolution", p["res"]), field("dpi", "DPI", p["dpi"]), field("sensitivity", "Sensitivity", p["sens"]),
-        field("hz", "Polling Rate", p["hz"] + " Hz"), field("edpi", "eDPI", p["edpi"]), field("code", "Crosshair Code", p["code"])])
+        field("hz", "Polling Rate", p["hz"]), field("edpi", "eDPI", p["edpi"]), field("code", "Crosshair Code", p["code"])]
+        + crosshair_rows(p["code"]))
     return 200, "text/html; charset=utf-8", page(p["name"], head + bio + table)
 
 

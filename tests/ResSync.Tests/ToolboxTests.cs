@@ -62,6 +62,7 @@ namespace ResSync.Tests
             ProSettings.Cross c = ProSettings.GetDetail("qiao", true);
             Assert.Equal("1280x960", c.Resolution);
             Assert.Equal("China", c.Country);
+            Assert.Equal(1, c.InnerThickness);
             Assert.StartsWith("0;s;1;P;c;8;u;FF00FFFF", c.Code);
             var decoded = new ProSettings.Cross();
             Assert.True(ValCrosshair.Decode(c.Code, decoded));
