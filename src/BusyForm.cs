@@ -111,11 +111,15 @@ namespace ResSync {
         public static void Hide() {
             try {
                 try {
+                    System.Threading.Thread t = _thread;
+                    // A Hide soon after Show can come before the splash thread has made the form
+                    // or its window handle, and a close can't be marshalled there yet, so it waits
+                    // for them (at most about 1 s) while that thread runs.
+                    for (int i = 0; i < 200 && t != null && t.IsAlive && (_form == null || !_form.IsHandleCreated); i++) System.Threading.Thread.Sleep(5);
                     BusyForm f = _form;
                     // The close is marshalled to the splash thread, because only the thread that
                     // owns the form may close it.
                     if (f != null && !f.IsDisposed) f.BeginInvoke((Action)(delegate() { try { f.Close(); } catch { } }));
-                    System.Threading.Thread t = _thread;
                     // Waits at most 800 ms for the loop to end. The thread is a background thread,
                     // so one that has not finished does not keep the process alive.
                     if (t != null && t.IsAlive) t.Join(800);

@@ -45,15 +45,14 @@ namespace ResSync
             // 搜索框
             Controls.Add(BetaUI.Lbl(Lang.T("搜索", "Search", "搜尋", "検索", "검색", "Rechercher", "Suchen", "Buscar", "Поиск"), 22, 90, 44, 26, ValTheme.TEXT_DIM, ValTheme.F9));
             txtSearch = new TextBox { Location = new Point(68, 90), Size = new Size(452, 26), BackColor = ValTheme.BG_DARK, ForeColor = ValTheme.TEXT, BorderStyle = BorderStyle.FixedSingle, Font = ValTheme.F95 };
-            txtSearch.TextChanged += delegate { Rebuild(false); };
+            txtSearch.TextChanged += delegate { Rebuild(true); };
             Controls.Add(txtSearch);
             ValButton expand = BetaUI.FlatBtn(Lang.T("展开全部", "Expand all", "展開全部", "すべて展開", "모두 펼치기", "Tout ouvrir", "Alle öffnen", "Expandir todo", "Раскрыть все"), 166, 30, ValTheme.BTN_BG, ValTheme.TEXT);
             expand.Location = new Point(532, 88);
             expand.Click += delegate
             {
-                // Rows created later by a search rebuild ignore allOpen (Rebuild is called with
-                // keepOpen false), so the button text can say "Collapse all" while the rows are
-                // collapsed.
+                // Rows created later by a search rebuild follow allOpen too (Rebuild is called
+                // with keepOpen true), so the button text matches the rows.
                 allOpen = !allOpen;
                 expand.Text = allOpen ? Lang.T("收起全部", "Collapse all", "收起全部", "すべて閉じる", "모두 접기", "Tout fermer", "Alle schließen", "Contraer todo", "Свернуть все") : Lang.T("展开全部", "Expand all", "展開全部", "すべて展開", "모두 펼치기", "Tout ouvrir", "Alle öffnen", "Expandir todo", "Раскрыть все");
                 foreach (FaqItem it in items) it.SetOpen(allOpen);
@@ -163,8 +162,8 @@ namespace ResSync
                     }
                     FaqItem row = new FaqItem(it, itemW) { Margin = new Padding(0, 2, 0, 4) };
                     // While searching, matches open so the hit in the answer can be seen.
-                    // Otherwise rows follow allOpen only when keepOpen asks for it; every call
-                    // here passes false.
+                    // Otherwise rows follow allOpen only when keepOpen asks for it, as a search
+                    // rebuild does; the first build passes false.
                     row.SetOpen(searching || (keepOpen && allOpen));
                     items.Add(row);
                     flow.Controls.Add(row);

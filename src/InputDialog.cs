@@ -14,6 +14,7 @@ namespace ResSync
     {
         private TextBox txtWidth;
         private TextBox txtHeight;
+        private bool shaking;
         public int InputWidth { get; private set; }
         public int InputHeight { get; private set; }
 
@@ -140,9 +141,11 @@ namespace ResSync
                 DialogResult = DialogResult.OK;
                 Close();
             }
-            else
+            // A confirm during a running shake adds none, so no shake starts from an offset spot.
+            else if (!shaking)
             {
                 // 输入无效：抖动三次提示（异步短振，不阻塞 UI）
+                shaking = true;
                 Point original = this.Location;
                 // Three 5 px left-right swings, about 180 ms in total; disposal is checked after
                 // each await because the dialog may close meanwhile.
@@ -162,6 +165,7 @@ namespace ResSync
                     this.txtWidth.Focus();
                     this.txtWidth.SelectAll();
                 }
+                shaking = false;
             }
         }
 

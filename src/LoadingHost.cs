@@ -46,8 +46,11 @@ namespace ResSync
         {
             try
             {
-                LoadingForm form = _form;
                 Thread thread = _thread;
+                // Start gives up waiting after 3 s, so the splash thread may not have made the
+                // form or its window handle yet; a close can't be marshalled there before that.
+                for (int i = 0; i < 600 && thread != null && thread.IsAlive && (_form == null || !_form.IsHandleCreated); i++) Thread.Sleep(5);
+                LoadingForm form = _form;
                 // Fields cleared first so a later Start creates a fresh splash.
                 _thread = null;
                 _form = null;

@@ -55,12 +55,12 @@ namespace ResSync
                 lastGameW = 0; lastGameH = 0;
                 RefreshAll();
                 RefreshPlayerName();
-                // EndBusy is reached only on success. If anything above throws, the outer catch
-                // swallows the exception and the overlay is not hidden here.
                 EndBusy();
                 SetStatus(Lang.T("已清除缓存并重新检测", "Cache cleared, re-detecting", "已清除快取並重新檢測", "キャッシュ消去、再検出", "캐시 지우고 재검색", "Cache vidé, re-détection", "Cache geleert, neu erkennen", "Caché borrada, re-detectando", "Кэш очищен, повторное определение"));
             }
-            catch { }
+            // A failure above still hides the overlay, and the error is shown as RefreshAll shows
+            // its own.
+            catch (Exception ex) { EndBusy(); SetStatus(Lang.T("错误: ", "Error: ", "錯誤: ", "エラー", "오류: ", "Erreur : ", "Fehler: ", "Error: ", "Ошибка: ") + ex.Message); }
         }
 
         // 同步提示文案随绑定热键动态刷新

@@ -427,10 +427,12 @@ namespace ResSync
                     try { File.WriteAllText(backupFile, cur.Width + "," + cur.Height + "," + cur.Frequency); } catch { }
                     return;
                 }
-                // Last resort when neither the file nor the live mode passes the check. It is not
-                // written to the backup, so a valid mode can be recorded on the next start.
-                originalResolution = new DisplayMode { Width = 2560, Height = 1440, Frequency = 300 };
-                GameDetector.SetOriginalDesktopResolution(2560, 1440);
+                // Last resort when neither the file nor the live mode passes the check: the live
+                // mode still, which the monitor surely supports, and a fixed mode only when there
+                // is none. It is not written to the backup, so a valid mode can be recorded on the
+                // next start.
+                originalResolution = cur != null && cur.Width > 0 && cur.Height > 0 ? cur : new DisplayMode { Width = 2560, Height = 1440, Frequency = 300 };
+                GameDetector.SetOriginalDesktopResolution(originalResolution.Width, originalResolution.Height);
             }
             catch { originalResolution = new DisplayMode { Width = 2560, Height = 1440, Frequency = 300 }; }
         }

@@ -344,13 +344,13 @@ namespace ResSync
 
                     // The desktop is restored only after this app saw the game running, or when
                     // the launcher is gone too. A desktop changed while only the launcher runs is
-                    // left alone.
+                    // left alone, and so is one this app never switched.
                     if (autoSync && !gameRunning && (gameWasRunning || !snap.LauncherRunning))
                     {
                         if (originalResolution != null)
                         {
                             var cur = snap.Desk;
-                            if (cur != null && (cur.Width != originalResolution.Width || cur.Height != originalResolution.Height ||
+                            if (cur != null && hasSwitched && (cur.Width != originalResolution.Width || cur.Height != originalResolution.Height ||
                                 (originalResolution.Frequency > 0 && cur.Frequency != originalResolution.Frequency)))
                             {
                                 // Throttles restore attempts to at least 0.25 s apart.
@@ -377,8 +377,8 @@ namespace ResSync
                             }
                             else
                             {
-                                // The desktop already matches the original, so the switch state is
-                                // cleared without a mode change.
+                                // The desktop already matches the original, or this app never
+                                // switched it, so the switch state is cleared without a mode change.
                                 hasSwitched = false;
                                 gameWasRunning = false;
                             }

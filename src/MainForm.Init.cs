@@ -25,7 +25,7 @@ namespace ResSync
         private ValButton btnClose, btnMaximize, btnMinimize;
         private ValButton[] sideNav;
         private Label lblStatus;
-        private bool _winDrag, _reskinning, _wasMinimized, _forceClose;
+        private bool _winDrag, _winRestoredOnPress, _reskinning, _wasMinimized, _forceClose;
         private Point _winDragStart;
         private System.Windows.Forms.Timer _skinFadeTimer;
         private Rectangle _lastNormalBounds;

@@ -16,6 +16,8 @@ namespace ResSync
                 // the window buttons are left to those controls.
                 if (e.Button == MouseButtons.Left && p.GetChildAtPoint(e.Location) == null)
                 {
+                    // Kept from a double-click's first press, which is the one that restores.
+                    if (e.Clicks == 1) _winRestoredOnPress = WindowState == FormWindowState.Maximized;
                     if (WindowState == FormWindowState.Maximized)
                     {
                         // Compute where the cursor would be proportionally in the restored window
@@ -51,7 +53,9 @@ namespace ResSync
             // press cannot move the window later.
             p.MouseUp   += (s, e) => { _winDrag = false; };
             p.MouseDoubleClick += (s, e) => {
-                if (p.GetChildAtPoint(e.Location) == null)
+                // A maximized window was already restored by the first press of this
+                // double-click, so it is not maximized again.
+                if (p.GetChildAtPoint(e.Location) == null && !_winRestoredOnPress)
                     ToggleMaximize();
             };
         }

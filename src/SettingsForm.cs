@@ -1180,7 +1180,9 @@ namespace ResSync
                              "move /y \"ResSync_update.exe\" \"" + exeName + "\" >nul 2>&1\r\n" +
                              "if exist \"" + exeName + "\" start \"\" \"" + exeName + "\"\r\n" +
                              "del /f /q \"update.bat\"\r\n";
-                File.WriteAllText(batPath, bat, System.Text.Encoding.Default);
+                // UTF-8 without a BOM, as cmd reads the lines after chcp 65001, so a folder name
+                // outside the ANSI code page comes through.
+                File.WriteAllText(batPath, bat, new System.Text.UTF8Encoding(false));
 
                 using (CustomMessageBox msg = new CustomMessageBox("ResSync", Lang.T("下载完成！程序将关闭并自动更新","Download complete! The app will close and update automatically.","下載完成！程式將關閉並自動更新","ダウンロード完了！プログラムを終了して自動更新します","다운로드 완료! 프로그램을 종료하고 자동 업데이트합니다","Téléchargement terminé ! L'application va se fermer et se mettre à jour.","Download abgeschlossen! Die App wird geschlossen und aktualisiert.","¡Descarga completa! La app se cerrará y se actualizará.","Загрузка завершена! Приложение закроется и обновится."))) msg.ShowDialog();
 
@@ -1220,7 +1222,10 @@ namespace ResSync
                     using (CustomMessageBox ok = new CustomMessageBox("ResSync", Lang.T("配置已导出","Config exported","設定已匯出","設定をエクスポートしました","설정을 내보냈습니다","Config exportée","Konfiguration exportiert","Config exportada","Настройки экспортированы"))) ok.ShowDialog(this);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                using (CustomMessageBox fail = new CustomMessageBox("ResSync", Lang.T("导出失败：","Export failed: ","匯出失敗：","エクスポート失敗：","내보내기 실패: ","Échec de l'export : ","Export fehlgeschlagen: ","Error al exportar: ","Ошибка экспорта: ") + ex.Message)) fail.ShowDialog(this);
+            }
         }
 
         private void ImportConfigFile()
@@ -1239,7 +1244,10 @@ namespace ResSync
                     using (CustomMessageBox msg = new CustomMessageBox("ResSync", Lang.T("配置已导入，重启软件后生效。","Config imported; restart the app to apply.","設定已匯入，重啟軟體後生效。","設定をインポートしました。再起動で反映されます。","설정을 가져왔습니다. 재시작하면 적용됩니다.","Config importée ; redémarrez pour appliquer.","Konfiguration importiert; zum Anwenden neu starten.","Config importada; reinicia para aplicar.","Настройки импортированы; перезапустите программу."))) msg.ShowDialog(this);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                using (CustomMessageBox fail = new CustomMessageBox("ResSync", Lang.T("导入失败：","Import failed: ","匯入失敗：","インポート失敗：","가져오기 실패: ","Échec de l'import : ","Import fehlgeschlagen: ","Error al importar: ","Ошибка импорта: ") + ex.Message)) fail.ShowDialog(this);
+            }
         }
     }
 }

@@ -168,8 +168,8 @@ namespace ResSync
         }
 
         /// <summary>
-        /// Returns the cancel handle. If owner is null or has no window handle yet, no frames run
-        /// and neither step nor done is ever called.
+        /// Returns the cancel handle. If owner is null or has no window handle yet, no frames run,
+        /// neither step nor done is ever called, and the handle comes back already disposed.
         /// </summary>
         public static Timer Animate(Control owner, int dur, Func<double, double> ease, Action<double> step, Action done)
         {
@@ -188,6 +188,8 @@ namespace ResSync
             if (owner != null && owner.IsHandleCreated)
             {
                 var captured = owner;
+                // The cancel handle belongs to this thread, so it is released here too.
+                var ui = SynchronizationContext.Current;
                 System.Threading.Timer ticker = null;
                 ticker = new System.Threading.Timer(delegate
                 {
@@ -207,13 +209,18 @@ namespace ResSync
                     }
                     catch
                     {
-                        // BeginInvoke fails once the owner's handle is gone, so ticking stops.
+                        // BeginInvoke fails once the owner's handle is gone, so ticking stops, and
+                        // the cancel handle with it.
                         Interlocked.Exchange(ref track.Pending, 0);
                         try { ticker.Dispose(); }
+                        catch { }
+                        try { if (ui != null) ui.Post(delegate { try { track.Handle.Dispose(); } catch { } }, null); }
                         catch { }
                     }
                 }, null, 0, FrameInterval);
             }
+            // With no frames to run, the cancel handle is not left running either.
+            else track.Handle.Dispose();
             return track.Handle;
         }
 

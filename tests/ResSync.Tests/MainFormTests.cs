@@ -108,6 +108,10 @@ namespace ResSync.Tests
             Assert.True(WaitFor("1280x960@144"), "no switch when the game started: " + Current);
             TestEnv.Stub("game/game.sh", "stop");
             Assert.True(WaitFor("1920x1080@144"), "no restore when the game exited: " + Current);
+
+            // With no game, a desktop the user changes by hand is left as it is.
+            File.WriteAllText(display, string.Format(Monitor, "1600x1200@60"));
+            Assert.False(WaitFor("1920x1080@144", 1500), "the user's own desktop was reverted");
         }
 
         [Fact]
@@ -133,6 +137,19 @@ namespace ResSync.Tests
             Assert.Equal("1280x960@60", Current);
             Assert.True(File.Exists(PendingFile));
             Assert.True(TestEnv.Get<bool>(form, "hasSwitched"));
+
+            // A desktop narrower than 1280 with no backup is still the one the restore goes back to.
+            Close(form);
+            TestEnv.Stub("game/game.sh", "stop");
+            File.Delete(PendingFile);
+            File.Delete(Path.Combine(TestEnv.AppData, "original_resolution.txt"));
+            File.WriteAllText(display, string.Format(Monitor, "1024x768@60") + " 1024x768@60");
+            form = Open();
+            Hotkey(form, 1);
+            Assert.StartsWith("1280x960", Current);
+            System.Threading.Thread.Sleep(100);   // past SafeChangeResolution's 90 ms throttle
+            Hotkey(form, 2);
+            Assert.Equal("1024x768@60", Current);
         }
 
         [Fact]
@@ -204,6 +221,7 @@ namespace ResSync.Tests
                 Assert.Contains("re-detect", Status, StringComparison.OrdinalIgnoreCase);
             }
             finally { Directory.Delete(Path.GetDirectoryName(other), true); }
+
         }
 
         [Fact]
