@@ -264,12 +264,12 @@ namespace ResSync
         {
             try
             {
-                // Stats are reset before the bots are regenerated, and the clock is restarted
-                // afterwards.
+                // Stats and the clock are reset before the bots are regenerated, so no bot is born
+                // at the last round's time.
                 hits = misses = headshots = score = 0; reactionSum = 0; reactionN = 0;
                 pops.Clear(); finished = false; running = true;
-                RespawnAll();
                 clock.Reset(); clock.Start(); lastMs = 0;
+                RespawnAll();
                 UpdateLabels();
                 arena.Focus(); arena.Invalidate();
             }
@@ -416,9 +416,10 @@ namespace ResSync
                 // −0.3 rad of yaw.
                 camYaw -= pdx * 0.003f;
                 camPitch += pdy * 0.003f;
-                // Pitch is clamped to ±0.9 rad here. Yaw is left unbounded and only clamped inside
-                // Cam.
+                // Pitch is clamped to ±0.9 rad here and yaw to Cam's ±1.5 rad, so a turn back
+                // takes effect at once.
                 if (camPitch > 0.9f) camPitch = 0.9f; else if (camPitch < -0.9f) camPitch = -0.9f;
+                if (camYaw > 1.5f) camYaw = 1.5f; else if (camYaw < -1.5f) camYaw = -1.5f;
                 warping = true;
                 // Must come after warping is set, otherwise the synthetic move could arrive first
                 // and be counted as user movement.
@@ -432,7 +433,7 @@ namespace ResSync
         void Cam(out float fx, out float fy, out float fz, out float rx, out float ry, out float rz, out float ux, out float uy, out float uz)
         {
             // Yaw is clamped to ±1.5 rad for rendering and hit testing alike, because both go
-            // through Cam. camYaw itself keeps growing past that range.
+            // through Cam.
             float cy = camYaw;
             float cp = camPitch;
             if (cy > 1.5f) cy = 1.5f; else if (cy < -1.5f) cy = -1.5f;

@@ -93,8 +93,7 @@ namespace ResSync
                 foreach (Item it in list) { if (it.Code == code) { ex = it; break; } }
                 if (ex == null) { ex = new Item(); list.Insert(0, ex); }
                 ex.Name = name ?? ""; ex.Team = team ?? ""; ex.Code = code; ex.SavedAt = DateTime.Now;
-                Save(list);
-                return ex;
+                return Save(list) ? ex : null;
             }
             catch { return null; }
         }
@@ -109,19 +108,21 @@ namespace ResSync
             try { List<Item> list = All(); list.Clear(); Save(list); } catch { }
         }
 
-        private static void Save(List<Item> list)
+        /// <summary>False when the file could not be written.</summary>
+        private static bool Save(List<Item> list)
         {
             try
             {
-                string p = FilePath; if (p == null) return;
+                string p = FilePath; if (p == null) return false;
                 StringBuilder sb = new StringBuilder();
                 // Tabs and line breaks are replaced in every text field, so each item stays one
                 // tab-separated line.
                 foreach (Item it in list) sb.AppendLine(Clean(it.Name) + "\t" + Clean(it.Team) + "\t" + Clean(it.Code) + "\t" + it.SavedAt.Ticks);
                 // Written as UTF-8 without a byte-order mark and read back as UTF-8.
                 File.WriteAllText(p, sb.ToString(), new UTF8Encoding(false));
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         private static string Clean(string s) { return (s ?? "").Replace("\t", " ").Replace("\r", " ").Replace("\n", " ").Trim(); }

@@ -231,7 +231,7 @@ namespace ResSync
                 Clipboard.SetText(it.Code);
                 lblStatus.Text = "✓" + Lang.T("已复制 ", "copied ", "已複製 ", "コピー済 ", "복사됨 ", "copié ", "kopiert ", "copiado ", "скопировано ") + it.Show + Lang.T(" 的准星代码 → 进游戏：设置 → 准星 → 导入（国服导完没有名字是正常的）", "'s code → in game: Settings → Crosshair → Import (no name in the CN client is normal)", " 的準星代碼 → 進遊戲：設定 → 準星 → 匯入（國服匯入完沒名字是正常的）", " のコード → 設定 → クロスヘア → インポート", " 의 코드 → 설정 → 조준선 → 가져오기", " → Paramètres → Crosshair → Importer", " → Einstellungen → Crosshair → Import", " → Ajustes → Mira → Importar", " → Настройки → Прицел → Импорт");
             }
-            catch { }
+            catch (Exception ex) { lblStatus.Text = "✗" + Lang.T("复制失败: ", "Copy failed: ", "複製失敗: ", "コピー失敗: ", "복사 실패: ", "Échec copie : ", "Kopieren fehlgeschlagen: ", "Error al copiar: ", "Ошибка копирования: ") + ex.Message; }
         }
 
         private void RemoveSelected()

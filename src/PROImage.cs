@@ -79,19 +79,20 @@ namespace ResSync
                     // once without going to the network again. This lasts until the process ends.
                     if (bytes == null || bytes.Length == 0) { lock (Gate) Bad.Add(url); return null; }
                     Directory.CreateDirectory(Dir);
-                    // The bytes are written to disk before decoding is tried. A file that cannot
-                    // be decoded stays on disk, but its URL goes into Bad for this run.
-                    File.WriteAllBytes(file, bytes);
+                    // The bytes are written to disk before decoding is tried. They go to a file of
+                    // this call's own and are then moved into place, so a second thread fetching
+                    // the same URL neither collides with this write nor reads it half done.
+                    string tmp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                    File.WriteAllBytes(tmp, bytes);
+                    try { File.Move(tmp, file); } catch { File.Delete(tmp); }
                 }
                 // 从文件载入（不锁文件：先整体读入内存）
-                using (var ms = new MemoryStream(File.ReadAllBytes(file)))
-                {
-                    // Image.FromStream is called on a stream that is disposed right after. GDI+
-                    // may read from that stream again later, when the image is drawn.
-                    img = Image.FromStream(ms);
-                }
+                // The stream is left open: GDI+ may read from it again later, when the image is
+                // drawn, and a MemoryStream holds nothing that needs releasing.
+                img = Image.FromStream(new MemoryStream(File.ReadAllBytes(file)));
             }
-            catch { img = null; }
+            // A cached file that cannot be decoded is removed, so a later run downloads it again.
+            catch { img = null; try { File.Delete(FileOf(url)); } catch { } }
 
             // Mem is filled outside the download step. Two threads asking for the same URL at once
             // may both download it, and the later one's Image replaces the earlier in Mem.

@@ -297,10 +297,11 @@ namespace ResSync
                 catch { }
             }
 
-            static void Line(Graphics g, int y)
+            // The end comes from the panel's width, not the clip, which may be only part of it.
+            void Line(Graphics g, int y)
             {
                 using (var pen = new Pen(ValTheme.BORDER, 1))
-                    g.DrawLine(pen, 20, y, g.VisibleClipBounds.Width - 20, y);
+                    g.DrawLine(pen, 20, y, Width - 20, y);
             }
 
             // 画参数条：绝对量程条 + 平均值标记
@@ -914,6 +915,8 @@ namespace ResSync
                     "Toutes régions", "Alle Regionen", "Todas las regiones", "Все регионы") : regionNames[r - 1]) + " ▾";
                 RebuildTeamFilter();
                 FilterList();
+                // The filter may have reset the pick to all teams, so the bars are scaled again.
+                BuildStats();
             }
             catch { }
         }
@@ -1056,6 +1059,9 @@ namespace ResSync
                         FilterList();
                         BuildStats();
                         UpdateStatus(t);
+                        // GetPlayers gives an empty list when neither the site nor the cache had
+                        // one, so that is said rather than a count of zero.
+                        if (arr.Length == 0) SetStatus(Lang.T("选手列表获取失败，请检查网络后重试", "Could not load the player list; check your network and retry", "選手清單取得失敗，請檢查網路後重試", "選手一覧を取得できませんでした。ネットワークを確認してください", "선수 목록을 불러오지 못했습니다. 네트워크를 확인하세요", "Impossible de charger la liste, vérifiez le réseau", "Spielerliste konnte nicht geladen werden, Netzwerk prüfen", "No se pudo cargar la lista, revisa la red", "Не удалось загрузить список, проверьте сеть"));
                     }));
                 }
                 catch { loading = false; }
@@ -1318,7 +1324,8 @@ namespace ResSync
                                 BeginInvoke((Action)(() =>
                                 {
                                     if (IsDisposed) return;
-                                    if (r >= 0) teamRegion[s] = r;
+                                    // A region learned for a game no longer shown is not kept.
+                                    if (r >= 0 && game == CurrentSlug) teamRegion[s] = r;
                                     progress[0]++;
                                     SetStatus(Lang.T("正在识别战队赛区 ", "Detecting team regions ", "正在識別戰隊賽區 ", "チーム地域を判定中 ", "팀 지역 판별 중 ", "Détection ", "Erkenne ", "Detectando ", "Определение ") + progress[0] + " / " + total + "…");
                                     // progress is only touched on the UI thread through
@@ -1659,7 +1666,8 @@ namespace ResSync
                 // Saving requires a fetched, non-empty code; otherwise nothing is stored.
                 if (current == null || current.Detail == null || current.Detail.Code.Length == 0)
                 { SetStatus(Lang.T("准星代码还没取到，稍等一下再存", "crosshair code not loaded yet", "準星代碼還沒取到，稍等一下再存", "コード未取得", "코드 미로드", "code non chargé", "Code nicht geladen", "código no cargado", "код не загружен")); return; }
-                MyCrosshairs.Add(current.Show, current.Team, current.Detail.Code);
+                if (MyCrosshairs.Add(current.Show, current.Team, current.Detail.Code) == null)
+                { SetStatus("✗" + Lang.T("保存失败", "Save failed", "儲存失敗", "保存に失敗しました", "저장 실패", "Échec de l'enregistrement", "Speichern fehlgeschlagen", "Error al guardar", "Ошибка сохранения")); return; }
                 SetStatus("✓" + Lang.T("已存到「我的准星」：", "saved to My crosshairs: ", "已存到「我的準星」：", "保存しました: ", "저장됨: ", "enregistré : ", "gespeichert: ", "guardado: ", "сохранено: ") + current.Show
                     + Lang.T("。国服游戏里不能给准星改名，所以名字记在工具里 —— 点「★ 我的准星」随时复制回游戏。",
                         ". Names live in the tool (the CN client can't rename). Open \"★ My crosshairs\" to copy it back any time.",

@@ -47,19 +47,16 @@ namespace ResSync
                 string v;
 
                 // ---- 颜色：u 是自定义色（十六进制），没有自定义色就用预设色盘 ----
-                if (f.TryGetValue("u", out v))
+                // u=00000000 是“未自定义”的占位，A=0 且 rgb 全 0，不能照单全收
+                // It counts as no custom colour. ParseHex reads only the first six hex digits, so
+                // the alpha is looked at in the text itself.
+                if (f.TryGetValue("u", out v) && v.Trim().TrimStart('#').Trim('0').Length > 0)
                 {
-                    // ParseHex reads only the first six hex digits, so c.A is always 255 here.
-                    // That makes the check below always true, and an all-zero u still gives black.
                     var c = ParseHex(v);
-                    // u=00000000 是“未自定义”的占位，A=0 且 rgb 全 0，不能照单全收
-                    if (c.A > 0 || (c.R + c.G + c.B) > 0)
-                    {
-                        into.Color = "#" + c.R.ToString("X2") + c.G.ToString("X2") + c.B.ToString("X2");
-                        changed = true;
-                    }
+                    into.Color = "#" + c.R.ToString("X2") + c.G.ToString("X2") + c.B.ToString("X2");
+                    changed = true;
                 }
-                else if (f.ContainsKey("c") && into.Color.Length == 0)
+                else if (f.ContainsKey("c"))
                 {
                     // c=8 表示自定义色；没有 u 时退回 c 所指的色盘色
                     {

@@ -233,15 +233,17 @@ namespace ResSync
             {
                 // The section runs from this game's "Player Roster" heading to the next roster
                 // heading, </main>, or the end of the page. This keeps other games' rosters on the
-                // same team page out of the result.
-                string section = "<h[23][^>]*>[^<]*" + Regex.Escape(GameKeyword(game))
+                // same team page out of the result. CS2 headings may use the full title, as
+                // IsGameLabel allows.
+                string section = "<h[23][^>]*>[^<]*" + (game == "cs2" ? "(?:cs2|counter-strike)" : Regex.Escape(GameKeyword(game)))
                     + "[^<]*Player Roster[^<]*</h[23]>(.*?)(?=<h[23][^>]*>[^<]*Player Roster|</main>|$)";
                 var m = Regex.Match(html, section, RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 if (!m.Success) return result.ToArray();
                 string body = m.Groups[1].Value;
                 // Up to 1200 characters after each name are searched for flag and team. A link
-                // further away is missed, and a nearby card's details can be picked up.
-                foreach (Match c in Regex.Matches(body, "<h4>\\s*<a href=\"(?:https://prosettings\\.net)?/players/([a-zA-Z0-9_\\-\\.]+)/\"[^>]*>([^<]+)</a>\\s*</h4>(.{0,1200})", RegexOptions.Singleline))
+                // further away is missed, and a nearby card's details can be picked up. They are
+                // read in a lookahead, so the next card's name is still there for its own match.
+                foreach (Match c in Regex.Matches(body, "<h4>\\s*<a href=\"(?:https://prosettings\\.net)?/players/([a-zA-Z0-9_\\-\\.]+)/\"[^>]*>([^<]+)</a>\\s*</h4>(?=(.{0,1200}))", RegexOptions.Singleline))
                 {
                     var p = new ProPlayer();
                     p.Name = c.Groups[1].Value;

@@ -115,8 +115,8 @@ def team_page(req, body):
         for p in DATA["players"]:
             if p["team"] != slug or p["game"] != game:
                 continue
-            # Each card carries its own stats block, so cards stand well over 1200 characters apart.
-            stats = "".join('<span class="stat">%s: %s</span>' % (k, E(p[k])) for k in ("hz", "dpi", "sens", "edpi", "res")) * 12
+            # Each card carries its own short stats block, so cards stand close together.
+            stats = "".join('<span class="stat">%s: %s</span>' % (k, E(p[k])) for k in ("hz", "dpi", "sens", "edpi", "res"))
             parts.append('<div class="card player-card"><h4><a href="/players/%s/">%s</a></h4>%s'
                          '<div class="player_team"><a href="/teams/%s/">%s</a></div><div class="stats">%s</div></div>'
                          % (p["slug"], E(p["name"]), flag(req, p), slug, E(t["name"]), stats))

@@ -50,6 +50,13 @@ namespace ResSync.Tests
                     move(aim.X, aim.Y);
                     Assert.Equal(-0.3f, TestEnv.Get<float>(f, "camYaw"), 4);
                     Assert.Equal(0f, TestEnv.Get<float>(f, "camPitch"));
+
+                    // A new round's bots are born on the new round's clock, not the last one's.
+                    System.Threading.Thread.Sleep(50);
+                    TestEnv.Call(f, "StartRound");
+                    long now = TestEnv.Get<System.Diagnostics.Stopwatch>(f, "clock").ElapsedMilliseconds;
+                    foreach (object bot in TestEnv.Get<System.Collections.IList>(f, "bots"))
+                        Assert.True(TestEnv.Get<long>(bot, "BornAt") <= now);
                 }
             });
         }
@@ -63,6 +70,11 @@ namespace ResSync.Tests
             Assert.True(c.ShowOuter);
             Assert.Equal(6, c.OuterLength);
             Assert.False(ValCrosshair.Decode("0;P;", new ProSettings.Cross()));
+
+            // An all-zero u is no custom colour, and the preset replaces a colour already there.
+            c = new ProSettings.Cross { Color = "#FFFFFF" };
+            Assert.True(ValCrosshair.Decode("0;P;c;5;u;00000000", c));
+            Assert.Equal("#00FFFF", c.Color);
         }
 
         [Fact]

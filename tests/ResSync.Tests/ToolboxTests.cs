@@ -72,6 +72,15 @@ namespace ResSync.Tests
             Assert.Contains("-2x.png", c.Logo);
             Assert.StartsWith("http://127.0.0.1:", c.Photo.Split('|')[0]);
             Assert.EndsWith(".png", c.Photo.Split('|')[0]);
+
+            // A cached picture that can't be read is fetched again by the next run.
+            string url = c.Photo.Split('|')[0] + "?cache-test";
+            string file = (string)TestEnv.Call(typeof(ProImage), "FileOf", url);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "<html>truncated");
+            Assert.Null(ProImage.Get(url));
+            TestEnv.Get<HashSet<string>>(typeof(ProImage), "Bad").Clear();
+            Assert.NotNull(ProImage.Get(url));
         }
 
         [Fact]
