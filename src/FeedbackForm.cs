@@ -246,10 +246,9 @@ namespace ResSync
                 if (img == null) return;
                 string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ResSync");
                 if (!System.IO.Directory.Exists(dir)) System.IO.Directory.CreateDirectory(dir);
-                // The name is stamped to the second, so two pastes in the same second reuse one
-                // path. The second write overwrites the first file, and both entries then point to
-                // the same image.
-                string path = System.IO.Path.Combine(dir, "clipboard_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".png");
+                // The name is stamped to the millisecond, so two pastes in the same second each
+                // keep their own file.
+                string path = System.IO.Path.Combine(dir, "clipboard_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".png");
                 // A copy is written instead of the clipboard image itself. The clipboard image is
                 // then disposed once the save has finished.
                 using (var bmp = new Bitmap(img)) bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);

@@ -107,71 +107,77 @@ namespace ResSync
             }
 
             MailMessage msg = new MailMessage();
-            msg.From = new MailAddress(_smtpUser, _fromName, Encoding.UTF8);
-            // Guards an empty "to" entry in the config, which would otherwise make To.Add throw.
-            msg.To.Add(String.IsNullOrEmpty(_feedbackTo) ? _smtpUser : _feedbackTo);
-            if (!String.IsNullOrEmpty(contact))
+            try
             {
-                // An invalid contact address is silently skipped, so the feedback is still sent
-                // without a Reply-To.
-                try { msg.ReplyToList.Add(new MailAddress(contact)); } catch { }
-            }
-
-            // —— 标题带判定前缀，收件箱里一眼可辨 ——
-            String verdictPrefix = "";
-            if (review != null && review.Judged)
-            {
-                // Any source other than "local" is labelled as AI.
-                String engine = (review.Source == "local") ? "预筛" : "AI";
-                verdictPrefix = "【" + engine + (review.Useful ? ":有用】" : ":已归档】");
-            }
-            msg.Subject = "【ResSync 反馈】" + verdictPrefix + (String.IsNullOrEmpty(title) ? "(无标题)" : title);
-
-            // —— 正文顶部先列 AI 判定，方便筛选 ——
-            StringBuilder body = new StringBuilder();
-            body.AppendLine("反馈人联系邮箱：" + (contact ?? "（未填写）"));
-            body.AppendLine("客户端版本：V1.1 正式版  时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-            if (review != null && review.Judged)
-            {
-                String judgeSrc = (review.Source == "local") ? "本地预筛" : "AI 预审";
-                body.AppendLine(judgeSrc + "：" + (review.Useful ? "有用" : "无用") + " · 类型 " + (review.Category ?? "other"));
-                body.AppendLine((review.Source == "local" ? "预筛摘要" : "AI 摘要") + "：" + (review.Summary ?? ""));
-            }
-            body.AppendLine("------------------------------------------------");
-            body.AppendLine(content ?? "");
-
-            // —— 追加附件，收件箱里直接可下载 ——
-            if (attachments != null && attachments.Length > 0)
-            {
-                StringBuilder attLog = new StringBuilder();
-                foreach (String path in attachments)
+                msg.From = new MailAddress(_smtpUser, _fromName, Encoding.UTF8);
+                // Guards an empty "to" entry in the config, which would otherwise make To.Add throw.
+                msg.To.Add(String.IsNullOrEmpty(_feedbackTo) ? _smtpUser : _feedbackTo);
+                if (!String.IsNullOrEmpty(contact))
                 {
-                    try
+                    // An invalid contact address is silently skipped, so the feedback is still sent
+                    // without a Reply-To.
+                    try { msg.ReplyToList.Add(new MailAddress(contact)); } catch { }
+                }
+
+                // —— 标题带判定前缀，收件箱里一眼可辨 ——
+                String verdictPrefix = "";
+                if (review != null && review.Judged)
+                {
+                    // Any source other than "local" is labelled as AI.
+                    String engine = (review.Source == "local") ? "预筛" : "AI";
+                    verdictPrefix = "【" + engine + (review.Useful ? ":有用】" : ":已归档】");
+                }
+                msg.Subject = "【ResSync 反馈】" + verdictPrefix + (String.IsNullOrEmpty(title) ? "(无标题)" : title);
+
+                // —— 正文顶部先列 AI 判定，方便筛选 ——
+                StringBuilder body = new StringBuilder();
+                body.AppendLine("反馈人联系邮箱：" + (contact ?? "（未填写）"));
+                body.AppendLine("客户端版本：V1.1 正式版  时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                if (review != null && review.Judged)
+                {
+                    String judgeSrc = (review.Source == "local") ? "本地预筛" : "AI 预审";
+                    body.AppendLine(judgeSrc + "：" + (review.Useful ? "有用" : "无用") + " · 类型 " + (review.Category ?? "other"));
+                    body.AppendLine((review.Source == "local" ? "预筛摘要" : "AI 摘要") + "：" + (review.Summary ?? ""));
+                }
+                body.AppendLine("------------------------------------------------");
+                body.AppendLine(content ?? "");
+
+                // —— 追加附件，收件箱里直接可下载 ——
+                if (attachments != null && attachments.Length > 0)
+                {
+                    StringBuilder attLog = new StringBuilder();
+                    foreach (String path in attachments)
                     {
-                        // Missing or unreadable files are skipped one by one; the list in the body
-                        // names only files that were actually attached.
-                        if (!String.IsNullOrEmpty(path) && File.Exists(path))
+                        try
                         {
-                            msg.Attachments.Add(new Attachment(path));
-                            attLog.AppendLine("  · " + Path.GetFileName(path) + "  (" + FormatSize(new FileInfo(path).Length) + ")");
+                            // Missing or unreadable files are skipped one by one; the list in the body
+                            // names only files that were actually attached.
+                            if (!String.IsNullOrEmpty(path) && File.Exists(path))
+                            {
+                                msg.Attachments.Add(new Attachment(path));
+                                attLog.AppendLine("  · " + Path.GetFileName(path) + "  (" + FormatSize(new FileInfo(path).Length) + ")");
+                            }
                         }
+                        catch { }
                     }
-                    catch { }
+                    if (attLog.Length > 0)
+                    {
+                        body.AppendLine("------------------------------------------------");
+                        // The count comes from the message, which matches the listed files since both
+                        // are added together.
+                        body.AppendLine("附件 " + msg.Attachments.Count + " 个：");
+                        body.Append(attLog.ToString());
+                    }
                 }
-                if (attLog.Length > 0)
-                {
-                    body.AppendLine("------------------------------------------------");
-                    // The count comes from the message, which matches the listed files since both
-                    // are added together.
-                    body.AppendLine("附件 " + msg.Attachments.Count + " 个：");
-                    body.Append(attLog.ToString());
-                }
+                msg.Body = body.ToString();
+                msg.BodyEncoding = Encoding.UTF8;
+                msg.SubjectEncoding = Encoding.UTF8;
+                msg.IsBodyHtml = false;
+                return Send(msg);
             }
-            msg.Body = body.ToString();
-            msg.BodyEncoding = Encoding.UTF8;
-            msg.SubjectEncoding = Encoding.UTF8;
-            msg.IsBodyHtml = false;
-            return Send(msg);
+            // A title with a line break or a bad sender address throws while the message is
+            // built; that is returned as the failure text too, as Send does.
+            catch (Exception ex) { try { msg.Dispose(); } catch { } return ex.Message; }
         }
 
         /// <summary>
@@ -626,7 +632,11 @@ namespace ResSync
                         else { chunk = DecodeQuotedPrintableBytes(encoded.Replace('_', ' ')); }
                         bytes.AddRange(chunk);
                         pos = end + 2;
-                        while (pos < s.Length && (s[pos] == ' ' || s[pos] == '\t' || s[pos] == '\r' || s[pos] == '\n')) { pos++; }
+                        int ws = pos;
+                        while (ws < s.Length && (s[ws] == ' ' || s[ws] == '\t' || s[ws] == '\r' || s[ws] == '\n')) { ws++; }
+                        // Whitespace is dropped only when another encoded word follows; before
+                        // plain text it stays.
+                        if (s.IndexOf("=?", ws, StringComparison.Ordinal) == ws) { pos = ws; }
                     }
                     if (bytes.Count > 0) { sb.Append(DecodeBytes(bytes.ToArray(), charset ?? "utf-8")); }
                     else
