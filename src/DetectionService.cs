@@ -124,7 +124,7 @@ namespace ResSync
             s.Game = gc;
 
             try { s.LauncherRunning = GameDetector.IsLauncherRunning(); } catch { s.LauncherRunning = false; }
-            try { s.ActiveRegion = GameDetector.DetectActiveRegionPublic(); } catch { s.ActiveRegion = 0; }
+            try { s.ActiveRegion = GameDetector.DetectActiveRegion(); } catch { s.ActiveRegion = 0; }
             if (withPlayer)
             {
                 try { s.PlayerName = GameDetector.GetPlayerName(); } catch { s.PlayerName = null; }

@@ -349,7 +349,7 @@ namespace ResSync
         public static void InvalidateRunningRegion() { lock (_lock) _runningRegion = -1; }
 
         /// <summary>The region in use: the fixed AccountRegion, else the running launcher's.</summary>
-        public static int DetectActiveRegionPublic()
+        public static int DetectActiveRegion()
         {
             int fixedRegion = AccountRegion;
             return fixedRegion == 1 || fixedRegion == 2 ? fixedRegion : DetectRunningRegion();
@@ -371,7 +371,7 @@ namespace ResSync
             string name = null;
             try
             {
-                int region = DetectActiveRegionPublic();
+                int region = DetectActiveRegion();
                 if (region != 1) name = LastName(Path.Combine(RoamingAppData, "ACLOS", "logs", "main.log"));
                 if (name == null && region != 2)
                 {

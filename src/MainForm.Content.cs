@@ -190,33 +190,32 @@ namespace ResSync
                     int cw = (s as Control).Width;
                     // The divider x is derived from the same column math as the values below it.
                     // For example, if PAD is 20 and cw is 888, then halfw = (888 - 40 - 20) / 2 =
-                    // 414 and cy = 20 + 414 + 10 = 444. Despite its name, cy is used as an x
-                    // coordinate.
+                    // 414 and midX = 20 + 414 + 10 = 444.
                     int gap = PAD, halfw = (cw - PAD * 2 - gap) / 2;   // 与下方值同一列基准
-                    int cy = PAD + halfw + gap / 2;                    // 与下方值同一列中线
+                    int midX = PAD + halfw + gap / 2;                    // 与下方值同一列中线
                     pe.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                     using (var bpen = new Pen(ValTheme.BORDER))
                     {
-                        // The two segments (22–50 and 86–126) leave a gap. The circle at cyc = 68
+                        // The two segments (22–50 and 86–126) leave a gap. The circle at arrowY = 68
                         // with radius 16 spans 52–84, so the arrow sits in that gap without
                         // touching the lines.
-                        pe.Graphics.DrawLine(bpen, cy, 22, cy, 50);
-                        pe.Graphics.DrawLine(bpen, cy, 86, cy, 126);
+                        pe.Graphics.DrawLine(bpen, midX, 22, midX, 50);
+                        pe.Graphics.DrawLine(bpen, midX, 86, midX, 126);
                     }
                     // 中央箭头图形
-                    int cyc = 68;
+                    int arrowY = 68;
                     // The tint alpha is lower on a light theme (26) than on a dark one (55), so
                     // the circle stays faint on both backgrounds.
                     using (var circ = new SolidBrush(Color.FromArgb(ValTheme.IsLight ? 26 : 55, ValTheme.RED)))
-                        pe.Graphics.FillEllipse(circ, cy - 16, cyc - 16, 32, 32);
+                        pe.Graphics.FillEllipse(circ, midX - 16, arrowY - 16, 32, 32);
                     using (var penR = new Pen(ValTheme.RED, 2f))
                     {
                         penR.StartCap = LineCap.Round; penR.EndCap = LineCap.Round;
-                        // The shaft runs from cy - 8 to cy + 6. Both head strokes end at (cy + 6,
-                        // cyc), so the arrow points right, from desktop toward game.
-                        pe.Graphics.DrawLine(penR, cy - 8, cyc, cy + 6, cyc);
-                        pe.Graphics.DrawLine(penR, cy, cyc - 6, cy + 6, cyc);
-                        pe.Graphics.DrawLine(penR, cy, cyc + 6, cy + 6, cyc);
+                        // The shaft runs from midX - 8 to midX + 6. Both head strokes end at (midX + 6,
+                        // arrowY), so the arrow points right, from desktop toward game.
+                        pe.Graphics.DrawLine(penR, midX - 8, arrowY, midX + 6, arrowY);
+                        pe.Graphics.DrawLine(penR, midX, arrowY - 6, midX + 6, arrowY);
+                        pe.Graphics.DrawLine(penR, midX, arrowY + 6, midX + 6, arrowY);
                     }
                 }
                 catch { }

@@ -401,16 +401,16 @@ namespace ResSync
                     if (parts.Length >= 2)
                     {
                         int hz = 0;
-                        int w0, h0;
+                        int w, h;
                         // The file holds "W,H[,Hz]", for example "2560,1440,144". Widths under
                         // 1280 or heights of 0 are rejected, because they look like a game
                         // resolution or a bad value, not a desktop. A missing or unparsable Hz
                         // stays 0.
-                        if (int.TryParse(parts[0], out w0) && int.TryParse(parts[1], out h0) && w0 >= 1280 && h0 > 0)
+                        if (int.TryParse(parts[0], out w) && int.TryParse(parts[1], out h) && w >= 1280 && h > 0)
                         {
                             if (parts.Length > 2) int.TryParse(parts[2], out hz);
-                            originalResolution = new DisplayMode { Width = w0, Height = h0, Frequency = hz };
-                            GameDetector.SetOriginalDesktopResolution(w0, h0);
+                            originalResolution = new DisplayMode { Width = w, Height = h, Frequency = hz };
+                            GameDetector.SetOriginalDesktopResolution(w, h);
                             return;
                         }
                     }

@@ -269,10 +269,10 @@ namespace ResSync
                 // 260 ms. The completion callback re-pins both coordinates in case a layout pass
                 // moved the page mid-animation.
                 page.Top = pageBaseY; page.Left = 0;
-                int BL = 0, SLIDE = 26;
-                page.Left = BL + SLIDE;
-                UIAnim.Animate(page, 260, UIAnim.EaseOutQuint, delegate(double t) { try { page.Left = BL + (int)Math.Round((double)SLIDE * (1 - t)); } catch { } },
-                    delegate { try { page.Left = BL; page.Top = pageBaseY; } catch { } });
+                int SLIDE = 26;
+                page.Left = SLIDE;
+                UIAnim.Animate(page, 260, UIAnim.EaseOutQuint, delegate(double t) { try { page.Left = (int)Math.Round(SLIDE * (1 - t)); } catch { } },
+                    delegate { try { page.Left = 0; page.Top = pageBaseY; } catch { } });
             }
             catch { }
         }
@@ -397,21 +397,21 @@ namespace ResSync
                 // exactly 15 entries.
                 Label[] caps = { capGame, capOriginal, capDDesk, capScale, capMode, capProc, capLauncher, capDSource, capCount, capLast, capHz, capSource, capAuto2, capUptime, capDWith };
                 Label[] vals = { lblGameVal, lblOriginalVal, lblDDesk, lblScaleVal, lblModeVal, lblGameProcVal, lblLauncherVal, lblDSource, lblSwitchCountVal, lblLastSyncVal, lblHzVal, lblSourceVal, lblAutoStateVal, lblUptimeVal, lblDWith };
-                int[] u = { 26, 104, 182 };   // 每行 cap 起始 y
-                int[] s = { 44, 122, 200 };   // 每行 val 起始 y
+                int[] capY = { 26, 104, 182 };   // 每行 cap 起始 y
+                int[] valY = { 44, 122, 200 };   // 每行 val 起始 y
                 for (int i = 0; i < 15; i++)
                 {
                     int row = i / 5, k = i % 5;
                     int x = 88 + k * (piW + 8);
-                    if (caps[i] != null) caps[i].SetBounds(x, u[row], piW, 18);
-                    if (vals[i] != null) vals[i].SetBounds(x, s[row], piW, 28);
+                    if (caps[i] != null) caps[i].SetBounds(x, capY[row], piW, 18);
+                    if (vals[i] != null) vals[i].SetBounds(x, valY[row], piW, 28);
                 }
             }
             catch { }
         }
 
         // 工具页自适应布局：左操作 + 右更多，随窗口拉伸
-        private void LayoutTools2(int cw)
+        private void LayoutTools(int cw)
         {
             if (toolsCard == null) return;
             try
@@ -480,7 +480,7 @@ namespace ResSync
                 // during the intro animation. Every other control in contentPanel is treated as a
                 // page, 328 px tall.
                 if (c is ValCard) c.SetBounds(_introShiftXTab, 0, DW, 64);
-                else if ((object)c == (object)tabBar) c.SetBounds(_introShiftXTab, 72, DW, 38);
+                else if (c == tabBar) c.SetBounds(_introShiftXTab, 72, DW, 38);
                 else c.SetBounds(0, 72 + _introShiftY, DW, 328);
             }
 
@@ -508,7 +508,7 @@ namespace ResSync
             LayoutDetails(DW);
             // 工具：单卡，左右两栏
             if (toolsCard != null) toolsCard.SetBounds(0, 0, DW, 328);
-            LayoutTools2(DW);
+            LayoutTools(DW);
             try { contentPanel.ResumeLayout(true); } catch { }
         }
 

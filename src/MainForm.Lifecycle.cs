@@ -416,7 +416,7 @@ namespace ResSync
                             autoGameScanBusy = true;
                             // Process detection runs on the thread pool. The result and the
                             // busy-flag reset are marshalled back to the UI thread.
-                            ThreadPool.QueueUserWorkItem(delegate(object novar)
+                            ThreadPool.QueueUserWorkItem(delegate(object state)
                             {
                                 int runningGameId = -1;
                                 try { runningGameId = GameProfiles.DetectRunningGameId(); } catch { }

@@ -132,9 +132,9 @@ namespace ResSync
                     {
                         // 0x78 and 0x79 are the default keys used when the configured virtual-key
                         // codes are unusable.
-                        string rk1 = VkToText(SafeVk(AppRuntime.HotkeySwitchVk, 0x78));
-                        string rk2 = VkToText(SafeVk(AppRuntime.HotkeyRestoreVk, 0x79));
-                        lblSourceVal.Text = rk1 + " / " + rk2;
+                        string switchKey = VkToText(SafeVk(AppRuntime.HotkeySwitchVk, 0x78));
+                        string restoreKey = VkToText(SafeVk(AppRuntime.HotkeyRestoreVk, 0x79));
+                        lblSourceVal.Text = switchKey + " / " + restoreKey;
                         lblSourceVal.ForeColor = ValTheme.TEXT;
                     }
                     else
@@ -362,15 +362,15 @@ namespace ResSync
                             (now.Width != w || now.Height != h))
                         {
                             // 游戏运行中时禁止自动回滚。
-                            bool gameb4 = false;
+                            bool gameRunning = false;
                             // A non-null game process means the game is running. The Process
                             // handle is disposed right away because only its existence matters
                             // here.
-                            try { Process gp0 = GameDetector.GetGameProcess(); if (gp0 != null) { gameb4 = true; try { gp0.Dispose(); } catch { } } } catch { }
+                            try { Process gameProcess = GameDetector.GetGameProcess(); if (gameProcess != null) { gameRunning = true; try { gameProcess.Dispose(); } catch { } } } catch { }
                             // While the game runs, the mismatch is only logged and execution falls
                             // through to the success path. The method then returns ok == true even
                             // though the desktop differs from the target.
-                            if (gameb4)
+                            if (gameRunning)
                             {
                                 DiagnosticsLog.Warn(string.Format("切换后校验不一致（游戏运行中，不回滚）: 目标 {0}x{1}，实际 {2}x{3}",
                                     w, h, now.Width, now.Height));

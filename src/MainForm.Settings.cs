@@ -120,7 +120,7 @@ namespace ResSync {
                 string[] rname = { "自动/未知", "亚服", "国服" };
                 int accIdx = (GameDetector.AccountRegion >= 0 && GameDetector.AccountRegion <= 2) ? GameDetector.AccountRegion : 0;
                 sb.AppendLine("账号区域设置: " + rname[accIdx]);
-                try { int liveR = GameDetector.DetectActiveRegionPublic(); sb.AppendLine("实时检测区域: " + rname[(liveR >= 0 && liveR <= 2) ? liveR : 0]); } catch { }
+                try { int liveR = GameDetector.DetectActiveRegion(); sb.AppendLine("实时检测区域: " + rname[(liveR >= 0 && liveR <= 2) ? liveR : 0]); } catch { }
                 try { int procR = GameDetector.DetectRunningRegion(); sb.AppendLine("运行进程区域: " + rname[(procR >= 0 && procR <= 2) ? procR : 0]); } catch { }
                 string procInfo = "未运行";
                 // The name and PID are read inside their own try because they can throw when the

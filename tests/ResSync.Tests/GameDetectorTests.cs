@@ -121,7 +121,7 @@ namespace ResSync.Tests
             TestEnv.Stub("game/game.sh", "launcher", "asia", "Ace#KR1");
             Reset();
             Assert.True(GameDetector.IsLauncherRunning());
-            Assert.Equal(1, GameDetector.DetectActiveRegionPublic());
+            Assert.Equal(1, GameDetector.DetectActiveRegion());
             Assert.Equal("Ace#KR1", GameDetector.GetPlayerName());
 
             TestEnv.Stub("game/game.sh", "launcher", "stop");
