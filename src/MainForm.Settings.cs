@@ -38,7 +38,7 @@ namespace ResSync {
                     }
                     // A missing or unparsable third field gives a frequency of 0. For example,
                     // "1920,1080" restores 1920×1080 with frequency 0.
-                    int ff = 0; rf = (parts.Length > 2 && int.TryParse(parts[2], out ff)) ? ff : 0;
+                    rf = 0; if (parts.Length > 2) int.TryParse(parts[2], out rf);
                     SetStatus(Lang.T("正在恢复原始分辨率...", "RESTORING ORIGINAL RES...", "正在恢復原始解析度...", "元の解像度を復元中...", "원본 해상도 복구 중...", "Restauration de la résolution d'origine...", "ORIGINALAUFLÖSUNG WIEDERHERSTELLEN...", "Restaurando resolución original...", "ВОССТАНОВЛЕНИЕ ИСХОДНОГО РАЗРЕШЕНИЯ..."));
                 }
                 lastResChange = DateTime.MinValue;

@@ -85,14 +85,14 @@ namespace ResSync
                 {
                     // A --silent launch that finds another instance exits quietly, with no focus
                     // change and no dialog.
-                    bool silentLike = false;
+                    bool silent = false;
                     try
                     {
                         foreach (string arg in Environment.GetCommandLineArgs())
-                            if (arg.Equals("--silent", StringComparison.OrdinalIgnoreCase)) silentLike = true;
+                            if (arg.Equals("--silent", StringComparison.OrdinalIgnoreCase)) silent = true;
                     }
                     catch { }
-                    if (!silentLike && !BringExistingInstanceToFront())
+                    if (!silent && !BringExistingInstanceToFront())
                     {
                         using (CustomMessageBox ui = new CustomMessageBox("ResSync", Lang.T("程序已经在运行中！\n请检查任务栏或系统托盘。", "ResSync is already running!\nCheck taskbar or system tray.", "程式已經在運行中！\n請檢查工作列或系統托盤。", "プログラムは既に実行中です！\nタスクバーまたはシステムトレイを確認してください。", "프로그램이 이미 실행 중입니다!\n작업 표시줄 또는 시스템 트레이를 확인하세요.", "ResSync est déjà en cours d'exécution !\nVérifiez la barre des tâches ou la zone de notification.", "ResSync wird bereits ausgeführt!\nTaskleiste oder Infobereich prüfen.", "¡ResSync ya se está ejecutando!\nRevisa la barra de tareas o la bandeja.", "ResSync уже запущен!\nПроверьте панель задач или трей.")))
                         {
