@@ -29,56 +29,56 @@ namespace ResSync {
 
             // Compute the message height before placing the option buttons, so the
             // dialog can grow for long messages instead of overlapping them.
-            int mh = 30;
-            // If measuring fails, mh stays 30. Otherwise it is at least 20 px and is rounded up,
+            int msgH = 30;
+            // If measuring fails, msgH stays 30. Otherwise it is at least 20 px and is rounded up,
             // so wrapped text is never clipped.
-            try { using (Graphics g = CreateGraphics()) mh = Math.Max(20, (int)Math.Ceiling(g.MeasureString(message, ValTheme.F10, w - 48).Height)); } catch { }
+            try { using (Graphics g = CreateGraphics()) msgH = Math.Max(20, (int)Math.Ceiling(g.MeasureString(message, ValTheme.F10, w - 48).Height)); } catch { }
 
             // This is a first height estimate: header plus message plus a fixed allowance for the
             // two options. It is only ever increased later, never shrunk.
-            int btnH = 100 + mh + 160;
-            Size = new Size(w, btnH);
-            using (GraphicsPath pResize = DrawHelper.RoundRect(new Rectangle(0, 0, w - 1, btnH - 1), 12)) Region = new Region(pResize);
+            int formH = 100 + msgH + 160;
+            Size = new Size(w, formH);
+            using (GraphicsPath pResize = DrawHelper.RoundRect(new Rectangle(0, 0, w - 1, formH - 1), 12)) Region = new Region(pResize);
 
-            int my = 62;
-            Label lblMsg = new Label { Text = message, Font = ValTheme.F10, ForeColor = ValTheme.TEXT_DIM, BackColor = Color.Transparent, AutoSize = false, Size = new Size(w - 48, mh), Location = new Point(24, my), TextAlign = ContentAlignment.MiddleLeft };
+            int msgY = 62;
+            Label lblMsg = new Label { Text = message, Font = ValTheme.F10, ForeColor = ValTheme.TEXT_DIM, BackColor = Color.Transparent, AutoSize = false, Size = new Size(w - 48, msgH), Location = new Point(24, msgY), TextAlign = ContentAlignment.MiddleLeft };
             Controls.Add(lblMsg);
 
-            int btnY = my + mh + 8;
+            int btnY = msgY + msgH + 8;
             ValButton btn1 = new ValButton { Text = option1Title, Width = w - 48, Height = 60, CutSize = 8, NormalBg = ValTheme.CARD, HoverBg = ValTheme.RED, PressBg = ValTheme.RED_PRESS, NormalText = ValTheme.TEXT, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.BORDER, Font = ValTheme.F11B, Location = new Point(24, btnY) };
             btn1.Click += delegate { Result = DialogResult.Yes; Close(); };
             Controls.Add(btn1);
 
-            int dh1 = 20;
+            int desc1H = 20;
             // The description is measured at the narrower label width (w - 126) that it will be
             // laid out with. An empty description keeps the 20 px minimum.
-            if (!string.IsNullOrEmpty(option1Desc)) { try { using (Graphics g = CreateGraphics()) dh1 = Math.Max(20, (int)Math.Ceiling(g.MeasureString(option1Desc, ValTheme.F9, w - 48 - 48 - 30).Height)); } catch { } }
-            Label lbl1 = new Label { Text = option1Desc, Font = ValTheme.F9, ForeColor = ValTheme.TEXT_DIM, BackColor = Color.Transparent, AutoSize = false, Size = new Size(w - 48 - 48 - 30, dh1), Location = new Point(36, btnY + 62), TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.Default };
+            if (!string.IsNullOrEmpty(option1Desc)) { try { using (Graphics g = CreateGraphics()) desc1H = Math.Max(20, (int)Math.Ceiling(g.MeasureString(option1Desc, ValTheme.F9, w - 48 - 48 - 30).Height)); } catch { } }
+            Label lbl1 = new Label { Text = option1Desc, Font = ValTheme.F9, ForeColor = ValTheme.TEXT_DIM, BackColor = Color.Transparent, AutoSize = false, Size = new Size(w - 48 - 48 - 30, desc1H), Location = new Point(36, btnY + 62), TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.Default };
             lbl1.Click += delegate { Result = DialogResult.Yes; Close(); };
             Controls.Add(lbl1);
 
             // The second option starts below the first button (60), its description, and a 15 px
             // gap, so a long first description pushes it down.
-            int btn2Y = btnY + 60 + dh1 + 15;
+            int btn2Y = btnY + 60 + desc1H + 15;
             ValButton btn2 = new ValButton { Text = option2Title, Width = w - 48, Height = 60, CutSize = 8, NormalBg = ValTheme.CARD, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.RED_PRESS, NormalText = ValTheme.TEXT, HoverText = ValTheme.RED, BorderColor = ValTheme.BORDER, Font = ValTheme.F11B, Location = new Point(24, btn2Y) };
             btn2.Click += delegate { Result = DialogResult.No; Close(); };
             Controls.Add(btn2);
 
-            int dh2 = 20;
-            if (!string.IsNullOrEmpty(option2Desc)) { try { using (Graphics g = CreateGraphics()) dh2 = Math.Max(20, (int)Math.Ceiling(g.MeasureString(option2Desc, ValTheme.F9, w - 48 - 48 - 30).Height)); } catch { } }
-            Label lbl2 = new Label { Text = option2Desc, Font = ValTheme.F9, ForeColor = ValTheme.TEXT_DIM, BackColor = Color.Transparent, AutoSize = false, Size = new Size(w - 48 - 48 - 30, dh2), Location = new Point(36, btn2Y + 62), TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.Default };
+            int desc2H = 20;
+            if (!string.IsNullOrEmpty(option2Desc)) { try { using (Graphics g = CreateGraphics()) desc2H = Math.Max(20, (int)Math.Ceiling(g.MeasureString(option2Desc, ValTheme.F9, w - 48 - 48 - 30).Height)); } catch { } }
+            Label lbl2 = new Label { Text = option2Desc, Font = ValTheme.F9, ForeColor = ValTheme.TEXT_DIM, BackColor = Color.Transparent, AutoSize = false, Size = new Size(w - 48 - 48 - 30, desc2H), Location = new Point(36, btn2Y + 62), TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.Default };
             // The first description is always clickable, but the second is clickable only when it
             // has text.
             if (!string.IsNullOrEmpty(option2Desc)) lbl2.Click += delegate { Result = DialogResult.No; Close(); };
             Controls.Add(lbl2);
 
             // grow the form if the option block runs past the initial estimate
-            int finalH = btn2Y + 60 + dh2 + 20;
+            int finalH = btn2Y + 60 + desc2H + 20;
             // The height is recomputed from the laid-out controls, plus a 20 px bottom margin. The
             // Region is rebuilt with it so the rounded clip matches the new size.
-            if (finalH > btnH) {
-                btnH = finalH; Size = new Size(w, btnH);
-                using (GraphicsPath p2 = DrawHelper.RoundRect(new Rectangle(0, 0, w - 1, btnH - 1), 12)) Region = new Region(p2);
+            if (finalH > formH) {
+                formH = finalH; Size = new Size(w, formH);
+                using (GraphicsPath p2 = DrawHelper.RoundRect(new Rectangle(0, 0, w - 1, formH - 1), 12)) Region = new Region(p2);
             }
 
             // 顶部关闭（取消）

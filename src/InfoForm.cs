@@ -130,27 +130,27 @@ namespace ResSync
                 // line with only "GitHub.com" becomes a plain Label.
                 if ( t.Contains( "github.com" ) || t.Contains( "http://" ) || t.Contains( "https://" ) )
                 {
-                    int uIdx = t.IndexOf( "http://", StringComparison.OrdinalIgnoreCase );
-                    if ( uIdx < 0 ) uIdx = t.IndexOf( "https://", StringComparison.OrdinalIgnoreCase );
-                    if ( uIdx < 0 ) uIdx = t.IndexOf( "github.com", StringComparison.OrdinalIgnoreCase );
+                    int urlStart = t.IndexOf( "http://", StringComparison.OrdinalIgnoreCase );
+                    if ( urlStart < 0 ) urlStart = t.IndexOf( "https://", StringComparison.OrdinalIgnoreCase );
+                    if ( urlStart < 0 ) urlStart = t.IndexOf( "github.com", StringComparison.OrdinalIgnoreCase );
                     // When no marker is found the whole line becomes the link.
-                    if ( uIdx < 0 ) uIdx = 0;
+                    if ( urlStart < 0 ) urlStart = 0;
                     // The link runs from the marker to the end of the line, so any text after the
                     // address is part of both the target and the LinkArea.
-                    string utarget = t.Substring( uIdx );
+                    string url = t.Substring( urlStart );
                     // Bare "github.com/..." addresses get an https scheme so the shell opens them
                     // as web links.
-                    if ( utarget.IndexOf( "://", StringComparison.Ordinal ) < 0 ) utarget = "https://" + utarget;
+                    if ( url.IndexOf( "://", StringComparison.Ordinal ) < 0 ) url = "https://" + url;
                     LinkLabel l = new LinkLabel
                     {
                         Text = t, Font = font, BackColor = Color.Transparent, AutoSize = true,
                         MaximumSize = new Size( maxW, 0 ), Location = new Point( x, yy ),
                         LinkColor = ValTheme.RED, ActiveLinkColor = ValTheme.RED_HOVER, VisitedLinkColor = ValTheme.RED,
                         Cursor = Cursors.Default,
-                        LinkArea = new LinkArea( uIdx, t.Length - uIdx )
+                        LinkArea = new LinkArea( urlStart, t.Length - urlStart )
                     };
                     // A failed launch is ignored so a click never throws out of the dialog.
-                    l.LinkClicked += ( sender, ev ) => { try { ShellOpen.Url( utarget ); } catch { } };
+                    l.LinkClicked += ( sender, ev ) => { try { ShellOpen.Url( url ); } catch { } };
                     return l;
                 }
                 return new Label

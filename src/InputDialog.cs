@@ -57,8 +57,7 @@ namespace ResSync
             {
                 using (Graphics mg = this.CreateGraphics())
                 {
-                    Font mf = ValTheme.F95;
-                    msgH = Math.Max(30, (int)Math.Ceiling(mg.MeasureString(message, mf, baseW - 48).Height));
+                    msgH = Math.Max(30, (int)Math.Ceiling(mg.MeasureString(message, ValTheme.F95, baseW - 48).Height));
                 }
             }
             catch { }

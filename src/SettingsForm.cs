@@ -197,13 +197,13 @@ namespace ResSync
                 string cfg = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ResSync", "app_settings.txt");
                 List<string> lines = File.Exists(cfg) ? new List<string>(File.ReadAllLines(cfg)) : new List<string>();
-                bool hasT = false, hasV2 = false;
+                bool hasTheme = false, hasV2 = false;
                 for (int i = 0; i < lines.Count; i++)
                 {
-                    if (lines[i].StartsWith("theme=")) { lines[i] = "theme=" + id; hasT = true; }
+                    if (lines[i].StartsWith("theme=")) { lines[i] = "theme=" + id; hasTheme = true; }
                     if (lines[i].StartsWith("themev2=")) { lines[i] = "themev2=1"; hasV2 = true; }
                 }
-                if (!hasT) lines.Add("theme=" + id);
+                if (!hasTheme) lines.Add("theme=" + id);
                 if (!hasV2) lines.Add("themev2=1");
                 File.WriteAllLines(cfg, lines);
             }
@@ -381,8 +381,8 @@ namespace ResSync
             ShowInTaskbar = false;
             DoubleBuffered = true;
             KeyPreview = true;
-            using (System.Drawing.Drawing2D.GraphicsPath _rgnSP = DrawHelper.RoundRect(new System.Drawing.Rectangle(0,0,780,760), 12))
-            { this.Region = new Region(_rgnSP); }
+            using (GraphicsPath shape = DrawHelper.RoundRect(new Rectangle(0,0,780,760), 12))
+            { this.Region = new Region(shape); }
             KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) { DialogResult = DialogResult.Cancel; Close(); } };
 
             // ====== 自定义标题栏（深色 + 关闭按钮 + 拖动）======
@@ -463,8 +463,8 @@ namespace ResSync
                     BackColor = ValTheme.CARD,
                     Visible = false
                 };
-                using (System.Drawing.Drawing2D.GraphicsPath rgnSP = DrawHelper.RoundRect(new Rectangle(0,0,520,600), 10))
-                { page.Region = new Region(rgnSP); }
+                using (GraphicsPath shape = DrawHelper.RoundRect(new Rectangle(0,0,520,600), 10))
+                { page.Region = new Region(shape); }
                 pages[i] = page;
                 viewport.Controls.Add(page);
             }
@@ -868,8 +868,8 @@ namespace ResSync
                 for (int i = 0; i < len; i++)
                 {
                     int n1 = 0, n2 = 0;
-                    if (i < p1.Length) { int tmp; if (int.TryParse(p1[i].Trim(), out tmp)) n1 = tmp; }
-                    if (i < p2.Length) { int tmp; if (int.TryParse(p2[i].Trim(), out tmp)) n2 = tmp; }
+                    if (i < p1.Length) int.TryParse(p1[i].Trim(), out n1);
+                    if (i < p2.Length) int.TryParse(p2[i].Trim(), out n2);
                     if (n1 > n2) return true;
                     if (n1 < n2) return false;
                 }
@@ -1021,8 +1021,8 @@ namespace ResSync
                 TopMost = true
             })
             {
-                using (System.Drawing.Drawing2D.GraphicsPath _rgnU = DrawHelper.RoundRect(new System.Drawing.Rectangle(0,0,359,139), 10))
-                { progressForm.Region = new Region(_rgnU); }
+                using (GraphicsPath shape = DrawHelper.RoundRect(new Rectangle(0,0,359,139), 10))
+                { progressForm.Region = new Region(shape); }
 
                 var lblStatus = new Label
                 {

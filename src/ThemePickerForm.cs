@@ -163,11 +163,11 @@ namespace ResSync
             static readonly List<ThemeCard> _act = new List<ThemeCard>();
             static readonly System.Windows.Forms.Timer _tmr;
 
-            int Tid;
-            Color Acc;
-            bool LightCard;
-            string Main;     // 主标题（中文，可附括注）
-            string Sub;      // 副标题（英文）
+            int _themeId;
+            Color _accent;
+            bool _light;
+            string _title;     // 主标题（中文，可附括注）
+            string _subtitle;      // 副标题（英文）
             double _hv;      // 0..1 悬停过渡
             double _hvFrom, _hvTo;
             long _hvStart;
@@ -216,7 +216,7 @@ namespace ResSync
             /// is clamped to an end colour. Alpha is dropped, so the result is always opaque. For
             /// example, blending (17,17,22) toward (255,0,0) at 0.22 gives (69,13,17).
             /// </summary>
-            static Color MX(Color a, Color b, double t)
+            static Color Mix(Color a, Color b, double t)
             {
                 if (t <= 0) return a; if (t >= 1) return b;
                 return Color.FromArgb(
@@ -227,18 +227,18 @@ namespace ResSync
 
             public ThemeCard(int id)
             {
-                Tid = id;
+                _themeId = id;
                 ValTheme.ThemeDef td = ValTheme.Themes[id];
-                Acc = td.Accent;
-                LightCard = td.Light;
-                Main = ValTheme.ThemeDisplayName(id);
+                _accent = td.Accent;
+                _light = td.Light;
+                _title = ValTheme.ThemeDisplayName(id);
                 // The English subtitle is left empty when the display name already is the English
                 // name, so the second line is then not drawn at all.
-                Sub = (Main == td.EN) ? "" : td.EN;
+                _subtitle = (_title == td.EN) ? "" : td.EN;
                 // 去掉括注，只留主名
-                int bp = Main.IndexOf('（');
-                if (bp < 0) bp = Main.IndexOf('(');
-                if (bp > 0) Main = Main.Substring(0, bp).Trim();
+                int bp = _title.IndexOf('（');
+                if (bp < 0) bp = _title.IndexOf('(');
+                if (bp > 0) _title = _title.Substring(0, bp).Trim();
 
                 SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw
                     | ControlStyles.SupportsTransparentBackColor
@@ -253,21 +253,21 @@ namespace ResSync
 
             protected override void OnPaint(PaintEventArgs e)
             {
-                Graphics G = e.Graphics;
-                G.SmoothingMode = SmoothingMode.AntiAlias;
-                bool cur = (ValTheme.ThemeId == Tid);
+                Graphics g = e.Graphics;
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                bool cur = (ValTheme.ThemeId == _themeId);
                 double hv = _hv;
 
                 // 缩略卡主色不随全局主题变化：
                 // 深色主题从近黑底向强调色混，浅色主题从浅灰底向强调色混
-                Color cardBase = LightCard ? Color.FromArgb(249, 250, 253) : Color.FromArgb(17, 17, 22);
+                Color cardBase = _light ? Color.FromArgb(249, 250, 253) : Color.FromArgb(17, 17, 22);
                 // The share of accent colour is 0.22 on a dark base or 0.10 on a light one. A full
                 // hover adds 0.15 and the current theme adds 0.05, so a hovered current dark card
                 // reaches 0.42.
-                double mix = (LightCard ? 0.10 : 0.22) + 0.15 * hv + (cur ? 0.05 : 0.0);
-                Color main = MX(cardBase, Acc, mix);
-                Color mainTxt = LightCard ? Color.FromArgb(28, 34, 48) : Color.FromArgb(238, 238, 243);
-                Color subTxt = LightCard ? Color.FromArgb(112, 121, 138) : Color.FromArgb(176, 178, 192);
+                double mix = (_light ? 0.10 : 0.22) + 0.15 * hv + (cur ? 0.05 : 0.0);
+                Color main = Mix(cardBase, _accent, mix);
+                Color mainTxt = _light ? Color.FromArgb(28, 34, 48) : Color.FromArgb(238, 238, 243);
+                Color subTxt = _light ? Color.FromArgb(112, 121, 138) : Color.FromArgb(176, 178, 192);
 
                 // The card is inset 1 px with 3 px trimmed so both the 1 px and the 2 px border
                 // fit inside the control without clipping.
@@ -275,27 +275,27 @@ namespace ResSync
                 int rd = 10;
                 using (GraphicsPath p = DrawHelper.RoundRect(rr, rd))
                 using (SolidBrush bg = new SolidBrush(main))
-                    G.FillPath(bg, p);
+                    g.FillPath(bg, p);
 
                 // 顶边高光
-                Color hiTop = Color.FromArgb(LightCard ? 34 : 26, 255, 255, 255);
+                Color hiTop = Color.FromArgb(_light ? 34 : 26, 255, 255, 255);
                 using (Pen hp = new Pen(hiTop))
-                    G.DrawLine(hp, 11, 2, Width - 12, 2);
+                    g.DrawLine(hp, 11, 2, Width - 12, 2);
 
                 // 主题色侧边色条
                 {
                     using (GraphicsPath stripe = DrawHelper.RoundRect(new Rectangle(11, 13, 5, Height - 26), 3))
-                    using (SolidBrush bar = new SolidBrush(Acc)) G.FillPath(bar, stripe);
+                    using (SolidBrush bar = new SolidBrush(_accent)) g.FillPath(bar, stripe);
                 }
 
                 // 文本：主标题 + 副标题
                 {
-                    TextRenderer.DrawText(G, Main, ValTheme.F95B,
+                    TextRenderer.DrawText(g, _title, ValTheme.F95B,
                         new Rectangle(24, 8, Width - 46, 22), mainTxt,
                         TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
-                    if (Sub.Length > 0)
+                    if (_subtitle.Length > 0)
                     {
-                        TextRenderer.DrawText(G, Sub, ValTheme.F8,
+                        TextRenderer.DrawText(g, _subtitle, ValTheme.F8,
                             new Rectangle(24, 32, Width - 46, 18), subTxt,
                             TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
                     }
@@ -303,14 +303,14 @@ namespace ResSync
 
                 // 边框（当前 2px 强调色 / 悬停由灰渐变到主色）
                 {
-                    Color dimBorder = LightCard
+                    Color dimBorder = _light
                         ? Color.FromArgb(223, 228, 237) : Color.FromArgb(48, 48, 58);
                     // The current card keeps a solid accent border regardless of hover. Other
                     // cards go from 25% accent at rest to 95% on full hover.
-                    Color border = cur ? Acc : MX(dimBorder, Acc, 0.25 + 0.7 * hv);
+                    Color border = cur ? _accent : Mix(dimBorder, _accent, 0.25 + 0.7 * hv);
                     using (GraphicsPath bpath = DrawHelper.RoundRect(rr, rd))
                     using (Pen bp = new Pen(border, cur ? 2 : 1))
-                        G.DrawPath(bp, bpath);
+                        g.DrawPath(bp, bpath);
                 }
 
                 // 当前主题标记：右上角 ✓
@@ -319,8 +319,8 @@ namespace ResSync
                     // The check badge is 17 px, placed 7 px in from the top-right corner; the
                     // title rectangle stops 22 px short of the right edge to leave room for it.
                     int cs = 17, cx = Width - cs - 7, cy = 7;
-                    using (SolidBrush cb = new SolidBrush(Acc)) G.FillEllipse(cb, cx, cy, cs, cs);
-                    TextRenderer.DrawText(G, "✓", ValTheme.F85B,
+                    using (SolidBrush cb = new SolidBrush(_accent)) g.FillEllipse(cb, cx, cy, cs, cs);
+                    TextRenderer.DrawText(g, "✓", ValTheme.F85B,
                         new Rectangle(cx, cy + 1, cs, cs - 1), Color.White,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
                 }
