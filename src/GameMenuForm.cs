@@ -68,7 +68,7 @@ namespace ResSync
             Shown += (s, e) => UIAnim.PopIn(this);
         }
 
-        // Pop-in / dismiss animés.
+        // Animated pop-in / dismiss.
         private void CloseAnimated() {
             try {
                 // A click also deactivates the form, so this can run twice; only the first call
@@ -121,8 +121,8 @@ namespace ResSync
         };
 
         private static int _currentId;
-        // Saisie libre d'un processus (insensible à la casse),
-        // utilisée quand CurrentId == OtherId (jeux hors liste / niches).
+        // A freely typed process name (case-insensitive),
+        // used when CurrentId == OtherId (games not in the list / niche games).
         public const int OtherId = 9;
         private static string _customProcess = "";
         public static string CustomProcess { get { return _customProcess; } set { _customProcess = value ?? ""; } }
@@ -182,7 +182,7 @@ namespace ResSync
                 // The list order sets the priority: when several games run, the lowest index wins.
                 for (int i = 0; i < All.Length; i++)
                 {
-                    if (i == OtherId) continue; // Autres = processus libre, jamais auto-détecté
+                    if (i == OtherId) continue; // Other = a free process name, never auto-detected
                     foreach (var pn in All[i].Processes)
                         if (running.Contains(pn)) return i;
                 }

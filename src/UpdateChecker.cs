@@ -44,12 +44,11 @@ namespace ResSync
                 var tasks = new List<Task>();
                 foreach (string u in Sources(Urls))
                 {
-                    string target = u;
                     Action attempt = delegate
                     {
                         try
                         {
-                            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(target);
+                            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(u);
                             req.Method = "GET";
                             req.Timeout = timeoutMs;
                             req.ReadWriteTimeout = timeoutMs;
