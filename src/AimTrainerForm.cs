@@ -11,7 +11,7 @@ namespace ResSync
 {
     public class AimTrainerForm : Form
     {
-        // ---- paleta ----
+        // ---- palette ----
         static readonly Color WinBg = Color.FromArgb(14, 16, 20);
         static readonly Color ArenaBg = Color.FromArgb(20, 22, 27);
         static readonly Color Card2 = Color.FromArgb(30, 33, 40);
@@ -156,10 +156,10 @@ namespace ResSync
             arena.MouseLeave += (s, e) => { inside = false; Cursor.Show(); arena.Invalidate(); };
             Controls.Add(arena);
 
-            // barra roja de acento junto al título
+            // red accent bar beside the title
             Paint += (s, e) => { try { e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; using (var b = new SolidBrush(ValTheme.RED)) e.Graphics.FillRectangle(b, 24, 22, 4, 20); } catch { } };
 
-            // botones de opción (estilo pill ValButton)
+            // option buttons (ValButton pills)
             btnSize = MakeBtn(140, 20);
             // Changing size, count or movement regenerates every bot at once, even mid-round. Time
             // changes apply only on the next StartRound or at the next end check in Step.
@@ -178,7 +178,7 @@ namespace ResSync
             btnView.Click += (s, e) => { viewmodelOn = !viewmodelOn; UpdateLabels(); arena.Invalidate(); };
             Controls.Add(btnView);
 
-            // boton Start a la derecha
+            // Start button on the right
             btnStart = new ValButton
             {
                 Text = "", Size = new Size(170, 32), Location = new Point(700, 522),
@@ -190,7 +190,7 @@ namespace ResSync
             btnStart.Click += (s, e) => { StartRound(); };
             Controls.Add(btnStart);
 
-            // linea de ayuda abajo
+            // help line at the bottom
             lblHint = new Label
             {
                 ForeColor = DimCol, BackColor = Color.Transparent,
@@ -213,7 +213,7 @@ namespace ResSync
             FormClosed += (s, e) => { try { Cursor.Show(); if (ticker != null) { ticker.Dispose(); ticker = null; } } catch { } };
         }
 
-        // botón pill reutilizable
+        // reusable pill button
         ValButton MakeBtn(int w, int x)
         {
             var b = new ValButton
@@ -235,7 +235,7 @@ namespace ResSync
             try { if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero); } } catch { }
         }
 
-        // ---- controles ----
+        // ---- controls ----
         void UpdateLabels()
         {
             try
@@ -289,7 +289,7 @@ namespace ResSync
         Bot NewBot()
         {
             var b = new Bot();
-            b.R = 0.42f + sizeIdx * 0.32f;   // radio en unidades mundo según el tamaño elegido
+            b.R = 0.42f + sizeIdx * 0.32f;   // radius in world units for the chosen size
             b.X = (float)(rnd.NextDouble() * 15.0 - 7.5);
             b.Y = (float)(rnd.NextDouble() * 3.2 + 0.5);
             b.Z = (float)(rnd.NextDouble() * 15.0 + 5.0);
@@ -340,10 +340,10 @@ namespace ResSync
             // round this stays at its last value, so pops and the muzzle flash stop aging.
             long now = clock.ElapsedMilliseconds;
 
-            // tiempo
+            // time
             if (running && now >= Times[timeIdx] * 1000) { running = false; finished = true; clock.Stop(); UpdateLabels(); }
 
-            // movimiento de bots
+            // bot movement
             if (moveOn && running)
             {
                 // Bots are moved only while moving targets are on and a round runs, so the field
@@ -406,7 +406,7 @@ namespace ResSync
                 // more than one. The warping flag swallows the first, and a move that lands on the
                 // aim point itself is an echo too, so neither is read as input.
                 Point aim = new Point(arena.Width / 2, (int)(arena.Height * 0.42f));
-                if (warping || e.Location == aim) { warping = false; return; }   // el recolocado no es movimiento del usuario
+                if (warping || e.Location == aim) { warping = false; return; }   // the re-centring is not the user's movement
                 mx = e.X;
                 my = e.Y;
 
@@ -429,7 +429,7 @@ namespace ResSync
             catch { }
         }
 
-        // angulos -> ejes de camara (forward/right/up). Yaw clampado SOLO para el dibujo.
+        // angles -> camera axes (forward/right/up). Yaw clamped ONLY for drawing.
         void Cam(out float fx, out float fy, out float fz, out float rx, out float ry, out float rz, out float ux, out float uy, out float uz)
         {
             // Yaw is clamped to ±1.5 rad for rendering and hit testing alike, because both go
@@ -452,7 +452,7 @@ namespace ResSync
             uz = rx * fy - ry * fx;
         }
 
-        // proyecta un punto mundo a pantalla; devuelve false si esta detras
+        // projects a world point to the screen; returns false if it is behind
         bool Project(float px, float py, float pz, out float sx, out float sy, out float scale)
         {
             // Pinhole projection. The camera is at the origin, so the world point is used directly
@@ -525,7 +525,7 @@ namespace ResSync
                 float fx, fy, fz, rx, ry, rz, ux, uy, uz;
                 Cam(out fx, out fy, out fz, out rx, out ry, out rz, out ux, out uy, out uz);
 
-                // mejor bot por EJE real: t = -(C·d). Frente a la camara: t > 0.
+                // best bot along the real AXIS: t = -(C·d). In front of the camera: t > 0.
                 Bot best = null; float bestT = float.MaxValue; float bestPerp2 = 0;
                 foreach (var b in bots)
                 {
@@ -559,7 +559,7 @@ namespace ResSync
                 // waiting does not count as reaction time. Max guards against a negative interval.
                 if (best.BornAt > 0) { reactionSum += Math.Max(0, now - best.BornAt); reactionN++; }
 
-                // efecto pop en la proyección actual del bot acertado
+                // pop effect at the hit bot's current projection
                 float psx, psy, psc;
                 // The pop is fixed in screen space at the moment of the hit. It does not follow
                 // camera movement afterwards.
@@ -573,7 +573,7 @@ namespace ResSync
                     pops.Add(pp);
                 }
 
-                // respawn del bot acertado en una posición nueva
+                // respawn the hit bot at a new position
                 Bot nb = NewBot();
                 best.X = nb.X; best.Y = nb.Y; best.Z = nb.Z; best.VX = nb.VX; best.VY = nb.VY; best.VZ = nb.VZ;
                 best.Color = nb.Color;
@@ -596,12 +596,12 @@ namespace ResSync
                 float fx, fy, fz, rx, ry, rz, ux, uy, uz;
                 Cam(out fx, out fy, out fz, out rx, out ry, out rz, out ux, out uy, out uz);
 
-                // fondo gradiente
+                // gradient background
                 using (var gb = new LinearGradientBrush(new Rectangle(0, 0, w, h),
                         Color.FromArgb(46, 53, 64), Color.FromArgb(26, 30, 38), 90f))
                     g.FillRectangle(gb, 0, 0, w, h);
 
-                // grid suelo
+                // floor grid
                 using (var gridPen = new Pen(Color.FromArgb(46, 54, 68), 1f))
                 {
                     // Floor at Y −1.3 from Z 2 to 28. Lines are 2 units apart both ways.
@@ -611,7 +611,7 @@ namespace ResSync
                         WorldLine(g, gridPen, x, -1.3f, 2, x, -1.3f, 28);
                 }
 
-                // pared del fondo
+                // back wall
                 using (var floorBr = new SolidBrush(Color.FromArgb(34, 39, 48)))
                 {
                     // Back wall at Z 28 from the floor up to Y 5.5, behind the deepest bot bound
@@ -619,14 +619,14 @@ namespace ResSync
                     WorldQuad(g, floorBr, -14, -1.3f, 28, 14, -1.3f, 28, 14, 5.5f, 28, -14, 5.5f, 28);
                 }
 
-                // paredes laterales
+                // side walls
                 using (var wall = new SolidBrush(Color.FromArgb(28, 32, 40)))
                 {
                     WorldQuad(g, wall, -14, -1.3f, 2, -14, -1.3f, 28, -14, 5.5f, 28, -14, 5.5f, 2);
                     WorldQuad(g, wall, 14, -1.3f, 2, 14, -1.3f, 28, 14, 5.5f, 28, 14, 5.5f, 2);
                 }
 
-                // bots en 3D (painter's algorithm)
+                // 3D bots (painter's algorithm)
                 var ordered = new List<Bot>(bots);
                 // Sorts by the dot product with f. Farther bots have a more negative value, so
                 // they sort first and nearer balls are painted over them.
@@ -651,11 +651,11 @@ namespace ResSync
                         g.DrawEllipse(pen, pp.X - rr, pp.Y - rr, rr * 2, rr * 2);
                 }
 
-                // arma en primera persona (overlay 2D)
+                // first-person weapon (2D overlay)
                 if (viewmodelOn && !finished)
                     DrawViewmodel(g, w, h);
 
-                // cruceta del pro en el centro (sustituye el cursor); si no se puede dibujar, una por defecto
+                // the pro's crosshair in the centre (replaces the cursor); a default one if it can't be drawn
                 if (inside)
                 {
                     // Drawn at the same 42% point that aiming and hit tests use.
@@ -686,7 +686,7 @@ namespace ResSync
                 float psize = bot.R * sc;
                 if (psize < 1.5f) return;
                 var rect = new Rectangle((int)(sx - psize), (int)(sy - psize), (int)(psize * 2), (int)(psize * 2));
-                // círculo con contorno fino
+                // circle with a thin outline
                 var col = bot.Color;
                 using (var path = new GraphicsPath())
                 {
@@ -719,26 +719,26 @@ namespace ResSync
             {
                 long now = clock.ElapsedMilliseconds;
 
-                // bob sutil del cuerpo
+                // subtle body bob
                 float bob = (float)Math.Sin(now * 0.0014) * 3f;
 
-                // pivote del cuerpo: abajo centro con bob de respiracion, retroceso propio
+                // body pivot: bottom centre with breathing bob, own recoil
                 float body = recoil * 12f;
                 float pivotX = w * 0.5f + bob;
                 float pivotY = h * 1.0f + body;
 
                 // Every weapon part scales with the arena height. For example, with h = 436, L is
                 // 148.2 and unit is about 1.35 px.
-                float L = h * 0.34f;          // longitud lineal principal (~140-150 px)
-                float unit = L / 110f;        // proporcion 110u base;  todo se multiplica
+                float L = h * 0.34f;          // main linear length (~140-150 px)
+                float unit = L / 110f;        // proportion on a 110u base; everything is scaled by it
 
                 // The transform is saved so the rotation and translation only affect the weapon
                 // and hands. It is restored before the muzzle flash, which is placed by hand.
                 GraphicsState saved = g.Save();
 
-                // ---- mangas a los lados de la culata ----
+                // ---- sleeves beside the stock ----
                 g.TranslateTransform(pivotX, pivotY);
-                // inclinacion del arma
+                // weapon tilt
                 g.RotateTransform(viewAngle * (180f / (float)Math.PI));
                 using (var sleeve = new SolidBrush(Color.FromArgb(58, 62, 74)))
                 {
@@ -752,24 +752,24 @@ namespace ResSync
                     });
                 }
 
-                // origen local = pivote (abajo centro)
-                // el cañon sube en -Y de pantalla
+                // local origin = pivot (bottom centre)
+                // the barrel rises along screen -Y
 
-                // rectangulo horizontal oscuro a lo ancho
+                // dark horizontal rectangle across the width
                 Rr(g, -44f * unit, -L * 0.28f, 88f * unit, L * 0.28f, 11f * unit, GunDark);
-                // capuchón vertical interior
+                // inner vertical cap
                 Rr(g, -34f * unit, -L * 0.60f, 68f * unit, L * 0.32f, 8f * unit, GunBody);
-                // seccion media oscura
+                // dark middle section
                 Rr(g, -22f * unit, -L * 0.82f, 44f * unit, L * 0.22f, 6f * unit, GunMid);
-                // cañon
+                // barrel
                 Rr(g, -7f * unit, -L * 1.00f, 14f * unit, L * 0.18f, 2f * unit, GunDark);
-                // brillo vertical fino
+                // thin vertical highlight
                 Rr(g, -16f * unit, -L * 0.64f, 32f * unit, L * 0.06f, 3f * unit, GunLight);
-                // collar superior
+                // upper collar
                 Rr(g, -8f * unit, -L * 0.64f - 10f * unit, 16f * unit, 10f * unit, 2f * unit, GunDark);
-                // punta
+                // tip
                 Rr(g, -3f * unit, -L * 1.00f - 8f * unit, 6f * unit, 10f * unit, 1f * unit, GunLight);
-                // lineas oscuras en la seccion media
+                // dark lines in the middle section
                 using (var reload = new Pen(GunDark, Math.Max(1f, 1.6f * unit)))
                 {
                     for (int li = 0; li < 2; li++)
@@ -778,7 +778,7 @@ namespace ResSync
                         g.DrawLine(reload, -20f * unit, py, 20f * unit, py);
                     }
                 }
-                // acento oscuro (gatillo)
+                // dark accent (trigger)
                 using (var accentPath = new GraphicsPath())
                 {
                     accentPath.AddPolygon(new[] {
@@ -787,7 +787,7 @@ namespace ResSync
                     });
                     using (var ab = new SolidBrush(GunDark)) g.FillPath(ab, accentPath);
                 }
-                // ranura final oscura
+                // dark end slot
                 using (var slotPath = new GraphicsPath())
                 {
                     slotPath.AddPolygon(new[] {
@@ -797,15 +797,15 @@ namespace ResSync
                     using (var sb = new SolidBrush(GunMid)) g.FillPath(sb, slotPath);
                 }
 
-                // ---- guantes: mano delantera + mano trasera ----
+                // ---- gloves: front hand + rear hand ----
 
-                // mano delantera, desplazada a la izquierda
+                // front hand, shifted to the left
                 GraphicsState frontState = g.Save();
                 g.TranslateTransform(-19f * unit, 0f);
                 DrawHandFront(g, -L * 0.62f, 20f * unit);
                 g.Restore(frontState);
 
-                // mano trasera, desplazada a la derecha
+                // rear hand, shifted to the right
                 GraphicsState rearState = g.Save();
                 g.TranslateTransform(18f * unit, 0f);
                 DrawHandRear(g, -L * 0.14f, 22f * unit);
@@ -813,14 +813,14 @@ namespace ResSync
 
                 g.Restore(saved);
 
-                // ---- muzzle flash breve en la punta del cañon ----
+                // ---- brief muzzle flash at the barrel tip ----
                 if (lastShotAt > 0 && now - lastShotAt >= 0 && (now - lastShotAt) < 90)
                 {
                     float ma = 1f - (now - lastShotAt) / 90f;
                     int mls = (int)(220f * ma);
                     // Recomputes the barrel tip by rotating the point (0, −L) about the pivot by
                     // viewAngle, matching the transformed weapon drawn above.
-                    float cx = pivotX + (float)Math.Sin(viewAngle) * L;   // extremo del cañon (rota con el cuerpo)
+                    float cx = pivotX + (float)Math.Sin(viewAngle) * L;   // barrel tip (turns with the body)
                     float cy = pivotY - (float)Math.Cos(viewAngle) * L;
 
                     using (var mfb1 = new SolidBrush(Color.FromArgb(mls, 255, 190, 70)))
@@ -837,7 +837,7 @@ namespace ResSync
             catch { }
         }
 
-        // rect redondeado relleno
+        // filled rounded rect
         static void Rr(Graphics g, float x, float y, float w, float h, float r, Color c)
         {
             try
@@ -852,15 +852,15 @@ namespace ResSync
             catch { }
         }
 
-        // mano frontal: palma + dedos separados por líneas de sombra
+        // front hand: palm + fingers split by shadow lines
         void DrawHandFront(Graphics g, float cy, float width)
         {
             try
             {
                 float gh = width * 0.62f;
-                // palma
+                // palm
                 Rr(g, -width * 0.55f, cy - gh * 0.5f, width * 1.10f, gh, width * 0.25f, GloveLight);
-                // dedos
+                // fingers
                 float fw = width * 0.14f;
                 // Four fingers 0.34 × width apart, starting at −0.5 × width. The three dividing
                 // lines fall on the same spacing from i = 1.
@@ -869,7 +869,7 @@ namespace ResSync
                     float dx = -width * 0.50f + i * (width * 0.34f);
                     Rr(g, dx - fw * 0.5f, cy - gh * 0.58f, fw, gh * 1.16f, fw * 0.5f, GloveLight);
                 }
-                // fronteras entre dedos marcadas con líneas más sombrías
+                // finger borders marked with darker lines
                 using (var cut = new Pen(GloveShade, Math.Max(1f, width * 0.045f)))
                 {
                     for (int i = 1; i < 4; i++)
@@ -878,23 +878,23 @@ namespace ResSync
                         g.DrawLine(cut, dx, cy - gh * 0.5f, dx, cy + gh * 0.5f);
                     }
                 }
-                // pulgar a la derecha
+                // thumb on the right
                 Rr(g, width * 0.38f, cy - gh * 0.25f, width * 0.24f, gh * 0.6f, width * 0.10f, GloveLight);
             }
             catch { }
         }
 
-        // mano trasera: palma, pulgar, un dedo y dos líneas de sombra
+        // rear hand: palm, thumb, one finger and two shadow lines
         void DrawHandRear(Graphics g, float cy, float width)
         {
             try
             {
                 float gh = width * 0.62f;
-                // palma
+                // palm
                 Rr(g, -width * 0.55f, cy - gh * 0.5f, width * 1.10f, gh, width * 0.25f, GloveLight);
-                // pulgar a la izquierda
+                // thumb on the left
                 Rr(g, -width * 0.62f, cy - gh * 0.85f, width * 0.26f, gh * 0.85f, width * 0.12f, GloveLight);
-                // dedo a la derecha
+                // finger on the right
                 Rr(g, width * 0.30f, cy - gh * 1.05f, width * 0.16f, gh * 0.95f, width * 0.07f, GloveLight);
                 using (var cut = new Pen(GloveShade, Math.Max(1f, width * 0.045f)))
                 {
@@ -905,7 +905,7 @@ namespace ResSync
             catch { }
         }
 
-        // hud de estadísticas
+        // stats HUD
         void DrawHud(Graphics g, int w)
         {
             try
