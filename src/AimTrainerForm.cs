@@ -756,19 +756,19 @@ namespace ResSync
                 // the barrel rises along screen -Y
 
                 // dark horizontal rectangle across the width
-                Rr(g, -44f * unit, -L * 0.28f, 88f * unit, L * 0.28f, 11f * unit, GunDark);
+                FillRoundRect(g, -44f * unit, -L * 0.28f, 88f * unit, L * 0.28f, 11f * unit, GunDark);
                 // inner vertical cap
-                Rr(g, -34f * unit, -L * 0.60f, 68f * unit, L * 0.32f, 8f * unit, GunBody);
+                FillRoundRect(g, -34f * unit, -L * 0.60f, 68f * unit, L * 0.32f, 8f * unit, GunBody);
                 // dark middle section
-                Rr(g, -22f * unit, -L * 0.82f, 44f * unit, L * 0.22f, 6f * unit, GunMid);
+                FillRoundRect(g, -22f * unit, -L * 0.82f, 44f * unit, L * 0.22f, 6f * unit, GunMid);
                 // barrel
-                Rr(g, -7f * unit, -L * 1.00f, 14f * unit, L * 0.18f, 2f * unit, GunDark);
+                FillRoundRect(g, -7f * unit, -L * 1.00f, 14f * unit, L * 0.18f, 2f * unit, GunDark);
                 // thin vertical highlight
-                Rr(g, -16f * unit, -L * 0.64f, 32f * unit, L * 0.06f, 3f * unit, GunLight);
+                FillRoundRect(g, -16f * unit, -L * 0.64f, 32f * unit, L * 0.06f, 3f * unit, GunLight);
                 // upper collar
-                Rr(g, -8f * unit, -L * 0.64f - 10f * unit, 16f * unit, 10f * unit, 2f * unit, GunDark);
+                FillRoundRect(g, -8f * unit, -L * 0.64f - 10f * unit, 16f * unit, 10f * unit, 2f * unit, GunDark);
                 // tip
-                Rr(g, -3f * unit, -L * 1.00f - 8f * unit, 6f * unit, 10f * unit, 1f * unit, GunLight);
+                FillRoundRect(g, -3f * unit, -L * 1.00f - 8f * unit, 6f * unit, 10f * unit, 1f * unit, GunLight);
                 // dark lines in the middle section
                 using (var reload = new Pen(GunDark, Math.Max(1f, 1.6f * unit)))
                 {
@@ -838,7 +838,7 @@ namespace ResSync
         }
 
         // filled rounded rect
-        static void Rr(Graphics g, float x, float y, float w, float h, float r, Color c)
+        static void FillRoundRect(Graphics g, float x, float y, float w, float h, float r, Color c)
         {
             try
             {
@@ -859,7 +859,7 @@ namespace ResSync
             {
                 float gh = width * 0.62f;
                 // palm
-                Rr(g, -width * 0.55f, cy - gh * 0.5f, width * 1.10f, gh, width * 0.25f, GloveLight);
+                FillRoundRect(g, -width * 0.55f, cy - gh * 0.5f, width * 1.10f, gh, width * 0.25f, GloveLight);
                 // fingers
                 float fw = width * 0.14f;
                 // Four fingers 0.34 × width apart, starting at −0.5 × width. The three dividing
@@ -867,7 +867,7 @@ namespace ResSync
                 for (int i = 0; i < 4; i++)
                 {
                     float dx = -width * 0.50f + i * (width * 0.34f);
-                    Rr(g, dx - fw * 0.5f, cy - gh * 0.58f, fw, gh * 1.16f, fw * 0.5f, GloveLight);
+                    FillRoundRect(g, dx - fw * 0.5f, cy - gh * 0.58f, fw, gh * 1.16f, fw * 0.5f, GloveLight);
                 }
                 // finger borders marked with darker lines
                 using (var cut = new Pen(GloveShade, Math.Max(1f, width * 0.045f)))
@@ -879,7 +879,7 @@ namespace ResSync
                     }
                 }
                 // thumb on the right
-                Rr(g, width * 0.38f, cy - gh * 0.25f, width * 0.24f, gh * 0.6f, width * 0.10f, GloveLight);
+                FillRoundRect(g, width * 0.38f, cy - gh * 0.25f, width * 0.24f, gh * 0.6f, width * 0.10f, GloveLight);
             }
             catch { }
         }
@@ -891,11 +891,11 @@ namespace ResSync
             {
                 float gh = width * 0.62f;
                 // palm
-                Rr(g, -width * 0.55f, cy - gh * 0.5f, width * 1.10f, gh, width * 0.25f, GloveLight);
+                FillRoundRect(g, -width * 0.55f, cy - gh * 0.5f, width * 1.10f, gh, width * 0.25f, GloveLight);
                 // thumb on the left
-                Rr(g, -width * 0.62f, cy - gh * 0.85f, width * 0.26f, gh * 0.85f, width * 0.12f, GloveLight);
+                FillRoundRect(g, -width * 0.62f, cy - gh * 0.85f, width * 0.26f, gh * 0.85f, width * 0.12f, GloveLight);
                 // finger on the right
-                Rr(g, width * 0.30f, cy - gh * 1.05f, width * 0.16f, gh * 0.95f, width * 0.07f, GloveLight);
+                FillRoundRect(g, width * 0.30f, cy - gh * 1.05f, width * 0.16f, gh * 0.95f, width * 0.07f, GloveLight);
                 using (var cut = new Pen(GloveShade, Math.Max(1f, width * 0.045f)))
                 {
                     g.DrawLine(cut, -width * 0.15f, cy - gh * 0.42f, -width * 0.15f, cy + gh * 0.42f);

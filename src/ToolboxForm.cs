@@ -71,17 +71,17 @@ namespace ResSync
                         return;
                     }
 
-                    var p2 = Player;
+                    var player = Player;
 
                     // 头像
                     DrawPhoto(g, new Rectangle(20, 18, 80, 80));
 
                     // 名字
                     using (var b = new SolidBrush(ValTheme.TEXT))
-                        g.DrawString(p2.Show, ValTheme.F16B, b, 116, 20);
+                        g.DrawString(player.Show, ValTheme.F16B, b, 116, 20);
 
                     // 分辨率标
-                    string res = p2.Resolution.Length > 0 ? p2.Resolution + RatioOf(p2.Resolution)
+                    string res = player.Resolution.Length > 0 ? player.Resolution + RatioOf(player.Resolution)
                                : Lang.T("待获取", "n/a", "待取得", "未取得", "미확인", "à venir", "ausstehend", "pendiente", "нет данных");
                     SizeF rs = g.MeasureString(res, ValTheme.F95B);
                     int tagW = (int)Math.Ceiling(rs.Width) + 22;
@@ -107,18 +107,18 @@ namespace ResSync
                     }
                     using (var b = new SolidBrush(ValTheme.TEXT_DIM))
                     {
-                        var team = p2.Team.Length > 0 ? p2.Team : "-";
-                        if (p2.Country.Length > 0) team += "   ·   " + p2.Country;
+                        var team = player.Team.Length > 0 ? player.Team : "-";
+                        if (player.Country.Length > 0) team += "   ·   " + player.Country;
                         g.DrawString(team, ValTheme.F10, b, lx, 61);
                     }
                     // 赛区标签（按游戏取赛区名）
                     string[] regNames = ProSettings.RegionNames(CurrentGameSlug);
                     // The region tag is drawn only for a valid index, and is skipped for region 4
                     // when no country is known.
-                    if (p2.Region >= 0 && p2.Region < regNames.Length
-                        && (p2.Country.Length > 0 || p2.Region != 4))   // 没填国家且赛区为 4 就不贴
+                    if (player.Region >= 0 && player.Region < regNames.Length
+                        && (player.Country.Length > 0 || player.Region != 4))   // 没填国家且赛区为 4 就不贴
                     {
-                        string reg = regNames[p2.Region];
+                        string reg = regNames[player.Region];
                         SizeF rsz = g.MeasureString(reg, ValTheme.F8);
                         var rr = new Rectangle(116, 84, (int)Math.Ceiling(rsz.Width) + 16, 18);
                         using (var pth = DrawHelper.RoundRect(rr, 5))
@@ -136,7 +136,7 @@ namespace ResSync
                         "eDPI",
                         Lang.T("回报率", "POLLING RATE", "回報率", "ポーリング", "폴링", "FRÉQUENCE", "ABFRAGERATE", "SONDEO", "ОПРОС"),
                     };
-                    string[] vals = { p2.Sensitivity, p2.Dpi, p2.Edpi, p2.Hz.Length > 0 ? p2.Hz + " Hz" : "" };
+                    string[] vals = { player.Sensitivity, player.Dpi, player.Edpi, player.Hz.Length > 0 ? player.Hz + " Hz" : "" };
                     FieldStat[] stats = { Sens, Dpi, Edpi, Hz };
                     for (int i = 0; i < 4; i++)
                     {

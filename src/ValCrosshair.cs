@@ -69,25 +69,25 @@ namespace ResSync
                 }
 
                 // Scratch value reused by every numeric field below.
-                double v2;
+                double number;
 
                 // ---- 描边：o 超过 OUTLINE_MIN 即开启，值本身就是 0~1 的不透明度 ----
                 if (f.TryGetValue("o", out v))
                 {
-                    v2 = Num(v);
+                    number = Num(v);
                     // The outline turns on only above 0.02. An o of 0.01 stores opacity 0.01 but
                     // leaves Outlines false.
-                    into.Outlines = v2 > OUTLINE_MIN;
+                    into.Outlines = number > OUTLINE_MIN;
                     // Clamped to the range 0 to 1. For example, 1.5 becomes 1, and -0.2 or an
                     // unparsable value becomes 0.
-                    into.OutlineOpacity = v2 > 0 ? Math.Min(1, v2) : 0;
+                    into.OutlineOpacity = number > 0 ? Math.Min(1, number) : 0;
                     changed = true;
                 }
                 if (f.TryGetValue("t", out v))
                 {
-                    v2 = Num(v);
+                    number = Num(v);
                     // Zero or negative thickness is ignored, so the existing value stays.
-                    if (v2 > 0) into.OutlineThickness = v2;
+                    if (number > 0) into.OutlineThickness = number;
                 }
 
                 // ---- 中心点：d 开关，z 粗细 ----
@@ -99,8 +99,8 @@ namespace ResSync
                 }
                 if (f.TryGetValue("z", out v))
                 {
-                    v2 = Num(v);
-                    if (v2 > 0) into.CenterDotThickness = v2;
+                    number = Num(v);
+                    if (number > 0) into.CenterDotThickness = number;
                 }
 
                 // ---- 内外线：按方向分组解码 ----
@@ -114,7 +114,7 @@ namespace ResSync
                 if (f.TryGetValue("0o", out v)) { into.InnerOffset = Num(v); changed = true; }
                 // For inner opacity, zero, a negative value or an unparsable value means fully
                 // opaque (1), unlike outline opacity, where it means 0.
-                if (f.TryGetValue("0a", out v)) { v2 = Num(v); into.InnerOpacity = v2 > 0 ? Math.Min(1, v2) : 1; changed = true; }
+                if (f.TryGetValue("0a", out v)) { number = Num(v); into.InnerOpacity = number > 0 ? Math.Min(1, number) : 1; changed = true; }
 
                 if (f.TryGetValue("1b", out v))
                 {
@@ -132,7 +132,7 @@ namespace ResSync
                 if (f.TryGetValue("1l", out v)) into.OuterLength = Num(v);
                 if (f.TryGetValue("1v", out v)) into.OuterThickness = Num(v);
                 if (f.TryGetValue("1o", out v)) into.OuterOffset = Num(v);
-                if (f.TryGetValue("1a", out v)) { v2 = Num(v); into.OuterOpacity = v2 > 0 ? Math.Min(1, v2) : 1; }
+                if (f.TryGetValue("1a", out v)) { number = Num(v); into.OuterOpacity = number > 0 ? Math.Min(1, number) : 1; }
 
                 return changed;
             }
