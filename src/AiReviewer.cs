@@ -78,8 +78,8 @@ namespace ResSync
         // 优先级：应用方审计网关（key 在服务端） > 直连 AI（应用内 ai_key）> 纯本地规则
         public static Result Review(string title, string content)
         {
-            string gw = ReviewUrl;
-            if (!string.IsNullOrEmpty(gw) && gw != DEFAULT_REVIEW_URL) return ReviewViaGateway(gw, title, content);
+            string gatewayUrl = ReviewUrl;
+            if (!string.IsNullOrEmpty(gatewayUrl) && gatewayUrl != DEFAULT_REVIEW_URL) return ReviewViaGateway(gatewayUrl, title, content);
             if (!string.IsNullOrEmpty(ApiKey)) return ReviewDirect(title, content);
             return LocalReview(title, content);
         }
@@ -160,11 +160,11 @@ namespace ResSync
             string all = ((title ?? "") + " " + (content ?? "")).Trim();
             string low = all.ToLowerInvariant();
 
-            int ln = 0;
+            int letters = 0;
             // CJK characters count as letters. Text of only punctuation or symbols, or with a
-            // single character, gives ln < 2.
-            foreach (char c in all) { if (char.IsLetterOrDigit(c)) ln++; }
-            if (ln < 2) { r.Useful = false; r.Category = "spam"; r.Summary = "内容过短"; return r; }
+            // single character, gives letters < 2.
+            foreach (char c in all) { if (char.IsLetterOrDigit(c)) letters++; }
+            if (letters < 2) { r.Useful = false; r.Category = "spam"; r.Summary = "内容过短"; return r; }
 
             // Matching runs on lowercased text, so entries must be lowercase; "加qq" also matches
             // "加QQ".

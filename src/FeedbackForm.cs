@@ -607,17 +607,17 @@ namespace ResSync
                 }
                 else
                 {
-                var rv = AiReviewer.Review(title, content);
+                var review = AiReviewer.Review(title, content);
                 // The feedback is sent when there is no review result or no verdict. It is held
                 // back only when the reviewer gave a verdict and judged it not useful.
-                bool useful = rv == null || !rv.Judged || rv.Useful;
-                if (useful) err = MailService.SendFeedback(contact, title, content, rv, attachments);
+                bool useful = review == null || !review.Judged || review.Useful;
+                if (useful) err = MailService.SendFeedback(contact, title, content, review, attachments);
                 else
                 {
                     archived = true;
-                    AiReviewer.Archive(contact, title, content, rv);
+                    AiReviewer.Archive(contact, title, content, review);
                     // 设了归档邮箱：被 AI 过滤掉的也送过去（带判定原因），作者能看到是哪些没转发、为什么
-                    if (MailService.HasArchiveTarget) MailService.SendArchive(contact, title, content, rv);
+                    if (MailService.HasArchiveTarget) MailService.SendArchive(contact, title, content, review);
                 }
                 }
                 try
@@ -637,15 +637,15 @@ namespace ResSync
                         {
                             _sending = false;
                             RefreshSendButton();
-                            using (var cm2 = new CustomMessageBox(Lang.T("发送失败", "Failed", "發送失敗", "送信失敗", "전송 실패", "Échec", "Fehler", "Error", "Сбой"), err)) cm2.ShowDialog(this);
+                            using (var cm = new CustomMessageBox(Lang.T("发送失败", "Failed", "發送失敗", "送信失敗", "전송 실패", "Échec", "Fehler", "Error", "Сбой"), err)) cm.ShowDialog(this);
                         }
                         else if (archived)
                         {
-                            using (var cm3 = new CustomMessageBox(Lang.T("已归档，未发送", "Archived, not sent", "已歸檔，未發送", "アーカイブのみ（未送信）", "보관됨(전송 안 됨)", "Archivé, non envoyé", "Archiviert, nicht gesendet", "Archivado, no enviado", "В архив, не отправлено"), Lang.T("AI 预审判定这条反馈为无用/垃圾，邮件没有发送（已记录到本地归档）。请把具体现象或复现步骤写清楚后重试。", "AI marked this feedback as not useful, so no email was sent (archived locally). Please describe the symptom or steps and retry.", "AI 預審判定這條反饋為無用/垃圾，郵件沒有發送（已記錄到本地歸檔）。請把具體現象或重現步驟寫清楚後重試。", "AI がこのフィードバックを不要と判定したため、メールは送信されませんでした。現象や再現手順を詳しく書いて再試行してください。", "AI가 이 피드백을 불필요로 판단해 메일을 보내지 않았습니다. 증상이나 재현 절차를 자세히 적고 다시 시도하세요.", "L'IA a jugé ce retour inutile : aucun e-mail envoyé (archivé localement). Décrivez le symptôme et réessayez.", "Die KI hielt das Feedback für unbrauchbar: keine E-Mail gesendet (lokal archiviert). Bitte Symptom/Schritte beschreiben.", "La IA consideró el comentario inútil: no se envió (archivado local). Describe el síntoma y reintenta.", "ИИ счёл отзыв бесполезным: письмо не отправлено (в локальном архиве). Опишите симптом и повторите."))) cm3.ShowDialog(this); Close();
+                            using (var cm = new CustomMessageBox(Lang.T("已归档，未发送", "Archived, not sent", "已歸檔，未發送", "アーカイブのみ（未送信）", "보관됨(전송 안 됨)", "Archivé, non envoyé", "Archiviert, nicht gesendet", "Archivado, no enviado", "В архив, не отправлено"), Lang.T("AI 预审判定这条反馈为无用/垃圾，邮件没有发送（已记录到本地归档）。请把具体现象或复现步骤写清楚后重试。", "AI marked this feedback as not useful, so no email was sent (archived locally). Please describe the symptom or steps and retry.", "AI 預審判定這條反饋為無用/垃圾，郵件沒有發送（已記錄到本地歸檔）。請把具體現象或重現步驟寫清楚後重試。", "AI がこのフィードバックを不要と判定したため、メールは送信されませんでした。現象や再現手順を詳しく書いて再試行してください。", "AI가 이 피드백을 불필요로 판단해 메일을 보내지 않았습니다. 증상이나 재현 절차를 자세히 적고 다시 시도하세요.", "L'IA a jugé ce retour inutile : aucun e-mail envoyé (archivé localement). Décrivez le symptôme et réessayez.", "Die KI hielt das Feedback für unbrauchbar: keine E-Mail gesendet (lokal archiviert). Bitte Symptom/Schritte beschreiben.", "La IA consideró el comentario inútil: no se envió (archivado local). Describe el síntoma y reintenta.", "ИИ счёл отзыв бесполезным: письмо не отправлено (в локальном архиве). Опишите симптом и повторите."))) cm.ShowDialog(this); Close();
                         }
                         else
                         {
-                            using (var cm4 = new CustomMessageBox(Lang.T("发送成功", "Sent", "發送成功", "送信成功", "전송 성공", "Envoyé", "Gesendet", "Enviado", "Отправлено"), Lang.T("感谢反馈，作者会尽快查看并回复。", "Thanks! The author will review and reply soon.", "感謝反饋，作者會盡快回覆。", "ありがとうございます。早めに確認します。", "피드백 감사합니다. 빠르게 확인하겠습니다.", "Merci, l'auteur répondra vite.", "Danke, der Autor meldet sich bald.", "Gracias, el autor responderá pronto.", "Спасибо! Автор скоро ответит."))) cm4.ShowDialog(this);
+                            using (var cm = new CustomMessageBox(Lang.T("发送成功", "Sent", "發送成功", "送信成功", "전송 성공", "Envoyé", "Gesendet", "Enviado", "Отправлено"), Lang.T("感谢反馈，作者会尽快查看并回复。", "Thanks! The author will review and reply soon.", "感謝反饋，作者會盡快回覆。", "ありがとうございます。早めに確認します。", "피드백 감사합니다. 빠르게 확인하겠습니다.", "Merci, l'auteur répondra vite.", "Danke, der Autor meldet sich bald.", "Gracias, el autor responderá pronto.", "Спасибо! Автор скоро ответит."))) cm.ShowDialog(this);
                             Close();
                         }
                     }));
