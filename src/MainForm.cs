@@ -187,14 +187,14 @@ namespace ResSync
                 // The buttons line up from the right edge inward in the order close, maximize,
                 // minimize, each 14 pixels below the top; with three 46-pixel buttons and a width
                 // of 1000 they sit at x 954, 908 and 862.
-                int gap = 14;
+                int top = 14;
                 int rx = w;
                 rx -= btnClose.Width;
-                btnClose.Location = new Point(rx, gap);
+                btnClose.Location = new Point(rx, top);
                 rx -= btnMaximize.Width;
-                btnMaximize.Location = new Point(rx, gap);
+                btnMaximize.Location = new Point(rx, top);
                 rx -= btnMinimize.Width;
-                btnMinimize.Location = new Point(rx, gap);
+                btnMinimize.Location = new Point(rx, top);
             }
 
             try { LayoutSidebar(); } catch { }
@@ -216,16 +216,16 @@ namespace ResSync
 
             if (btnClose != null && btnMaximize != null && btnMinimize != null && toolbar != null)
             {
-                int gap = 14;
+                int top = 14;
                 // The x positions are measured from the toolbar width, which is set to the client
                 // width just above.
                 int rx = toolbar.Width;
                 rx -= btnClose.Width;
-                btnClose.Location = new Point(rx, gap);
+                btnClose.Location = new Point(rx, top);
                 rx -= btnMaximize.Width;
-                btnMaximize.Location = new Point(rx, gap);
+                btnMaximize.Location = new Point(rx, top);
                 rx -= btnMinimize.Width;
-                btnMinimize.Location = new Point(rx, gap);
+                btnMinimize.Location = new Point(rx, top);
             }
 
             LayoutSidebar();
