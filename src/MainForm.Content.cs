@@ -365,7 +365,7 @@ namespace ResSync
                 // 合并为一张工具卡片，内部用分隔线区分「手动调整」与「服务/支持」
                 toolsCard = new ValCard
                 {
-                    Width = 888, Height = 328, CutSize = 12,
+                    Width = 888, Height = PAGE_H, CutSize = 12,
                     Location = new Point(0, 0)
                 };
                 pageTools.Controls.Add(toolsCard);

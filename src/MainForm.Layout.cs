@@ -478,10 +478,10 @@ namespace ResSync
             {
                 // _introShiftXTab and _introShiftY offset the header card, tab bar and pages
                 // during the intro animation. Every other control in contentPanel is treated as a
-                // page, 328 px tall.
+                // page, PAGE_H tall.
                 if (c is ValCard) c.SetBounds(_introShiftXTab, 0, DW, 64);
                 else if (c == tabBar) c.SetBounds(_introShiftXTab, 72, DW, 38);
-                else c.SetBounds(0, 72 + _introShiftY, DW, 328);
+                else c.SetBounds(0, 72 + _introShiftY, DW, PAGE_H);
             }
 
             // The region button is shown only for this profile. The game button and name labels
@@ -507,7 +507,7 @@ namespace ResSync
             if (gridCard != null) gridCard.SetBounds(0, 0, DW, PAGE_H);
             LayoutDetails(DW);
             // 工具：单卡，左右两栏
-            if (toolsCard != null) toolsCard.SetBounds(0, 0, DW, 328);
+            if (toolsCard != null) toolsCard.SetBounds(0, 0, DW, PAGE_H);
             LayoutTools(DW);
             try { contentPanel.ResumeLayout(true); } catch { }
         }
