@@ -64,7 +64,7 @@ namespace ResSync {
                 double tri = Math.Sin(phase * Math.PI * 2) * 0.5 + 0.5;
                 // The travel is BarW minus the knob width, 220 - 66 = 154 px, so the knob always
                 // stays inside the track.
-                int knobX = bxPos + (int)Math.Round(tri * (BarW - 66));
+                int knobX = bxPos + (int)Math.Round(tri * (BarW - BarKnob));
                 using (var knob = DrawHelper.RoundRect(new Rectangle(knobX, by, BarKnob, BarH), 3))
                 using (var ab = new SolidBrush(Accent)) e.Graphics.FillPath(ab, knob);
             } catch { }
