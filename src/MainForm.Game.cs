@@ -180,7 +180,7 @@ namespace ResSync
             try
             {
                 if (anchor == null || anchor.IsDisposed) return;
-                var screen0 = Screen.FromControl(this).WorkingArea;
+                var workArea = Screen.FromControl(this).WorkingArea;
                 int pw = 210;
                 int ph = 8 + GameProfiles.All.Length * STATUS_H + 8;
                 Point p = anchor.PointToScreen(new Point(0, anchor.Height + 2));
@@ -189,8 +189,8 @@ namespace ResSync
                 // Open the popup above the anchor when it would pass the working area's bottom (4
                 // px margin). Height is 8 px padding on each side plus one STATUS_H row per
                 // profile.
-                if (y + ph > screen0.Bottom - 4) { y = anchor.PointToScreen(new Point(0, -ph - 2)).Y; }
-                if (x + pw > screen0.Right - 4) { x = screen0.Right - pw - 4; }
+                if (y + ph > workArea.Bottom - 4) { y = anchor.PointToScreen(new Point(0, -ph - 2)).Y; }
+                if (x + pw > workArea.Right - 4) { x = workArea.Right - pw - 4; }
                 // Clicking again while the menu is open closes it, so the button works as a
                 // toggle.
                 if (_gameMenu != null && !_gameMenu.IsDisposed) {

@@ -44,7 +44,7 @@ namespace ResSync
         private ValCard heroCard, actionCard, toolsCard, gridCard;
 
         // ---- details grid (never built: the page stays hidden) ----
-        private Label capGame, capOriginal, capDDesk, capScale, capMode, capProc, capLauncher, capDSource, capCount, capLast, capHz, capSource, capAuto2, capUptime, capDWith;
+        private Label capGame, capOriginal, capDDesk, capScale, capMode, capProc, capLauncher, capDSource, capCount, capLast, capHz, capSource, capAutoState, capUptime, capDWith;
         private Label lblGameVal, lblOriginalVal, lblDDesk, lblScaleVal, lblModeVal, lblGameProcVal, lblLauncherVal, lblDSource, lblSwitchCountVal, lblLastSyncVal, lblHzVal, lblSourceVal, lblAutoStateVal, lblUptimeVal, lblDWith;
 
         // ---- tray ----

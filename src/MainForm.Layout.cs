@@ -395,7 +395,7 @@ namespace ResSync
                 // caps and vals are parallel arrays of 15 entries read row-major, so index i lands
                 // at row i / 5 and column i % 5. Their order must match, and each must have
                 // exactly 15 entries.
-                Label[] caps = { capGame, capOriginal, capDDesk, capScale, capMode, capProc, capLauncher, capDSource, capCount, capLast, capHz, capSource, capAuto2, capUptime, capDWith };
+                Label[] caps = { capGame, capOriginal, capDDesk, capScale, capMode, capProc, capLauncher, capDSource, capCount, capLast, capHz, capSource, capAutoState, capUptime, capDWith };
                 Label[] vals = { lblGameVal, lblOriginalVal, lblDDesk, lblScaleVal, lblModeVal, lblGameProcVal, lblLauncherVal, lblDSource, lblSwitchCountVal, lblLastSyncVal, lblHzVal, lblSourceVal, lblAutoStateVal, lblUptimeVal, lblDWith };
                 int[] capY = { 26, 104, 182 };   // 每行 cap 起始 y
                 int[] valY = { 44, 122, 200 };   // 每行 val 起始 y

@@ -163,7 +163,7 @@ namespace ResSync
                 if (capLast != null) capLast.Text = Lang.T("上次同步", "Last sync", "上次同步", "前回同期", "마지막 동기화", "Dernier sync", "Letzte Sync", "Última sync", "Посл. синхр.");
                 if (capHz != null) capHz.Text = Lang.T("刷新率", "Refresh", "更新率", "リフレッシュ", "주사율", "Rafraîch.", "Bildwiederhol.", "Refresco", "Частота");
                 if (capSource != null) capSource.Text = Lang.T("热键", "Hotkeys", "熱鍵", "ホットキー", "단축키", "Raccourcis", "Tasten", "Atajos", "Клавиши");
-                if (capAuto2 != null) capAuto2.Text = Lang.T("自动同步", "Auto sync", "自動同步", "自動同期", "자동 동기화", "Sync auto", "Auto-Sync", "Sincroniza.", "Авто-синхр.");
+                if (capAutoState != null) capAutoState.Text = Lang.T("自动同步", "Auto sync", "自動同步", "自動同期", "자동 동기화", "Sync auto", "Auto-Sync", "Sincroniza.", "Авто-синхр.");
                 if (capUptime != null) capUptime.Text = Lang.T("开机自启", "Autostart", "開機自啟", "自動起動", "자동 시작", "Démarrage", "Autostart", "Autoarranque", "Автозапуск");
                 if (capDWith != null) capDWith.Text = Lang.T("显示器", "Monitor", "顯示器", "モニター", "모니터", "Écran", "Monitor", "Monitor", "Монитор");
                 if (lblDDesk != null) try
