@@ -500,8 +500,7 @@ namespace ResSync
                 String rest = contentType.Substring(p + "charset=".Length);
                 int semi = rest.IndexOf(';');
                 if (semi >= 0) { rest = rest.Substring(0, semi); }
-                String t2 = rest.Trim().Trim('"');
-                rest = t2.Trim('\'');
+                rest = rest.Trim().Trim('"').Trim('\'');
                 if (rest.Length > 0) { charset = rest; }
             }
             return charset;
@@ -527,8 +526,7 @@ namespace ResSync
             String rest = contentType.Substring(p + "boundary=".Length);
             int semi = rest.IndexOf(';');
             if (semi >= 0) { rest = rest.Substring(0, semi); }
-            String t3 = rest.Trim().Trim('"');
-            return t3.Trim('\'');
+            return rest.Trim().Trim('"').Trim('\'');
         }
 
         private static String ParseMultipartText(String raw, String contentType)
@@ -572,8 +570,8 @@ namespace ResSync
                     }
 
                     String ctype = ph.ContainsKey("Content-Type") ? ph["Content-Type"] : "";
-                    String cte2 = ph.ContainsKey("Content-Transfer-Encoding") ? ph["Content-Transfer-Encoding"].ToLowerInvariant() : "";
-                    byte[] bytes = DecodeTransfer(pBody, cte2);
+                    String cte = ph.ContainsKey("Content-Transfer-Encoding") ? ph["Content-Transfer-Encoding"].ToLowerInvariant() : "";
+                    byte[] bytes = DecodeTransfer(pBody, cte);
                     String decoded = DecodeBytes(bytes, ParseCharset(ctype));
 
                     if (ctype.StartsWith("text/plain", StringComparison.OrdinalIgnoreCase))
