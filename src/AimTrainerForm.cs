@@ -157,7 +157,7 @@ namespace ResSync
             Controls.Add(arena);
 
             // red accent bar beside the title
-            Paint += (s, e) => { try { e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; using (var b = new SolidBrush(ValTheme.RED)) e.Graphics.FillRectangle(b, 24, 22, 4, 20); } catch { } };
+            Paint += (s, e) => { try { e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; using (var b = new SolidBrush(ValTheme.ACCENT)) e.Graphics.FillRectangle(b, 24, 22, 4, 20); } catch { } };
 
             // option buttons (ValButton pills)
             btnSize = MakeBtn(140, 20);
@@ -183,7 +183,7 @@ namespace ResSync
             {
                 Text = "", Size = new Size(170, 32), Location = new Point(700, 522),
                 Font = ValTheme.F9B, CutSize = 8, TabStop = false,
-                NormalBg = ValTheme.RED, HoverBg = ValTheme.RED_HOVER, PressBg = ValTheme.RED_PRESS,
+                NormalBg = ValTheme.ACCENT, HoverBg = ValTheme.ACCENT_HOVER, PressBg = ValTheme.ACCENT_PRESS,
                 NormalText = ValTheme.ON_ACCENT, HoverText = ValTheme.ON_ACCENT,
                 BorderColor = Line
             };
@@ -220,8 +220,8 @@ namespace ResSync
             {
                 Text = "", Size = new Size(w, 32), Location = new Point(x, 522),
                 Font = ValTheme.F9, CutSize = 8, TabStop = false,
-                NormalBg = Card2, HoverBg = Card2Hover, PressBg = ValTheme.RED_PRESS,
-                NormalText = TextCol, HoverText = ValTheme.RED,
+                NormalBg = Card2, HoverBg = Card2Hover, PressBg = ValTheme.ACCENT_PRESS,
+                NormalText = TextCol, HoverText = ValTheme.ACCENT,
                 BorderColor = Line
             };
             return b;
@@ -569,7 +569,7 @@ namespace ResSync
                     pp.X = psx; pp.Y = psy;
                     pp.R = best.R * psc;
                     pp.Max = pp.R * 2.2f;
-                    pp.At = now; pp.Color = head ? Color.FromArgb(255, 214, 90) : ValTheme.RED;
+                    pp.At = now; pp.Color = head ? Color.FromArgb(255, 214, 90) : ValTheme.ACCENT;
                     pops.Add(pp);
                 }
 

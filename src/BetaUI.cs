@@ -26,7 +26,7 @@ namespace ResSync
                         ig.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                         ig.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
                         using (System.Drawing.Drawing2D.GraphicsPath bg = DrawHelper.RoundRect(new Rectangle(4, 4, 56, 56), 12))
-                        using (SolidBrush b = new SolidBrush(ValTheme.RED)) ig.FillPath(b, bg);
+                        using (SolidBrush b = new SolidBrush(ValTheme.ACCENT)) ig.FillPath(b, bg);
                         AppIcon.DrawGlyph(ig, new RectangleF(4, 4, 56, 56), ValTheme.ON_ACCENT);
                     }
                     IntPtr hIcon = iconBmp.GetHicon();
@@ -83,7 +83,7 @@ namespace ResSync
             // Hover colour is 24 brighter per channel, capped at 255: (250,40,60) becomes
             // (255,64,84).
             btn.HoverBg = Color.FromArgb(Math.Min(bg.R + 24, 255), Math.Min(bg.G + 24, 255), Math.Min(bg.B + 24, 255));
-            btn.PressBg = ValTheme.RED_PRESS; btn.NormalText = fg; btn.HoverText = fg; btn.BorderColor = ValTheme.BORDER;
+            btn.PressBg = ValTheme.ACCENT_PRESS; btn.NormalText = fg; btn.HoverText = fg; btn.BorderColor = ValTheme.BORDER;
             return btn;
         }
 

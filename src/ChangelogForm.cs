@@ -16,7 +16,7 @@ namespace ResSync {
             // final size, so it must be rebuilt if w or h change.
             using (GraphicsPath p = DrawHelper.RoundRect(new Rectangle(0, 0, w - 1, h - 1), 12)) Region = new Region(p);
 
-            Label title = new Label { Text = Lang.T("更新日志", "Changelog", "更新日誌", "更新履歴", "변경 내역", "Journal des mises à jour", "Änderungsprotokoll", "Historial de cambios", "История изменений"), Font = ValTheme.F13B, ForeColor = ValTheme.RED, BackColor = Color.Transparent, AutoSize = true, Location = new Point(24, 20) };
+            Label title = new Label { Text = Lang.T("更新日志", "Changelog", "更新日誌", "更新履歴", "변경 내역", "Journal des mises à jour", "Änderungsprotokoll", "Historial de cambios", "История изменений"), Font = ValTheme.F13B, ForeColor = ValTheme.ACCENT, BackColor = Color.Transparent, AutoSize = true, Location = new Point(24, 20) };
             Controls.Add(title);
 
             // Placed 142 px from the right edge to sit roughly right-aligned on the title row,
@@ -36,7 +36,7 @@ namespace ResSync {
             panel.Controls.Add(content);
             Controls.Add(panel);
 
-            ValButton close = new ValButton { Text = Lang.T("关闭", "Close", "關閉", "閉じる", "닫기", "Fermer", "Schließen", "Cerrar", "Закрыть"), Size = new Size(w - 48, 38), Location = new Point(24, h - 64), Font = ValTheme.F9B, CutSize = 8, NormalBg = ValTheme.RED, HoverBg = ValTheme.RED_HOVER, PressBg = ValTheme.RED_PRESS, NormalText = ValTheme.ON_ACCENT, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.BORDER, TabStop = false };
+            ValButton close = new ValButton { Text = Lang.T("关闭", "Close", "關閉", "閉じる", "닫기", "Fermer", "Schließen", "Cerrar", "Закрыть"), Size = new Size(w - 48, 38), Location = new Point(24, h - 64), Font = ValTheme.F9B, CutSize = 8, NormalBg = ValTheme.ACCENT, HoverBg = ValTheme.ACCENT_HOVER, PressBg = ValTheme.ACCENT_PRESS, NormalText = ValTheme.ON_ACCENT, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.BORDER, TabStop = false };
             close.Click += delegate { Close(); };
             Controls.Add(close);
 

@@ -21,7 +21,7 @@ namespace ResSync {
             // This temporary 300 px-high shape is replaced once the real height is known below.
             using (GraphicsPath p0 = DrawHelper.RoundRect(new Rectangle(0, 0, w - 1, 299), 12)) Region = new Region(p0);
 
-            Label lblTitle = new Label { Text = title, Font = ValTheme.F13B, ForeColor = ValTheme.RED, BackColor = Color.Transparent, AutoSize = true, Location = new Point(24, 20) };
+            Label lblTitle = new Label { Text = title, Font = ValTheme.F13B, ForeColor = ValTheme.ACCENT, BackColor = Color.Transparent, AutoSize = true, Location = new Point(24, 20) };
             Controls.Add(lblTitle);
 
             Panel div = new Panel { BackColor = ValTheme.BORDER, Size = new Size(w - 48, 1), Location = new Point(24, 52) };
@@ -45,7 +45,7 @@ namespace ResSync {
             Controls.Add(lblMsg);
 
             int btnY = msgY + msgH + 8;
-            ValButton btn1 = new ValButton { Text = option1Title, Width = w - 48, Height = 60, CutSize = 8, NormalBg = ValTheme.CARD, HoverBg = ValTheme.RED, PressBg = ValTheme.RED_PRESS, NormalText = ValTheme.TEXT, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.BORDER, Font = ValTheme.F11B, Location = new Point(24, btnY) };
+            ValButton btn1 = new ValButton { Text = option1Title, Width = w - 48, Height = 60, CutSize = 8, NormalBg = ValTheme.CARD, HoverBg = ValTheme.ACCENT, PressBg = ValTheme.ACCENT_PRESS, NormalText = ValTheme.TEXT, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.BORDER, Font = ValTheme.F11B, Location = new Point(24, btnY) };
             btn1.Click += delegate { Result = DialogResult.Yes; Close(); };
             Controls.Add(btn1);
 
@@ -60,7 +60,7 @@ namespace ResSync {
             // The second option starts below the first button (60), its description, and a 15 px
             // gap, so a long first description pushes it down.
             int btn2Y = btnY + 60 + desc1H + 15;
-            ValButton btn2 = new ValButton { Text = option2Title, Width = w - 48, Height = 60, CutSize = 8, NormalBg = ValTheme.CARD, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.RED_PRESS, NormalText = ValTheme.TEXT, HoverText = ValTheme.RED, BorderColor = ValTheme.BORDER, Font = ValTheme.F11B, Location = new Point(24, btn2Y) };
+            ValButton btn2 = new ValButton { Text = option2Title, Width = w - 48, Height = 60, CutSize = 8, NormalBg = ValTheme.CARD, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.ACCENT_PRESS, NormalText = ValTheme.TEXT, HoverText = ValTheme.ACCENT, BorderColor = ValTheme.BORDER, Font = ValTheme.F11B, Location = new Point(24, btn2Y) };
             btn2.Click += delegate { Result = DialogResult.No; Close(); };
             Controls.Add(btn2);
 
@@ -84,7 +84,7 @@ namespace ResSync {
             // 顶部关闭（取消）
             Label btnClose = new Label { Text = "✕", Font = ValTheme.F12B, ForeColor = ValTheme.TEXT_DIM, BackColor = Color.Transparent, AutoSize = true, Location = new Point(w - 30, 18), Cursor = Cursors.Default };
             btnClose.Click += delegate { Result = DialogResult.Cancel; Close(); };
-            btnClose.MouseEnter += delegate { btnClose.ForeColor = ValTheme.RED; };
+            btnClose.MouseEnter += delegate { btnClose.ForeColor = ValTheme.ACCENT; };
             btnClose.MouseLeave += delegate { btnClose.ForeColor = ValTheme.TEXT_DIM; };
             Controls.Add(btnClose);
 

@@ -95,11 +95,11 @@ namespace ResSync
             Controls.Add(txtDump);
 
             // 复制规范化文本
-            var btnCopy = BetaUI.FlatBtn(Lang.T("复制规范化后的代码", "Copy normalised code", "複製正規化後的代碼", "正規化したコードをコピー", "정규화된 코드 복사", "Copier le code normalisé", "Normalisierten Code kopieren", "Copiar código normalizado", "Копировать код"), 214, 34, ValTheme.RED, ValTheme.ON_ACCENT);
+            var btnCopy = BetaUI.FlatBtn(Lang.T("复制规范化后的代码", "Copy normalised code", "複製正規化後的代碼", "正規化したコードをコピー", "정규화된 코드 복사", "Copier le code normalisé", "Normalisierten Code kopieren", "Copiar código normalizado", "Копировать код"), 214, 34, ValTheme.ACCENT, ValTheme.ON_ACCENT);
             btnCopy.Location = new Point(22, 430);
             btnCopy.Click += delegate { CopyCode(); };
             Controls.Add(btnCopy);
-            var btnTrk = BetaUI.FlatBtn(Lang.T("去 Tracker.gg 核对（Riot 官方合作伙伴）", "Check on Tracker.gg (official Riot partner)", "去 Tracker.gg 核對（Riot 官方合作夥伴）", "Tracker.gg で照合（Riot 公式提携）", "Tracker.gg에서 대조 (Riot 공식 파트너)", "Vérifier sur Tracker.gg (partenaire officiel Riot)", "Auf Tracker.gg prüfen (offizieller Riot-Partner)", "Comprobar en Tracker.gg (socio oficial de Riot)", "Проверить на Tracker.gg (партнёр Riot)"), 460, 34, ValTheme.BTN_BG, ValTheme.RED);
+            var btnTrk = BetaUI.FlatBtn(Lang.T("去 Tracker.gg 核对（Riot 官方合作伙伴）", "Check on Tracker.gg (official Riot partner)", "去 Tracker.gg 核對（Riot 官方合作夥伴）", "Tracker.gg で照合（Riot 公式提携）", "Tracker.gg에서 대조 (Riot 공식 파트너)", "Vérifier sur Tracker.gg (partenaire officiel Riot)", "Auf Tracker.gg prüfen (offizieller Riot-Partner)", "Comprobar en Tracker.gg (socio oficial de Riot)", "Проверить на Tracker.gg (партнёр Riot)"), 460, 34, ValTheme.BTN_BG, ValTheme.ACCENT);
             btnTrk.Location = new Point(242, 430);
             btnTrk.Click += delegate { try { ShellOpen.Url("https://tracker.gg/valorant/crosshairs"); } catch { } };
             Controls.Add(btnTrk);

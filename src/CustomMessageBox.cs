@@ -55,7 +55,7 @@ namespace ResSync
             {
                 Text = title,
                 Font = ValTheme.F12B,
-                ForeColor = ValTheme.RED,
+                ForeColor = ValTheme.ACCENT,
                 BackColor = Color.Transparent,
                 AutoSize = true,
                 Location = new Point(24, 20)
@@ -87,9 +87,9 @@ namespace ResSync
             {
                 Text = Lang.T("确定","OK","確定","OK","확인","OK","OK","Aceptar","ОК"),
                 Width = 100, Height = 36, CutSize = 6,
-                NormalBg = ValTheme.RED, HoverBg = ValTheme.RED_HOVER, PressBg = ValTheme.RED_PRESS,
+                NormalBg = ValTheme.ACCENT, HoverBg = ValTheme.ACCENT_HOVER, PressBg = ValTheme.ACCENT_PRESS,
                 NormalText = ValTheme.ON_ACCENT, HoverText = ValTheme.ON_ACCENT,
-                BorderColor = ValTheme.RED, Font = ValTheme.F10B,
+                BorderColor = ValTheme.ACCENT, Font = ValTheme.F10B,
                 Location = new Point(W - 124, H - 50)
             };
             ok.Click += (s, e) => Close();

@@ -90,7 +90,7 @@ namespace ResSync
             // 底部反馈引导
             ValButton feedbackButton = BetaUI.FlatBtn(fromFeedback
                 ? Lang.T("返回填写反馈", "Back to the form", "返回填寫回饋", "フォームに戻る", "작성으로 돌아가기", "Retour au formulaire", "Zurück zum Formular", "Volver al formulario", "Вернуться к форме")
-                : Lang.T("还是没解决？去反馈 →", "Still stuck? Send feedback →", "還是沒解決？去回饋 →", "解決しない？フィードバック →", "해결 안 됨? 피드백 →", "Toujours bloqué ? Envoyer →", "Nicht gelöst? Feedback →", "¿Sigue igual? Enviar →", "Не решено? Отзыв →"), 300, 40, ValTheme.RED, ValTheme.ON_ACCENT);
+                : Lang.T("还是没解决？去反馈 →", "Still stuck? Send feedback →", "還是沒解決？去回饋 →", "解決しない？フィードバック →", "해결 안 됨? 피드백 →", "Toujours bloqué ? Envoyer →", "Nicht gelöst? Feedback →", "¿Sigue igual? Enviar →", "Не решено? Отзыв →"), 300, 40, ValTheme.ACCENT, ValTheme.ON_ACCENT);
             feedbackButton.Location = new Point(22, 534);
             feedbackButton.Click += delegate
             {
@@ -157,7 +157,7 @@ namespace ResSync
                     if (it.Category.Length > 0 && it.Category != lastCategory)
                     {
                         lastCategory = it.Category;
-                        Label cat = new Label { AutoSize = false, Size = new Size(itemW, 26), BackColor = Color.Transparent, ForeColor = ValTheme.RED, Font = ValTheme.F85B, TextAlign = ContentAlignment.MiddleLeft, Text = it.Category, Margin = new Padding(0, 8, 0, 4) };
+                        Label cat = new Label { AutoSize = false, Size = new Size(itemW, 26), BackColor = Color.Transparent, ForeColor = ValTheme.ACCENT, Font = ValTheme.F85B, TextAlign = ContentAlignment.MiddleLeft, Text = it.Category, Margin = new Padding(0, 8, 0, 4) };
                         flow.Controls.Add(cat);
                     }
                     FaqItem row = new FaqItem(it, itemW) { Margin = new Padding(0, 2, 0, 4) };
@@ -208,7 +208,7 @@ namespace ResSync
 
                 head.Click += delegate { Toggle(); };
                 Click += delegate { Toggle(); };
-                head.MouseEnter += delegate { head.ForeColor = ValTheme.RED; };
+                head.MouseEnter += delegate { head.ForeColor = ValTheme.ACCENT; };
                 head.MouseLeave += delegate { head.ForeColor = ValTheme.TEXT; };
 
                 // Layout runs before SetOpen because SetOpen sizes the row from body.Bottom, which
@@ -279,7 +279,7 @@ namespace ResSync
                         // Open rows get a small accent bar on the left edge, beside the header
                         // text.
                         using (var p = DrawHelper.RoundRect(new Rectangle(0, 12, 3, 18), 2))
-                        using (var b = new SolidBrush(ValTheme.RED)) g.FillPath(b, p);
+                        using (var b = new SolidBrush(ValTheme.ACCENT)) g.FillPath(b, p);
                     }
                 }
                 catch { }

@@ -51,7 +51,7 @@ namespace ResSync
             var top = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = ValTheme.TOOLBAR };
             Controls.Add(top);
             top.Controls.Add(BetaUI.Lbl(Lang.T("意见反馈", "Feedback", "意見回饋", "フィードバック", "피드백", "Commentaires", "Feedback", "Comentarios", "Отзыв"), 18, 0, 126, 50, ValTheme.TEXT, ValTheme.F12B));
-            var btnFaq = BetaUI.FlatBtn(Lang.T("❓ 常见问题 · 自助解答", "❓ FAQ · self-help", "❓ 常見問題 · 自助解答", "❓ よくある質問", "❓ 자주 묻는 질문", "❓ FAQ", "❓ FAQ", "❓ FAQ", "❓ Частые вопросы"), 244, 32, ValTheme.BTN_BG, ValTheme.RED);
+            var btnFaq = BetaUI.FlatBtn(Lang.T("❓ 常见问题 · 自助解答", "❓ FAQ · self-help", "❓ 常見問題 · 自助解答", "❓ よくある質問", "❓ 자주 묻는 질문", "❓ FAQ", "❓ FAQ", "❓ FAQ", "❓ Частые вопросы"), 244, 32, ValTheme.BTN_BG, ValTheme.ACCENT);
             btnFaq.Location = new Point(146, 9);
             btnFaq.Click += delegate { OpenFaq(); };
             top.Controls.Add(btnFaq);
@@ -71,7 +71,7 @@ namespace ResSync
                     if (e.Index < 0) return;
                     bool sel = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
                     using (var bg = new SolidBrush(sel ? ValTheme.BTN_HOVER : ValTheme.BG_DARK)) e.Graphics.FillRectangle(bg, e.Bounds);
-                    using (var fg = new SolidBrush(sel ? ValTheme.RED : ValTheme.TEXT))
+                    using (var fg = new SolidBrush(sel ? ValTheme.ACCENT : ValTheme.TEXT))
                         e.Graphics.DrawString(cmbContact.Items[e.Index].ToString(), ValTheme.F9, fg, e.Bounds.X + 4, e.Bounds.Y + 3);
                 }
                 catch { }
@@ -121,7 +121,7 @@ namespace ResSync
             y += 202;
 
             // 发送按钮（通往作者）
-            btnSend = BetaUI.FlatBtn(Lang.T("发送反馈到作者邮箱", "Send Feedback to Author", "發送反饋到作者信箱", "作者へフィードバック送信", "작성자에게 피드백 보내기", "Envoyer à l'auteur", "An Autor senden", "Enviar al autor", "Отправить автору"), w, 44, ValTheme.RED, ValTheme.ON_ACCENT);
+            btnSend = BetaUI.FlatBtn(Lang.T("发送反馈到作者邮箱", "Send Feedback to Author", "發送反饋到作者信箱", "作者へフィードバック送信", "작성자에게 피드백 보내기", "Envoyer à l'auteur", "An Autor senden", "Enviar al autor", "Отправить автору"), w, 44, ValTheme.ACCENT, ValTheme.ON_ACCENT);
             btnSend.Location = new Point(x, y);
             btnSend.Click += delegate { Send(); };
             Controls.Add(btnSend);
@@ -422,7 +422,7 @@ namespace ResSync
                 lblAttachSize.Text = Lang.T("附件 ", "Files ", "附件 ", "添付 ", "첨부 ", "Fichiers ", "Dateien ", "Archivos ", "Файлы ") + _attachments.Count + " · " + Human(total) + " / " + Human(MAX_TOTAL);
                 // Going over the limit is only flagged in red here. The actual block happens in
                 // Send.
-                lblAttachSize.ForeColor = total > MAX_TOTAL ? ValTheme.RED : ValTheme.TEXT_DIM;
+                lblAttachSize.ForeColor = total > MAX_TOTAL ? ValTheme.ACCENT : ValTheme.TEXT_DIM;
             }
             catch { }
         }

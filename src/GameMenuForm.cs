@@ -43,7 +43,7 @@ namespace ResSync
                     Text = "  " + GameProfiles.DisplayName(i),
                     Size = new Size(Width - 16, 28),
                     Location = new Point(8, y),
-                    BackColor = current ? ValTheme.RED : ValTheme.CARD,
+                    BackColor = current ? ValTheme.ACCENT : ValTheme.CARD,
                     ForeColor = current ? ValTheme.ON_ACCENT : ValTheme.TEXT,
                     Font = current ? ValTheme.F9B : ValTheme.F9,
                     Cursor = Cursors.Default,
@@ -52,7 +52,7 @@ namespace ResSync
                 lbl.MouseEnter += (s, e) => {
                     // The current game's row keeps its accent colours and never takes the hover
                     // style.
-                    if (GameProfiles.CurrentId != idx) { lbl.BackColor = ValTheme.BTN_HOVER; lbl.ForeColor = ValTheme.RED; }
+                    if (GameProfiles.CurrentId != idx) { lbl.BackColor = ValTheme.BTN_HOVER; lbl.ForeColor = ValTheme.ACCENT; }
                 };
                 lbl.MouseLeave += (s, e) => {
                     if (GameProfiles.CurrentId != idx) { lbl.BackColor = ValTheme.CARD; lbl.ForeColor = ValTheme.TEXT; }

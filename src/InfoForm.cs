@@ -42,7 +42,7 @@ namespace ResSync
                 Cursor = System.Windows.Forms.Cursors.Default
             };
             btnCloseInfo.FlatAppearance.BorderSize = 0;
-            btnCloseInfo.FlatAppearance.MouseOverBackColor = ValTheme.RED_HOVER;
+            btnCloseInfo.FlatAppearance.MouseOverBackColor = ValTheme.ACCENT_HOVER;
             btnCloseInfo.MouseEnter += ( s, e ) => btnCloseInfo.ForeColor = ValTheme.ON_ACCENT;
             btnCloseInfo.MouseLeave += ( s, e ) => btnCloseInfo.ForeColor = ValTheme.TEXT_DIM;
             btnCloseInfo.Click += ( s, e ) => Close();
@@ -83,7 +83,7 @@ namespace ResSync
                     lp.AddLine( d.X, d.Bottom, d.X, d.Y + cut );
                     lp.AddLine( d.X, d.Y + cut, d.X + cut, d.Y );
                     lp.CloseFigure();
-                    using ( SolidBrush lb = new SolidBrush( ValTheme.RED ) )
+                    using ( SolidBrush lb = new SolidBrush( ValTheme.ACCENT ) )
                         e.Graphics.FillPath( lb, lp );
                 }
                 Font f = ValTheme.FArial24B;
@@ -105,7 +105,7 @@ namespace ResSync
                 f = ValTheme.F85;
                 using ( SolidBrush sb = new SolidBrush( ValTheme.TEXT_DIM ) )
                     e.Graphics.DrawString( Lang.T( "ResSync V1.1", "ResSync V1.1", "ResSync V1.1", "ResSync V1.1", "ResSync V1.1", "ResSync V1.1", "ResSync V1.1", "ResSync V1.1", "ResSync V1.1" ), f, sb, 80, 44 );
-                using ( Pen ap = new Pen( ValTheme.RED, 2f ) )
+                using ( Pen ap = new Pen( ValTheme.ACCENT, 2f ) )
                     e.Graphics.DrawLine( ap, 0, 0, iconPanel.Width, 0 );
             };
             Controls.Add( iconPanel );
@@ -145,7 +145,7 @@ namespace ResSync
                     {
                         Text = t, Font = font, BackColor = Color.Transparent, AutoSize = true,
                         MaximumSize = new Size( maxW, 0 ), Location = new Point( x, yy ),
-                        LinkColor = ValTheme.RED, ActiveLinkColor = ValTheme.RED_HOVER, VisitedLinkColor = ValTheme.RED,
+                        LinkColor = ValTheme.ACCENT, ActiveLinkColor = ValTheme.ACCENT_HOVER, VisitedLinkColor = ValTheme.ACCENT,
                         Cursor = Cursors.Default,
                         LinkArea = new LinkArea( urlStart, t.Length - urlStart )
                     };
@@ -171,7 +171,7 @@ namespace ResSync
                     string header = lines[0].Substring( 2 ).Trim();
                     Label h = new Label
                     {
-                        Text = header, Font = ValTheme.F10B, ForeColor = ValTheme.RED,
+                        Text = header, Font = ValTheme.F10B, ForeColor = ValTheme.ACCENT,
                         BackColor = Color.Transparent, AutoSize = true, Location = new Point( 10, y )
                     };
                     contentPanel.Controls.Add( h );
@@ -208,7 +208,7 @@ namespace ResSync
             {
                 Text = Lang.T( "关闭", "Close", "關閉", "閉じ", "닫기", "Fermer", "Schließen", "Cerrar", "Закрыть" ),
                 Size = new Size( 120, 36 ), Location = new Point( 320, cy ),
-                BackColor = ValTheme.RED, ForeColor = ValTheme.ON_ACCENT,
+                BackColor = ValTheme.ACCENT, ForeColor = ValTheme.ON_ACCENT,
                 FlatStyle = FlatStyle.Flat, Font = ValTheme.F9B,
                 Cursor = System.Windows.Forms.Cursors.Default
             };

@@ -41,7 +41,7 @@ namespace ResSync
             {
                 Text = title,
                 Font = ValTheme.F13B,
-                ForeColor = ValTheme.RED,
+                ForeColor = ValTheme.ACCENT,
                 BackColor = Color.Transparent,
                 AutoSize = true,
                 Location = new Point(24, 20)
@@ -81,7 +81,7 @@ namespace ResSync
             txtWidth = new TextBox() { Text = defaultW.ToString(), Size = new Size(140, 32), Location = new Point(24, yRow), BackColor = ValTheme.CARD, ForeColor = ValTheme.TEXT, BorderStyle = BorderStyle.FixedSingle, Font = ValTheme.F11B, TextAlign = HorizontalAlignment.Center };
             Controls.Add(txtWidth);
 
-            Label lblX = new Label() { Text = "×", Font = ValTheme.F14B, ForeColor = ValTheme.RED, BackColor = Color.Transparent, AutoSize = true, Location = new Point(180, yRow + 4) };
+            Label lblX = new Label() { Text = "×", Font = ValTheme.F14B, ForeColor = ValTheme.ACCENT, BackColor = Color.Transparent, AutoSize = true, Location = new Point(180, yRow + 4) };
             Controls.Add(lblX);
 
             Label lblH = new Label() { Text = Lang.T("高度", "Height", "高度", "高さ", "높이", "Hauteur", "Höhe", "Alto", "Высота"), Font = ValTheme.F95B, ForeColor = ValTheme.TEXT, BackColor = Color.Transparent, AutoSize = true, Location = new Point(210, 64 + msgH + 14) };
@@ -103,11 +103,11 @@ namespace ResSync
 
             // OK spans x 156 to 276 and Cancel x 288 to 388, leaving 32 px on the right of the 420
             // px form.
-            ValButton btnOk = new ValButton { Text = Lang.T("确定", "OK", "確定", "OK", "확인", "OK", "OK", "Aceptar", "ОК"), Width = 120, Height = 38, CutSize = 6, NormalBg = ValTheme.RED, HoverBg = ValTheme.RED_HOVER, PressBg = ValTheme.RED_PRESS, NormalText = ValTheme.ON_ACCENT, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.RED, Font = ValTheme.F10B, Location = new Point(156, yBtn) };
+            ValButton btnOk = new ValButton { Text = Lang.T("确定", "OK", "確定", "OK", "확인", "OK", "OK", "Aceptar", "ОК"), Width = 120, Height = 38, CutSize = 6, NormalBg = ValTheme.ACCENT, HoverBg = ValTheme.ACCENT_HOVER, PressBg = ValTheme.ACCENT_PRESS, NormalText = ValTheme.ON_ACCENT, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.ACCENT, Font = ValTheme.F10B, Location = new Point(156, yBtn) };
             btnOk.Click += delegate { TryConfirm(); };
             Controls.Add(btnOk);
 
-            ValButton btnCancel = new ValButton { Text = Lang.T("取消", "Cancel", "取消", "キャンセル", "취소", "Annuler", "Abbrechen", "Cancelar", "Отмена"), Width = 100, Height = 38, CutSize = 6, NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.RED_PRESS, NormalText = ValTheme.TEXT_DIM, HoverText = ValTheme.RED, BorderColor = ValTheme.BORDER, Font = ValTheme.F10B, Location = new Point(288, yBtn) };
+            ValButton btnCancel = new ValButton { Text = Lang.T("取消", "Cancel", "取消", "キャンセル", "취소", "Annuler", "Abbrechen", "Cancelar", "Отмена"), Width = 100, Height = 38, CutSize = 6, NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.ACCENT_PRESS, NormalText = ValTheme.TEXT_DIM, HoverText = ValTheme.ACCENT, BorderColor = ValTheme.BORDER, Font = ValTheme.F10B, Location = new Point(288, yBtn) };
             btnCancel.Click += delegate { DialogResult = DialogResult.Cancel; Close(); };
             Controls.Add(btnCancel);
 

@@ -46,13 +46,13 @@ namespace ResSync
                 lbl.Location = new Point(8, yy);
                 // Row index must match the LangType numeric value; the current language row is
                 // drawn highlighted and ignores hover.
-                lbl.BackColor = (int)Lang.Current == i ? ValTheme.RED : ValTheme.CARD;
+                lbl.BackColor = (int)Lang.Current == i ? ValTheme.ACCENT : ValTheme.CARD;
                 lbl.ForeColor = (int)Lang.Current == i ? ValTheme.ON_ACCENT : ValTheme.TEXT;
                 lbl.Font = (int)Lang.Current == i ? ValTheme.F9B : ValTheme.F9;
                 lbl.Cursor = Cursors.Default; // 原生箭头
                 lbl.TextAlign = ContentAlignment.MiddleLeft;
                 // 普通悬停（无滑块）：背景变暗 + 文字变红
-                lbl.MouseEnter += delegate { if ((int)Lang.Current != idx) { lbl.BackColor = ValTheme.BTN_HOVER; lbl.ForeColor = ValTheme.RED; } };
+                lbl.MouseEnter += delegate { if ((int)Lang.Current != idx) { lbl.BackColor = ValTheme.BTN_HOVER; lbl.ForeColor = ValTheme.ACCENT; } };
                 lbl.MouseLeave += delegate { if ((int)Lang.Current != idx) { lbl.BackColor = ValTheme.CARD; lbl.ForeColor = ValTheme.TEXT; } };
                 lbl.Click += delegate { Picked = (LangType)idx; this.CloseAnimated(); };
                 Controls.Add(lbl);

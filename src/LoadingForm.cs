@@ -111,7 +111,7 @@ namespace ResSync
                 {
                     e.Graphics.DrawRectangle(border, 0, 0, Width - 1, Height - 1);
                 }
-                AppIcon.DrawBadge(e.Graphics, new RectangleF(24, 24, 52, 52), ValTheme.RED, ValTheme.ON_ACCENT, 12);
+                AppIcon.DrawBadge(e.Graphics, new RectangleF(24, 24, 52, 52), ValTheme.ACCENT, ValTheme.ON_ACCENT, 12);
                 using (var b = new SolidBrush(ValTheme.TEXT))
                     e.Graphics.DrawString("RESSYNC", ValTheme.F14B, b, 92, 28);
                 using (var b = new SolidBrush(ValTheme.TEXT_DIM))
@@ -126,7 +126,7 @@ namespace ResSync
                 int travel = BarW - BarKnob;
                 int knobX = BarX + (int)Math.Round(s * travel);
                 using (var path = DrawHelper.RoundRect(new Rectangle(knobX, BarY, BarKnob, BarH), 3))
-                using (var b = new SolidBrush(ValTheme.RED))
+                using (var b = new SolidBrush(ValTheme.ACCENT))
                     e.Graphics.FillPath(b, path);
             }
             catch { }

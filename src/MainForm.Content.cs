@@ -50,7 +50,7 @@ namespace ResSync
                         // bottom edges stay inside the panel and are not clipped.
                         var rc = new Rectangle(0, 0, badgePanel.Width - 1, badgePanel.Height - 1);
                         using (var bg = DrawHelper.RoundRect(rc, 8))
-                        using (var br = new SolidBrush(ValTheme.RED))
+                        using (var br = new SolidBrush(ValTheme.ACCENT))
                             e.Graphics.FillPath(br, bg);
                         using (var sb = new SolidBrush(ValTheme.ON_ACCENT))
                             e.Graphics.DrawString(GameProfiles.Current.Short, ValTheme.F9B, sb,
@@ -101,9 +101,9 @@ namespace ResSync
                 };
                 regionBtnLabel.NormalBg = ValTheme.CARD;
                 regionBtnLabel.HoverBg = ValTheme.BTN_HOVER;
-                regionBtnLabel.PressBg = ValTheme.RED_PRESS;
-                regionBtnLabel.NormalText = ValTheme.RED;
-                regionBtnLabel.HoverText = ValTheme.RED;
+                regionBtnLabel.PressBg = ValTheme.ACCENT_PRESS;
+                regionBtnLabel.NormalText = ValTheme.ACCENT;
+                regionBtnLabel.HoverText = ValTheme.ACCENT;
                 regionBtnLabel.BorderColor = ValTheme.BORDER;
                 regionBtnLabel.Click += (s, e) =>
                 {
@@ -162,9 +162,9 @@ namespace ResSync
                 };
                 gameBtnLabel.NormalBg = ValTheme.CARD;
                 gameBtnLabel.HoverBg = ValTheme.BTN_HOVER;
-                gameBtnLabel.PressBg = ValTheme.RED_PRESS;
-                gameBtnLabel.NormalText = ValTheme.RED;
-                gameBtnLabel.HoverText = ValTheme.RED;
+                gameBtnLabel.PressBg = ValTheme.ACCENT_PRESS;
+                gameBtnLabel.NormalText = ValTheme.ACCENT;
+                gameBtnLabel.HoverText = ValTheme.ACCENT;
                 gameBtnLabel.BorderColor = ValTheme.BORDER;
                 // The menu is anchored to the button that was clicked.
                 gameBtnLabel.Click += (s, e) => ShowGameMenu(gameBtnLabel);
@@ -206,9 +206,9 @@ namespace ResSync
                     int arrowY = 68;
                     // The tint alpha is lower on a light theme (26) than on a dark one (55), so
                     // the circle stays faint on both backgrounds.
-                    using (var circ = new SolidBrush(Color.FromArgb(ValTheme.IsLight ? 26 : 55, ValTheme.RED)))
+                    using (var circ = new SolidBrush(Color.FromArgb(ValTheme.IsLight ? 26 : 55, ValTheme.ACCENT)))
                         pe.Graphics.FillEllipse(circ, midX - 16, arrowY - 16, 32, 32);
-                    using (var penR = new Pen(ValTheme.RED, 2f))
+                    using (var penR = new Pen(ValTheme.ACCENT, 2f))
                     {
                         penR.StartCap = LineCap.Round; penR.EndCap = LineCap.Round;
                         // The shaft runs from midX - 8 to midX + 6. Both head strokes end at (midX + 6,
@@ -280,7 +280,7 @@ namespace ResSync
             pageOverview.Controls.Add(actionCard);
             // Sync Card
             { var lblSyncTitle = new Label { Text = Lang.T("自动同步","Auto Sync","自動同步","自動同期","자동 동기화","Sync auto","Auto-Sync","Sincronización","Авто-синхр."), Font = ValTheme.F11B, ForeColor = ValTheme.TEXT, BackColor = Color.Transparent, AutoSize = false, Size = new Size(260, 26), Location = new Point(14, 16), TextAlign = ContentAlignment.MiddleLeft }; lblSyncTitle.Tag = "stitle"; actionCard.Controls.Add(lblSyncTitle);
-            btnSyncMaster = new ValButton { Text = "", Width = 260, Height = 52, CutSize = 10, Font = ValTheme.F95B, NormalBg = ValTheme.RED, HoverBg = ValTheme.RED_HOVER, PressBg = ValTheme.RED_PRESS, NormalText = ValTheme.ON_ACCENT, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.RED, Location = new Point(14, 48) };
+            btnSyncMaster = new ValButton { Text = "", Width = 260, Height = 52, CutSize = 10, Font = ValTheme.F95B, NormalBg = ValTheme.ACCENT, HoverBg = ValTheme.ACCENT_HOVER, PressBg = ValTheme.ACCENT_PRESS, NormalText = ValTheme.ON_ACCENT, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.ACCENT, Location = new Point(14, 48) };
             btnSyncMaster.Click += (s, e) => {
                 // The click toggles the current state. The revert below runs only on the on-to-off
                 // transition.
@@ -324,10 +324,10 @@ namespace ResSync
                 {
                     Text = Lang.T("切换游戏分辨率","SWITCH TO GAME","切換遊戲解析度","ゲームへ切替","게임으로 전환","Résolution jeu","Spielauflösung","Res. de juego","Разрешение игры"), Width = btnW, Height = 42, CutSize = 9,
                     Font = ValTheme.F9,
-                    NormalBg = ValTheme.RED, HoverBg = ValTheme.RED_HOVER,
-                    PressBg = ValTheme.RED_PRESS,
+                    NormalBg = ValTheme.ACCENT, HoverBg = ValTheme.ACCENT_HOVER,
+                    PressBg = ValTheme.ACCENT_PRESS,
                     NormalText = ValTheme.ON_ACCENT, HoverText = ValTheme.ON_ACCENT,
-                    BorderColor = ValTheme.RED,
+                    BorderColor = ValTheme.ACCENT,
                     Location = new Point(14, btnY),
                 };
                 btnSwitch.Click += (s, e) => DoSwitch();
@@ -501,7 +501,7 @@ namespace ResSync
             return new Label
             {
                 Text = text, Font = ValTheme.F10B,
-                ForeColor = ValTheme.RED, BackColor = Color.Transparent,
+                ForeColor = ValTheme.ACCENT, BackColor = Color.Transparent,
                 AutoSize = false, Size = new Size(72, 22), Location = new Point(16, y + STATUS_H),
                 TextAlign = ContentAlignment.MiddleCenter
             };

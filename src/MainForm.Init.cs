@@ -156,7 +156,7 @@ namespace ResSync
             using (Bitmap bmp = new Bitmap(32, 32))
             {
                 using (Graphics g = Graphics.FromImage(bmp))
-                    AppIcon.DrawBadge(g, new RectangleF(0, 0, 32, 32), ValTheme.RED, ValTheme.ON_ACCENT, 7);
+                    AppIcon.DrawBadge(g, new RectangleF(0, 0, 32, 32), ValTheme.ACCENT, ValTheme.ON_ACCENT, 7);
                 return Icon.FromHandle(bmp.GetHicon());
             }
         }
@@ -188,8 +188,8 @@ namespace ResSync
             return new ValButton
             {
                 Text = text, Width = 160, Height = 38, CutSize = 8, Font = ValTheme.F95B, TabStop = false,
-                NormalBg = Color.Transparent, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.RED_PRESS,
-                NormalText = accent ? ValTheme.TEXT : ValTheme.TEXT_DIM, HoverText = ValTheme.RED, BorderColor = Color.Transparent,
+                NormalBg = Color.Transparent, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.ACCENT_PRESS,
+                NormalText = accent ? ValTheme.TEXT : ValTheme.TEXT_DIM, HoverText = ValTheme.ACCENT, BorderColor = Color.Transparent,
             };
         }
 
@@ -202,10 +202,10 @@ namespace ResSync
         {
             int w = Math.Max(ClientSize.Width, MinimumSize.Width);
 
-            toolbar = new BufferedPanel { BackColor = ValTheme.RED, Bounds = new Rectangle(0, 0, w, 60) };
+            toolbar = new BufferedPanel { BackColor = ValTheme.ACCENT, Bounds = new Rectangle(0, 0, w, 60) };
             toolbar.Paint += (s, e) =>
             {
-                AppIcon.DrawBadge(e.Graphics, new RectangleF(20, 14, 32, 32), ValTheme.ON_ACCENT, ValTheme.RED, 8);
+                AppIcon.DrawBadge(e.Graphics, new RectangleF(20, 14, 32, 32), ValTheme.ON_ACCENT, ValTheme.ACCENT, 8);
                 using (SolidBrush b = new SolidBrush(ValTheme.ON_ACCENT)) e.Graphics.DrawString("RESSYNC", ValTheme.F13B, b, 62, 17);
             };
             btnMinimize = MakeWindowBtn("—");
@@ -271,10 +271,10 @@ namespace ResSync
                 ValButton b = sideNav[i];
                 if (b == null || b.IsDisposed) continue;
                 bool on = i == activePage;
-                b.NormalBg = on ? ValTheme.RED : Color.Transparent;
-                b.HoverBg = on ? ValTheme.RED_HOVER : ValTheme.BTN_HOVER;
+                b.NormalBg = on ? ValTheme.ACCENT : Color.Transparent;
+                b.HoverBg = on ? ValTheme.ACCENT_HOVER : ValTheme.BTN_HOVER;
                 b.NormalText = on ? ValTheme.ON_ACCENT : ValTheme.TEXT;
-                b.HoverText = on ? ValTheme.ON_ACCENT : ValTheme.RED;
+                b.HoverText = on ? ValTheme.ON_ACCENT : ValTheme.ACCENT;
                 b.Invalidate();
             }
         }

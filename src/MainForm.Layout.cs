@@ -16,11 +16,11 @@ namespace ResSync
             {
                 Text = text, Font = ValTheme.F9, CutSize = 9,
                 BorderColor = Color.Transparent,
-                NormalBg = primary ? ValTheme.RED : ValTheme.BTN_BG,
-                HoverBg  = primary ? ValTheme.RED_HOVER : ValTheme.BTN_HOVER,
-                PressBg  = ValTheme.RED_PRESS,
+                NormalBg = primary ? ValTheme.ACCENT : ValTheme.BTN_BG,
+                HoverBg  = primary ? ValTheme.ACCENT_HOVER : ValTheme.BTN_HOVER,
+                PressBg  = ValTheme.ACCENT_PRESS,
                 NormalText = primary ? ValTheme.ON_ACCENT : ValTheme.TEXT,
-                HoverText  = primary ? ValTheme.ON_ACCENT : ValTheme.RED
+                HoverText  = primary ? ValTheme.ON_ACCENT : ValTheme.ACCENT
             };
         }
 
@@ -83,15 +83,15 @@ namespace ResSync
             if (autoSync)
             {
                 btnSyncMaster.Text = Lang.T("自动同步：已开启（点击关闭）", "AUTO SYNC: ON (click to off)", "自動同步：已開啟（點擊關閉）", "自動同期：オン（クリックでオフ）", "자동 동기화: 켜짐(클릭 시 끔)", "Sync auto : activé (cliquer pour off)", "AUTO-SYNC: AN (klick für aus)", "Sincronización: activada (clic para off)", "АВТО-СИНХР: ВКЛ (нажмите для выкл)");
-                btnSyncMaster.NormalBg = ValTheme.RED; btnSyncMaster.HoverBg = ValTheme.RED_HOVER; btnSyncMaster.PressBg = ValTheme.RED_PRESS;
+                btnSyncMaster.NormalBg = ValTheme.ACCENT; btnSyncMaster.HoverBg = ValTheme.ACCENT_HOVER; btnSyncMaster.PressBg = ValTheme.ACCENT_PRESS;
                 btnSyncMaster.NormalText = ValTheme.ON_ACCENT; btnSyncMaster.HoverText = ValTheme.ON_ACCENT;
-                btnSyncMaster.BorderColor = ValTheme.RED;
+                btnSyncMaster.BorderColor = ValTheme.ACCENT;
             }
             else
             {
                 btnSyncMaster.Text = Lang.T("自动同步：已关闭（点击开启）", "AUTO SYNC: OFF (click to on)", "自動同步：已關閉（點擊開啟）", "自動同期：オフ（クリックでオン）", "자동 동기화: 꺼짐(클릭 시 켬)", "Sync auto : désactivé (cliquer pour on)", "AUTO-SYNC: AUS (klick für an)", "Sincronización: desactivada (clic para on)", "АВТО-СИНХР: ВЫКЛ (нажмите для вкл)");
-                btnSyncMaster.NormalBg = ValTheme.BTN_BG; btnSyncMaster.HoverBg = ValTheme.BTN_HOVER; btnSyncMaster.PressBg = ValTheme.RED_PRESS;
-                btnSyncMaster.NormalText = ValTheme.TEXT; btnSyncMaster.HoverText = ValTheme.RED;
+                btnSyncMaster.NormalBg = ValTheme.BTN_BG; btnSyncMaster.HoverBg = ValTheme.BTN_HOVER; btnSyncMaster.PressBg = ValTheme.ACCENT_PRESS;
+                btnSyncMaster.NormalText = ValTheme.TEXT; btnSyncMaster.HoverText = ValTheme.ACCENT;
                 btnSyncMaster.BorderColor = Color.Transparent;
             }
             btnSyncMaster.Invalidate();
@@ -185,7 +185,7 @@ namespace ResSync
                     using (SolidBrush tsb = new SolidBrush(ValTheme.BTN_BG))
                         pg.FillPath(tsb, trk);
                     using (GraphicsPath thumb = DrawHelper.RoundRect(new Rectangle(thumbX, 4, thumbW, STATUS_H), 8))
-                    using (SolidBrush tb = new SolidBrush(ValTheme.RED))
+                    using (SolidBrush tb = new SolidBrush(ValTheme.ACCENT))
                         pg.FillPath(tb, thumb);
                     int x = 2;
                     TextFormatFlags fl = TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter;
@@ -518,7 +518,7 @@ namespace ResSync
             try
             {
                 _busySince = Environment.TickCount;
-                BusyHost.Show(text, RectangleToScreen(ClientRectangle), ValTheme.BG, ValTheme.RED);
+                BusyHost.Show(text, RectangleToScreen(ClientRectangle), ValTheme.BG, ValTheme.ACCENT);
             }
             catch { }
         }

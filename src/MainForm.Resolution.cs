@@ -43,13 +43,13 @@ namespace ResSync
                     lblOriginalVal.ForeColor = ValTheme.GREEN;
                 }
                 string newTxt = desk != null ? desk.Width + " × " + desk.Height : Lang.T("获取失败", "N/A", "獲取失敗", "取得失敗", "가져오기 실패", "Échec", "FEHLER", "ERROR", "ОШИБКА");
-                Color newCol = desk != null ? ValTheme.TEXT : ValTheme.RED;
+                Color newCol = desk != null ? ValTheme.TEXT : ValTheme.ACCENT;
                 // The label flashes only when the text actually changes. Repeated refreshes with
                 // the same resolution just set the colour and do not re-flash.
                 if (lblDeskVal.Text != newTxt)
                 {
                     lblDeskVal.Text = newTxt;
-                    FlashLabel(lblDeskVal, ValTheme.RED, newCol);
+                    FlashLabel(lblDeskVal, ValTheme.ACCENT, newCol);
                 }
                 else
                 {

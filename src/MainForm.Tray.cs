@@ -134,7 +134,7 @@ namespace ResSync
             // This disabled item serves as a title row in the menu and cannot be clicked.
             var li = new ToolStripMenuItem("ResSync V1.1"); li.Enabled = false;
             var lbl = li;
-            lbl.Font = ValTheme.F9B; lbl.ForeColor = ValTheme.RED; lbl.BackColor = ValTheme.CARD;
+            lbl.Font = ValTheme.F9B; lbl.ForeColor = ValTheme.ACCENT; lbl.BackColor = ValTheme.CARD;
             trayMenu.Items.Add(lbl);
             trayMenu.Items.Add(new ToolStripSeparator());
 

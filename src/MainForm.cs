@@ -72,7 +72,7 @@ namespace ResSync
                 CutSize    = 0,
                 NormalBg   = Color.Transparent,
                 HoverBg    = Color.FromArgb(42, 255, 255, 255),
-                PressBg    = ValTheme.RED_PRESS,
+                PressBg    = ValTheme.ACCENT_PRESS,
                 NormalText = ValTheme.ON_ACCENT,
                 HoverText  = ValTheme.ON_ACCENT,
                 BorderColor= Color.Transparent,

@@ -91,7 +91,7 @@ namespace ResSync
             listPane.Controls.Add(lst);
 
             ValButton btnCopy = BetaUI.FlatBtn(Lang.T("复制选中代码", "Copy selected", "複製選取代碼", "選択をコピー", "선택 복사", "Copier la sélection", "Auswahl kopieren", "Copiar selección", "Копировать выбранное"),
-                200, 38, ValTheme.RED, ValTheme.ON_ACCENT);
+                200, 38, ValTheme.ACCENT, ValTheme.ON_ACCENT);
             btnCopy.Location = new Point(22, 422);
             btnCopy.Click += (_, __) => CopySelected();
             this.Controls.Add(btnCopy);
@@ -109,7 +109,7 @@ namespace ResSync
             this.Controls.Add(btnClear);
 
             ValButton btnOfficial = BetaUI.FlatBtn(Lang.T("国服官方准星站 →", "Official CN crosshair site →", "國服官方準星站 →", "中国公式サイト →", "중국 공식 사이트 →", "Site officiel CN →", "Offizielle CN-Seite →", "Sitio oficial CN →", "Официальный сайт CN →"),
-                180, 38, ValTheme.BTN_BG, ValTheme.RED);
+                180, 38, ValTheme.BTN_BG, ValTheme.ACCENT);
             btnOfficial.Location = new Point(518, 422);
             btnOfficial.Click += (_, __) => {
                 // Failure to launch a browser is ignored; the form stays usable.
@@ -185,9 +185,9 @@ namespace ResSync
                     // divider, inset 14 px on each side.
                     Rectangle r = new Rectangle(e.Bounds.X + 6, e.Bounds.Y + 3, e.Bounds.Width - 12, e.Bounds.Height - 6);
                     using (GraphicsPath gp = DrawHelper.RoundRect(r, 8))
-                    using (SolidBrush f = new SolidBrush(Color.FromArgb(26, ValTheme.RED))) g.FillPath(f, gp);
+                    using (SolidBrush f = new SolidBrush(Color.FromArgb(26, ValTheme.ACCENT))) g.FillPath(f, gp);
                     using (GraphicsPath bar = DrawHelper.RoundRect(new Rectangle(r.X + 8, r.Y + 9, 3, r.Height - 18), 2))
-                    using (SolidBrush f = new SolidBrush(ValTheme.RED)) g.FillPath(f, bar);
+                    using (SolidBrush f = new SolidBrush(ValTheme.ACCENT)) g.FillPath(f, bar);
                 }
                 else
                 {

@@ -60,7 +60,7 @@ namespace ResSync
                 e.Graphics.FillRegion(dim, outside);
             }
             if (_sel.Width > 0)
-                using (Pen p = new Pen(ValTheme.RED, 2f)) e.Graphics.DrawRectangle(p, _sel);
+                using (Pen p = new Pen(ValTheme.ACCENT, 2f)) e.Graphics.DrawRectangle(p, _sel);
             using (SolidBrush tb = new SolidBrush(Color.White))
                 e.Graphics.DrawString(Lang.T("拖动选择截取区域，Esc 取消", "Drag to select an area, Esc to cancel", "拖曳選擇擷取區域，Esc 取消", "ドラッグで範囲選択、Esc で取消", "드래그해 영역 선택, Esc 취소", "Glissez pour choisir une zone, Échap pour annuler", "Bereich ziehen, Esc bricht ab", "Arrastra para elegir un área, Esc cancela", "Выделите область, Esc — отмена"), ValTheme.F10B, tb, 16, 16);
         }

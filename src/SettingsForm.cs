@@ -220,7 +220,7 @@ namespace ResSync
                 CutSize = 8,
                 NormalBg = bg,
                 HoverBg = Color.FromArgb(Math.Min((int)bg.R+30,255), Math.Min((int)bg.G+30,255), Math.Min((int)bg.B+30,255)),
-                PressBg = ValTheme.RED_PRESS,
+                PressBg = ValTheme.ACCENT_PRESS,
                 NormalText = fg,
                 HoverText = fg,
                 BorderColor = ValTheme.BORDER,
@@ -269,7 +269,7 @@ namespace ResSync
                 if (lblMonitorStatus == null) return;
                 bool disabled = DisplayApi.IsMonitorDeviceDisabled();
                 lblMonitorStatus.Text = Lang.T("当前监视器状态：","Monitor status: ","目前監視器狀態：","モニター状態：","모니터 상태: ","État du moniteur : ","Monitorstatus: ","Estado del monitor: ","Состояние монитора: ") + (disabled ? Lang.T("已禁用","Disabled","已停用","無効化","비활성화됨","Désactivé","Deaktiviert","Desactivado","Отключено") : Lang.T("已启用","Enabled","已啟用","有効化","활성화됨","Activé","Aktiviert","Activado","Включено"));
-                lblMonitorStatus.ForeColor = disabled ? ValTheme.RED : ValTheme.TEXT_DIM;
+                lblMonitorStatus.ForeColor = disabled ? ValTheme.ACCENT : ValTheme.TEXT_DIM;
             }
             catch { }
         }
@@ -288,7 +288,7 @@ namespace ResSync
                 }
                 if (!string.IsNullOrEmpty(title))
                 {
-                    using (var b = new SolidBrush(ValTheme.RED))
+                    using (var b = new SolidBrush(ValTheme.ACCENT))
                         g.FillRectangle(b, x + 14, y + 12, 3, 15);
                     using (var b = new SolidBrush(ValTheme.TEXT))
                         g.DrawString(title, ValTheme.F95B, b, x + 24, y + 10);
@@ -333,7 +333,7 @@ namespace ResSync
             {
                 if (e.Index < 0) return;
                 bool sel = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
-                Color bg = sel ? ValTheme.RED : ValTheme.BG_DARK;
+                Color bg = sel ? ValTheme.ACCENT : ValTheme.BG_DARK;
                 Color fg = sel ? ValTheme.ON_ACCENT : ValTheme.TEXT;
                 using (var b = new SolidBrush(bg)) e.Graphics.FillRectangle(b, e.Bounds);
                 string text = cb.Items[e.Index].ToString();
@@ -355,10 +355,10 @@ namespace ResSync
             panel.Paint += delegate(object s, PaintEventArgs e)
             {
                 // 分组顶部红线
-                using (var pen = new Pen(ValTheme.RED, 2f))
+                using (var pen = new Pen(ValTheme.ACCENT, 2f))
                     e.Graphics.DrawLine(pen, 0, 0, panel.Width, 0);
                 // 标题
-                using (var b = new SolidBrush(ValTheme.RED))
+                using (var b = new SolidBrush(ValTheme.ACCENT))
                 {
                     Font f = ValTheme.F95B;
                     e.Graphics.DrawString(title, f, b, 12, 8);
@@ -406,7 +406,7 @@ namespace ResSync
                 try { btnCloseSettings.Left = titleBar.Width - btnCloseSettings.Width; } catch { }
             };
             btnCloseSettings.FlatAppearance.BorderSize = 0;
-            btnCloseSettings.FlatAppearance.MouseOverBackColor = ValTheme.RED_HOVER;
+            btnCloseSettings.FlatAppearance.MouseOverBackColor = ValTheme.ACCENT_HOVER;
             btnCloseSettings.MouseEnter += delegate { btnCloseSettings.ForeColor = ValTheme.ON_ACCENT; };
             btnCloseSettings.MouseLeave += delegate { btnCloseSettings.ForeColor = ValTheme.TEXT_DIM; };
             btnCloseSettings.Click += delegate { DialogResult = DialogResult.Cancel; Close(); };
@@ -478,9 +478,9 @@ namespace ResSync
                 {
                     pages[i].Visible = (i == idx);
                     bool sel = i == idx;
-                    tabs[i].NormalBg = sel ? ValTheme.RED : ValTheme.BTN_BG;
+                    tabs[i].NormalBg = sel ? ValTheme.ACCENT : ValTheme.BTN_BG;
                     tabs[i].NormalText = sel ? ValTheme.ON_ACCENT : ValTheme.TEXT;
-                    tabs[i].HoverBg = sel ? ValTheme.RED : ValTheme.BTN_HOVER;
+                    tabs[i].HoverBg = sel ? ValTheme.ACCENT : ValTheme.BTN_HOVER;
                     tabs[i].HoverText = sel ? ValTheme.ON_ACCENT : ValTheme.TEXT;
                     tabs[i].Invalidate();
                 }
@@ -502,13 +502,13 @@ namespace ResSync
 
             // 当前主题展示（左侧色块 + 右侧名称）+ 更换主题按钮（打开独立窗口）
             var tintBox = new Panel { Location = new Point(16, 34), Size = new Size(340, 40), BackColor = ValTheme.CARD, BorderStyle = BorderStyle.FixedSingle };
-            var tintSw = new Panel { Size = new Size(16, 16), Location = new Point(12, 11), BackColor = ValTheme.RED, BorderStyle = BorderStyle.FixedSingle };
+            var tintSw = new Panel { Size = new Size(16, 16), Location = new Point(12, 11), BackColor = ValTheme.ACCENT, BorderStyle = BorderStyle.FixedSingle };
             var tintLbl = new Label { Text = ValTheme.ThemeDisplayName(ValTheme.ThemeId), Location = new Point(38, 4), Size = new Size(292, 30), ForeColor = ValTheme.TEXT, BackColor = Color.Transparent, Font = ValTheme.F9B, TextAlign = ContentAlignment.MiddleLeft };
             tintBox.Controls.Add(tintSw);
             tintBox.Controls.Add(tintLbl);
             generalPage.Controls.Add(tintBox);
 
-            var themeBtn = MakeBtn(Lang.T("更换主题","Change theme","更換主題","テーマ変更","테마 변경","Changer de thème","Thema ändern","Cambiar tema","Сменить тему"), 140, 364, 34, ValTheme.RED, ValTheme.ON_ACCENT); themeBtn.Height = 40;
+            var themeBtn = MakeBtn(Lang.T("更换主题","Change theme","更換主題","テーマ変更","테마 변경","Changer de thème","Thema ändern","Cambiar tema","Сменить тему"), 140, 364, 34, ValTheme.ACCENT, ValTheme.ON_ACCENT); themeBtn.Height = 40;
             themeBtn.Click += delegate
             {
                 using (var picker = new ThemePickerForm())
@@ -570,7 +570,7 @@ namespace ResSync
             displayPage.Controls.Add(chkNoMidGameSwitch);
             var lblMonitor = new Label { Text = Lang.T("监视器（真实 4:3 拉伸）","Monitor (true 4:3 stretch)","監視器（真實 4:3 拉伸）","モニター（4:3ストレッチ）","모니터(4:3 스트레치)","Moniteur (4:3 étiré)","Monitor (4:3 gestreckt)","Monitor (4:3 estirado)","Монитор (4:3 растяжение)"), ForeColor = ValTheme.TEXT_DIM, BackColor = Color.Transparent, AutoSize = true, Location = new Point(16, 225), Font = ValTheme.F95 };
             displayPage.Controls.Add(lblMonitor);
-            var btnDisableMon = MakeBtn(Lang.T("禁用监视器","Disable monitor","停用監視器","モニター無効化","모니터 비활성화","Désactiver moniteur","Monitor deaktivieren","Desactivar monitor","Отключить монитор"), 160, 16, 251, ValTheme.RED, ValTheme.ON_ACCENT);
+            var btnDisableMon = MakeBtn(Lang.T("禁用监视器","Disable monitor","停用監視器","モニター無効化","모니터 비활성화","Désactiver moniteur","Monitor deaktivieren","Desactivar monitor","Отключить монитор"), 160, 16, 251, ValTheme.ACCENT, ValTheme.ON_ACCENT);
             btnDisableMon.Click += delegate { DoMonitorToggle(false); };
             displayPage.Controls.Add(btnDisableMon);
             var btnEnableMon = MakeBtn(Lang.T("启用监视器","Enable monitor","啟用監視器","モニター有効化","모니터 활성화","Activer moniteur","Monitor aktivieren","Activar monitor","Включить монитор"), 160, 190, 251, ValTheme.BTN_BG, ValTheme.TEXT);
@@ -717,19 +717,19 @@ namespace ResSync
             var btnBili = MakeBtn(Lang.T("作者B站主页","Bilibili","作者B站主頁","Bilibili","Bilibili","Bilibili","Bilibili","Bilibili","Bilibili"), 156, 16, 56, ValTheme.BTN_BG, ValTheme.TEXT);
             btnBili.Click += delegate { ShellOpen.Url("https://space.example/author"); };
             aboutPage.Controls.Add(btnBili);
-            var btnCheckUpdate = MakeBtn(Lang.T("检查更新","Check Update","檢查更新","更新を確認","업데이트 확인","Vérifier MAJ","Update prüfen","Buscar actualización","Проверить обновление"), 156, 184, 56, ValTheme.RED, ValTheme.ON_ACCENT);
+            var btnCheckUpdate = MakeBtn(Lang.T("检查更新","Check Update","檢查更新","更新を確認","업데이트 확인","Vérifier MAJ","Update prüfen","Buscar actualización","Проверить обновление"), 156, 184, 56, ValTheme.ACCENT, ValTheme.ON_ACCENT);
             btnCheckUpdate.Click += delegate { CheckForUpdate(btnCheckUpdate); };
             aboutPage.Controls.Add(btnCheckUpdate);
             var btnGH = MakeBtn("GitHub", 156, 352, 56, ValTheme.BTN_BG, ValTheme.TEXT);
             btnGH.Click += delegate { ShellOpen.Url("https://github.com/rensaLix/ResSync"); };
             aboutPage.Controls.Add(btnGH);
-            var btnSponsor = MakeBtn(Lang.T("爱发电主页","Afdian Page","愛發電主頁","愛発電ページ","후원 페이지","Page Afdian","Afdian-Seite","Página Afdian","Страница Afdian"), 156, 16, 124, ValTheme.RED, ValTheme.ON_ACCENT);
+            var btnSponsor = MakeBtn(Lang.T("爱发电主页","Afdian Page","愛發電主頁","愛発電ページ","후원 페이지","Page Afdian","Afdian-Seite","Página Afdian","Страница Afdian"), 156, 16, 124, ValTheme.ACCENT, ValTheme.ON_ACCENT);
             btnSponsor.Click += delegate { ShellOpen.Url("https://sponsor.example/ResSync"); };
             aboutPage.Controls.Add(btnSponsor);
             var btnSponsors = MakeBtn(Lang.T("每月赞助者","Monthly Sponsors","每月贊助者","月間スポンサー","이달의 후원자","Sponsors du mois","Sponsoren","Patrocinadores","Спонсоры"), 156, 184, 124, ValTheme.BTN_BG, ValTheme.TEXT);
             btnSponsors.Click += delegate { using (var dlg = new SponsorsForm()) dlg.ShowDialog(this); };
             aboutPage.Controls.Add(btnSponsors);
-            var btnFeedback = MakeBtn(Lang.T("✉ 意见反馈","✉ Feedback","✉ 意見回饋","✉ フィードバック","✉ 피드백","✉ Commentaires","✉ Feedback","✉ Comentarios","✉ Обратная связь"), 156, 352, 124, ValTheme.RED, ValTheme.ON_ACCENT);
+            var btnFeedback = MakeBtn(Lang.T("✉ 意见反馈","✉ Feedback","✉ 意見回饋","✉ フィードバック","✉ 피드백","✉ Commentaires","✉ Feedback","✉ Comentarios","✉ Обратная связь"), 156, 352, 124, ValTheme.ACCENT, ValTheme.ON_ACCENT);
             btnFeedback.Click += delegate { using (var dlg = new FeedbackForm()) dlg.ShowDialog(this); };
             aboutPage.Controls.Add(btnFeedback);
             var lblFree = new Label { Text = Lang.T("本软件永久免费，所有功能均可直接使用，感谢你的支持。","Free forever - all features unlocked. Thanks for your support!","本軟體永久免費，所有功能皆可直接使用，感謝你的支持。","本ソフトは永久無料・全機能が使えます。応援ありがとうございます。","영구 무료, 모든 기능을 바로 사용할 수 있습니다. 응원해 주셔서 감사합니다!","Gratuit à vie, toutes les fonctions disponibles. Merci pour votre soutien !","Dauerhaft kostenlos, alle Funktionen freigeschaltet. Danke für deine Unterstützung!","Gratis para siempre, todas las funciones disponibles. ¡Gracias por tu apoyo!","Программа бесплатна навсегда, все функции доступны. Спасибо за поддержку!"), ForeColor = ValTheme.TEXT_DIM, BackColor = Color.Transparent,
@@ -762,7 +762,7 @@ namespace ResSync
             Controls.Add(btnClearAll);
 
             // 保存设置（右下角）
-            var btnSave = MakeBtn(Lang.T("保存设置","Save","儲存設定","設定を保存","설정 저장","Enregistrer","Speichern","Guardar","Сохранить"), 250, 490, 680, ValTheme.RED, ValTheme.ON_ACCENT);
+            var btnSave = MakeBtn(Lang.T("保存设置","Save","儲存設定","設定を保存","설정 저장","Enregistrer","Speichern","Guardar","Сохранить"), 250, 490, 680, ValTheme.ACCENT, ValTheme.ON_ACCENT);
             btnSave.Click += delegate
             {
                 int origW;
@@ -1028,7 +1028,7 @@ namespace ResSync
                 {
                     Text = Lang.T("正在下载更新...","Downloading update...","正在下載更新...","更新をダウンロード中...","업데이트 다운로드 ?..","Téléchargement...","Update herunterladen...","Descargando actualización...","Скачивание обновления..."),
                     Font = ValTheme.F12B,
-                    ForeColor = ValTheme.RED,
+                    ForeColor = ValTheme.ACCENT,
                     BackColor = Color.Transparent,
                     AutoSize = true,
                     Location = new Point(20, 20)
@@ -1058,7 +1058,7 @@ namespace ResSync
                 {
                     Size = new Size(0, 6),
                     Location = new Point(0, 0),
-                    BackColor = ValTheme.RED
+                    BackColor = ValTheme.ACCENT
                 };
                 progressBar.Controls.Add(progressFill);
 

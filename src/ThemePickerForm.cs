@@ -85,7 +85,7 @@ namespace ResSync
             };
             // Close button and Esc both leave SelectedId at -1 and report Cancel.
             btnX.Click += (s2, e2) => { DialogResult = DialogResult.Cancel; Close(); };
-            btnX.MouseEnter += (s2, e2) => { btnX.ForeColor = ValTheme.RED; btnX.Invalidate(); };
+            btnX.MouseEnter += (s2, e2) => { btnX.ForeColor = ValTheme.ACCENT; btnX.Invalidate(); };
             btnX.MouseLeave += (s2, e2) => { btnX.ForeColor = ValTheme.TEXT_DIM; btnX.Invalidate(); };
             Controls.Add(btnX);
 

@@ -88,10 +88,10 @@ namespace ResSync
                     var tagR = new Rectangle(Width - 20 - tagW, 22, tagW, 28);
                     using (var pth = DrawHelper.RoundRect(tagR, 8))
                     {
-                        using (var b = new SolidBrush(Color.FromArgb(22, ValTheme.RED))) g.FillPath(b, pth);
-                        using (var pen = new Pen(Color.FromArgb(60, ValTheme.RED), 1)) g.DrawPath(pen, pth);
+                        using (var b = new SolidBrush(Color.FromArgb(22, ValTheme.ACCENT))) g.FillPath(b, pth);
+                        using (var pen = new Pen(Color.FromArgb(60, ValTheme.ACCENT), 1)) g.DrawPath(pen, pth);
                     }
-                    using (var b = new SolidBrush(ValTheme.RED))
+                    using (var b = new SolidBrush(ValTheme.ACCENT))
                         g.DrawString(res, ValTheme.F95B, b,
                             new RectangleF(tagR.X, tagR.Y + 6, tagR.Width, tagR.Height), ValTheme.SF_CENTER);
 
@@ -122,8 +122,8 @@ namespace ResSync
                         SizeF rsz = g.MeasureString(reg, ValTheme.F8);
                         var rr = new Rectangle(116, 84, (int)Math.Ceiling(rsz.Width) + 16, 18);
                         using (var pth = DrawHelper.RoundRect(rr, 5))
-                        using (var b = new SolidBrush(Color.FromArgb(24, ValTheme.RED))) g.FillPath(b, pth);
-                        using (var b = new SolidBrush(ValTheme.RED))
+                        using (var b = new SolidBrush(Color.FromArgb(24, ValTheme.ACCENT))) g.FillPath(b, pth);
+                        using (var b = new SolidBrush(ValTheme.ACCENT))
                             g.DrawString(reg, ValTheme.F8, b,
                                 new RectangleF(rr.X, rr.Y + 2, rr.Width, rr.Height), ValTheme.SF_CENTER);
                     }
@@ -317,7 +317,7 @@ namespace ResSync
                     double frac = Math.Min(1.0, value / stat.Max);
                     int w = Math.Max(3, (int)Math.Round(bar.Width * frac));
                     using (var pth = DrawHelper.RoundRect(new Rectangle(bar.X, bar.Y, w, bar.Height), 2))
-                    using (var b = new SolidBrush(ValTheme.RED)) g.FillPath(b, pth);
+                    using (var b = new SolidBrush(ValTheme.ACCENT)) g.FillPath(b, pth);
                     if (stat.Avg > 0)
                     {
                         int ax = bar.X + (int)Math.Round(bar.Width * Math.Min(1.0, stat.Avg / stat.Max));
@@ -480,7 +480,7 @@ namespace ResSync
             Paint += delegate (object s, PaintEventArgs e)
             {
                 try { e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                    using (var b = new SolidBrush(ValTheme.RED)) e.Graphics.FillRectangle(b, 24, 22, 4, 20); } catch { }
+                    using (var b = new SolidBrush(ValTheme.ACCENT)) e.Graphics.FillRectangle(b, 24, 22, 4, 20); } catch { }
             };
 
             // 标题 + 关闭
@@ -529,8 +529,8 @@ namespace ResSync
 
             btnRefresh = new ValButton { Text = Lang.T("刷新数据", "Refresh", "重新整理", "更新", "새로고침", "Rafraîchir", "Aktualisieren", "Actualizar", "Обновить"), Size = new Size(170, 30), Location = new Point(806, 76),
                 Font = ValTheme.F85, CutSize = 7, TabStop = false,
-                NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.RED_PRESS,
-                NormalText = ValTheme.TEXT, HoverText = ValTheme.RED, BorderColor = ValTheme.BORDER };
+                NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.ACCENT_PRESS,
+                NormalText = ValTheme.TEXT, HoverText = ValTheme.ACCENT, BorderColor = ValTheme.BORDER };
             // Refresh clears every cache for the current game (list, teams, tried rosters, scanned
             // regions) and forces the next detail fetch to bypass the cache as well.
             btnRefresh.Click += delegate
@@ -593,7 +593,7 @@ namespace ResSync
             btnCopyCross = new ValButton { Text = Lang.T("复制准星代码", "Copy code", "複製準星代碼", "コードをコピー", "코드 복사", "Copier le code", "Code kopieren",
                 "Copiar código", "Копировать код"), Size = new Size(236, 38), Location = new Point(20, 516),
                 Font = ValTheme.F9B, CutSize = 8, TabStop = false,
-                NormalBg = ValTheme.RED, HoverBg = ValTheme.RED_HOVER, PressBg = ValTheme.RED_PRESS,
+                NormalBg = ValTheme.ACCENT, HoverBg = ValTheme.ACCENT_HOVER, PressBg = ValTheme.ACCENT_PRESS,
                 NormalText = ValTheme.ON_ACCENT, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.BORDER };
             btnCopyCross.Click += delegate { CopyCrosshair(); };
             panel.Controls.Add(btnCopyCross);
@@ -601,16 +601,16 @@ namespace ResSync
             btnCopyName = new ValButton { Text = Lang.T("★ 存到我的准星", "★ Save to my crosshairs", "★ 存到我的準星", "★ 保存する", "★ 내 조준선에 저장",
                 "★ Enregistrer", "★ Speichern", "★ Guardar", "★ Сохранить"), Size = new Size(212, 38), Location = new Point(264, 516),
                 Font = ValTheme.F9B, CutSize = 8, TabStop = false,
-                NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.RED_PRESS,
-                NormalText = ValTheme.TEXT, HoverText = ValTheme.RED, BorderColor = ValTheme.BORDER };
+                NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.ACCENT_PRESS,
+                NormalText = ValTheme.TEXT, HoverText = ValTheme.ACCENT, BorderColor = ValTheme.BORDER };
             btnCopyName.Click += delegate { SaveToMyCrosshairs(); };
             panel.Controls.Add(btnCopyName);
 
             btnMyCrosshairs = new ValButton { Text = Lang.T("★ 我的准星（点这里管理）", "★ My crosshairs", "★ 我的準星（點這裡管理）", "★ マイクロスヘア", "★ 내 조준선",
                 "★ Mes crosshairs", "★ Meine Crosshairs", "★ Mis miras", "★ Мои прицелы"), Size = new Size(236, 22), Location = new Point(20, 440),
                 Font = ValTheme.F8, CutSize = 5, TabStop = false,
-                NormalBg = ValTheme.CARD, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.RED_PRESS,
-                NormalText = ValTheme.RED, HoverText = ValTheme.RED, BorderColor = ValTheme.BORDER };
+                NormalBg = ValTheme.CARD, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.ACCENT_PRESS,
+                NormalText = ValTheme.ACCENT, HoverText = ValTheme.ACCENT, BorderColor = ValTheme.BORDER };
             btnMyCrosshairs.Click += delegate { OpenMyCrosshairs(); };
             panel.Controls.Add(btnMyCrosshairs);
 
@@ -618,23 +618,23 @@ namespace ResSync
                 "名前をコピー（海外クライアント）", "이름 복사(해외 클라이언트)", "Copier le nom (hors CN)",
                 "Namen kopieren (nicht CN)", "Copiar nombre (no CN)", "Копировать имя (не CN)"), Size = new Size(236, 22), Location = new Point(262, 440),
                 Font = ValTheme.F8, CutSize = 5, TabStop = false,
-                NormalBg = ValTheme.CARD, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.RED_PRESS,
-                NormalText = ValTheme.TEXT_DIM, HoverText = ValTheme.RED, BorderColor = ValTheme.BORDER };
+                NormalBg = ValTheme.CARD, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.ACCENT_PRESS,
+                NormalText = ValTheme.TEXT_DIM, HoverText = ValTheme.ACCENT, BorderColor = ValTheme.BORDER };
             btnNameHint.Click += delegate { CopyName(); };
             panel.Controls.Add(btnNameHint);
 
             btnTry = new ValButton { Text = Lang.T("试枪", "Try it", "試槍", "試し打ち", "사격 연습", "Essayer", "Testen", "Probar", "Пострелять"), Size = new Size(76, 26), Location = new Point(310, 204),
                 Font = ValTheme.F85B, CutSize = 6, TabStop = false,
-                NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.RED, PressBg = ValTheme.RED_PRESS,
-                NormalText = ValTheme.RED, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.BORDER };
+                NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.ACCENT, PressBg = ValTheme.ACCENT_PRESS,
+                NormalText = ValTheme.ACCENT, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.BORDER };
             btnTry.Click += delegate { OpenTrainer(); };
             panel.Controls.Add(btnTry);
 
             btnCheck = new ValButton { Text = Lang.T("校验代码", "Check code", "校驗代碼", "コード検証", "코드 검증", "Vérifier le code",
                 "Code prüfen", "Verificar código", "Проверить код"), Size = new Size(90, 26), Location = new Point(392, 204),
                 Font = ValTheme.F85B, CutSize = 6, TabStop = false,
-                NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.RED, PressBg = ValTheme.RED_PRESS,
-                NormalText = ValTheme.RED, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.BORDER };
+                NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.ACCENT, PressBg = ValTheme.ACCENT_PRESS,
+                NormalText = ValTheme.ACCENT, HoverText = ValTheme.ON_ACCENT, BorderColor = ValTheme.BORDER };
             btnCheck.Click += delegate { OpenCrossCheck(); };
             panel.Controls.Add(btnCheck);
 
@@ -744,8 +744,8 @@ namespace ResSync
             return new ValButton
             {
                 Size = new Size(w, 32), Location = loc, Font = ValTheme.F9B, CutSize = 16, TabStop = false,
-                NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.RED_PRESS,
-                NormalText = ValTheme.TEXT, HoverText = ValTheme.RED, BorderColor = ValTheme.BORDER
+                NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.ACCENT_PRESS,
+                NormalText = ValTheme.TEXT, HoverText = ValTheme.ACCENT, BorderColor = ValTheme.BORDER
             };
         }
 
@@ -754,8 +754,8 @@ namespace ResSync
             return new ValButton
             {
                 Text = text, Size = new Size(w, h), Location = new Point(x, y), Font = ValTheme.F9B, CutSize = 8, TabStop = false,
-                NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.RED_PRESS,
-                NormalText = ValTheme.TEXT, HoverText = ValTheme.RED, BorderColor = ValTheme.BORDER
+                NormalBg = ValTheme.BTN_BG, HoverBg = ValTheme.BTN_HOVER, PressBg = ValTheme.ACCENT_PRESS,
+                NormalText = ValTheme.TEXT, HoverText = ValTheme.ACCENT, BorderColor = ValTheme.BORDER
             };
         }
 
@@ -772,7 +772,7 @@ namespace ResSync
                 {
                     e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                     using (var b = new SolidBrush(ValTheme.BG_DARK)) e.Graphics.FillRectangle(b, e.Bounds);
-                    using (var b = new SolidBrush(ValTheme.RED)) e.Graphics.FillRectangle(b, e.Bounds.X, e.Bounds.Y, 3, e.Bounds.Height);
+                    using (var b = new SolidBrush(ValTheme.ACCENT)) e.Graphics.FillRectangle(b, e.Bounds.X, e.Bounds.Y, 3, e.Bounds.Height);
                     TextRenderer.DrawText(e.Graphics, h.Title + "  ·  " + h.Count, ValTheme.F9B,
                         new Rectangle(e.Bounds.X + 14, e.Bounds.Y, e.Bounds.Width - 14, e.Bounds.Height),
                         ValTheme.TEXT, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
@@ -787,9 +787,9 @@ namespace ResSync
                 {
                     var r = new Rectangle(e.Bounds.X + 6, e.Bounds.Y + 4, e.Bounds.Width - 12, e.Bounds.Height - 8);
                     using (var pth = DrawHelper.RoundRect(r, 8))
-                    using (var b = new SolidBrush(Color.FromArgb(26, ValTheme.RED))) e.Graphics.FillPath(b, pth);
+                    using (var b = new SolidBrush(Color.FromArgb(26, ValTheme.ACCENT))) e.Graphics.FillPath(b, pth);
                     using (var pth = DrawHelper.RoundRect(new Rectangle(r.X + 8, r.Y + 8, 3, r.Height - 16), 2))
-                    using (var b = new SolidBrush(ValTheme.RED)) e.Graphics.FillPath(b, pth);
+                    using (var b = new SolidBrush(ValTheme.ACCENT)) e.Graphics.FillPath(b, pth);
                 }
                 else
                 {

@@ -72,9 +72,9 @@ namespace ResSync
             CutSize = 8;
             NormalBg = ValTheme.BTN_BG;
             HoverBg = ValTheme.BTN_HOVER;
-            PressBg = ValTheme.RED_PRESS;
+            PressBg = ValTheme.ACCENT_PRESS;
             NormalText = ValTheme.TEXT;
-            HoverText = ValTheme.RED;
+            HoverText = ValTheme.ACCENT;
             BorderColor = ValTheme.BORDER;
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.StandardClick
                 | ControlStyles.Selectable | ControlStyles.SupportsTransparentBackColor | ControlStyles.AllPaintingInWmPaint
@@ -150,7 +150,7 @@ namespace ResSync
                 // A focused button shows the full red border unless hovered. While hovered, the
                 // border follows the hover fade.
                 double emph = Math.Max(t, (Focused && !_hover) ? 1.0 : 0.0);
-                border = UIAnim.Lerp(BorderColor, ValTheme.RED, emph);
+                border = UIAnim.Lerp(BorderColor, ValTheme.ACCENT, emph);
             }
             // Inset by 1 px and shrunk by 3 so the 1 px pen stays inside the client area. The
             // minimum of 2 keeps the path valid on tiny controls.

@@ -100,10 +100,10 @@ namespace ResSync
         public static Color CARD;
         public static Color BORDER;
 
-        // 强调色（由 ApplyTheme 派生）；RED_HOVER=Lighter(强调,0.12)，RED_PRESS=Darker(强调,0.16)
-        public static Color RED;
-        public static Color RED_HOVER;
-        public static Color RED_PRESS;
+        // 强调色（由 ApplyTheme 派生）；ACCENT_HOVER=Lighter(强调,0.12)，ACCENT_PRESS=Darker(强调,0.16)
+        public static Color ACCENT;
+        public static Color ACCENT_HOVER;
+        public static Color ACCENT_PRESS;
         public static Color ON_ACCENT = Color.White;
 
         // 文字 / 中性（浅色主题降冷灰）
@@ -198,7 +198,7 @@ namespace ResSync
                 var hvL = Mix(Color.FromArgb(228, 232, 241), a, 0.15);
                 var toolL = Mix(Color.FromArgb(255, 255, 255), a, 0.05);
                 BG = bgL; BG_DARK = darkL; CARD = cardL; BORDER = borderL;
-                RED = a; RED_HOVER = ah; RED_PRESS = ap;
+                ACCENT = a; ACCENT_HOVER = ah; ACCENT_PRESS = ap;
                 TEXT = Color.FromArgb(23, 27, 35);
                 TEXT_DIM = Color.FromArgb(85, 95, 112);
                 BTN_BG = btnL; BTN_HOVER = hvL;
@@ -224,7 +224,7 @@ namespace ResSync
                 var cardHi = Mix(Color.FromArgb(60, 64, 74), a, 0.20);
 
                 BG = bg; BG_DARK = dark; CARD = card; BORDER = border;
-                RED = a; RED_HOVER = ah; RED_PRESS = ap;
+                ACCENT = a; ACCENT_HOVER = ah; ACCENT_PRESS = ap;
                 TEXT = Color.FromArgb(238, 240, 244);
                 TEXT_DIM = Mix(Color.FromArgb(160, 164, 174), a, 0.08);
                 BTN_BG = btn; BTN_HOVER = hv;

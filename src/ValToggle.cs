@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace ResSync
 {
-    // 滑块开关：圆角底条 + 白色圆形滑块，开启色取强调色（RED）
+    // 滑块开关：圆角底条 + 白色圆形滑块，开启色取强调色（ACCENT）
     public class ValToggle : Control
     {
         // 开关过渡动画
@@ -92,7 +92,7 @@ namespace ResSync
                 double t = UIAnim.EaseOut(_pos);
                 // 关闭底色：浅色主题用淡灰，暗色主题用按钮底色
                 Color offBg = ValTheme.IsLight ? Color.FromArgb(208, 215, 227) : ValTheme.BTN_BG;
-                Color bgc = UIAnim.Lerp(offBg, ValTheme.RED, t);
+                Color bgc = UIAnim.Lerp(offBg, ValTheme.ACCENT, t);
                 {
                     var r = new Rectangle(0, 0, Width - 1, Height - 1);
                     using (var p = DrawHelper.RoundRect(r, r.Height / 2))
