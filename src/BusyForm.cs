@@ -12,7 +12,7 @@ namespace ResSync {
         /// </summary>
         static readonly Stopwatch _clock = Stopwatch.StartNew();
         const int BarW = 220, BarH = 5, BarKnob = 66;
-        readonly Timer _t; readonly string _status;
+        readonly Timer _timer; readonly string _status;
 
         public BusyForm(string status, System.Drawing.Rectangle bounds, Color bg, Color accent) {
             FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.Manual;
@@ -20,8 +20,8 @@ namespace ResSync {
             DoubleBuffered = true; SetStyle(ControlStyles.UserPaint, true);
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             _status = status;
-            _t = new Timer { Interval = 15 };
-            _t.Tick += delegate {
+            _timer = new Timer { Interval = 15 };
+            _timer.Tick += delegate {
                 // 只重绘进度条这一小块
                 try {
                     if (IsDisposed || Disposing) return;
@@ -37,7 +37,7 @@ namespace ResSync {
             };
             // The timer starts on Shown, so no tick can invalidate a window that has no handle
             // yet.
-            Shown += delegate { try { _t.Start(); } catch { } };
+            Shown += delegate { try { _timer.Start(); } catch { } };
         }
 
         public Color Accent { get; private set; }
@@ -71,7 +71,7 @@ namespace ResSync {
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e) {
-            try { if (_t != null) { _t.Stop(); _t.Dispose(); } } catch { }
+            try { if (_timer != null) { _timer.Stop(); _timer.Dispose(); } } catch { }
             base.OnFormClosed(e);
         }
     }

@@ -26,7 +26,7 @@ namespace ResSync
         /// </summary>
         private static readonly Stopwatch _clock = Stopwatch.StartNew();
 
-        private readonly Timer _t;
+        private readonly Timer _timer;
         private string _status;
 
         public LoadingForm()
@@ -45,8 +45,8 @@ namespace ResSync
             _status = Lang.T("正在启动…", "Starting…", "正在啟動…", "起動中…", "시작 중…", "Démarrage…", "Wird gestartet…", "Iniciando…", "Запуск…");
             // An 8 ms tick only requests repaints; the bar position is computed in OnPaint from
             // the clock.
-            _t = new Timer { Interval = 8 };
-            _t.Tick += delegate
+            _timer = new Timer { Interval = 8 };
+            _timer.Tick += delegate
             {
                 try
                 {
@@ -58,7 +58,7 @@ namespace ResSync
                 catch { }
             };
             // Timer starts only after the form is shown so ticks never hit an unshown handle.
-            this.Shown += delegate { try { _t.Start(); } catch { } };
+            this.Shown += delegate { try { _timer.Start(); } catch { } };
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace ResSync
         public void SlideOutAndClose()
         {
             // Stop the bar first so repaints do not fight the slide animation.
-            try { if (_t != null) _t.Stop(); }
+            try { if (_timer != null) _timer.Stop(); }
             catch { }
             try
             {
@@ -136,10 +136,10 @@ namespace ResSync
         {
             try
             {
-                if (_t != null)
+                if (_timer != null)
                 {
-                    _t.Stop();
-                    _t.Dispose();
+                    _timer.Stop();
+                    _timer.Dispose();
                 }
             }
             catch { }
