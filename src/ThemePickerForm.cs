@@ -159,9 +159,9 @@ namespace ResSync
         class ThemeCard : Control
         {
             const int HV_DUR = 120;
-            static readonly Stopwatch _clk = Stopwatch.StartNew();
-            static readonly List<ThemeCard> _act = new List<ThemeCard>();
-            static readonly System.Windows.Forms.Timer _tmr;
+            static readonly Stopwatch _hvClock = Stopwatch.StartNew();
+            static readonly List<ThemeCard> _hvActive = new List<ThemeCard>();
+            static readonly System.Windows.Forms.Timer _hvTimer;
 
             int _themeId;
             Color _accent;
@@ -174,26 +174,26 @@ namespace ResSync
 
             static ThemeCard()
             {
-                _tmr = new System.Windows.Forms.Timer { Interval = 15 };
-                _tmr.Tick += (s, e) =>
+                _hvTimer = new System.Windows.Forms.Timer { Interval = 15 };
+                _hvTimer.Tick += (s, e) =>
                 {
                     // This walks the list backwards because finished or disposed cards are removed
                     // inside the loop; walking forwards would skip the entry after each removal.
-                    for (int i = _act.Count - 1; i >= 0; i--)
+                    for (int i = _hvActive.Count - 1; i >= 0; i--)
                     {
-                        ThemeCard c = _act[i];
-                        if (c.IsDisposed) { _act.RemoveAt(i); continue; }
+                        ThemeCard c = _hvActive[i];
+                        if (c.IsDisposed) { _hvActive.RemoveAt(i); continue; }
                         // Progress is measured from the shared stopwatch, not by counting ticks,
                         // so a late or skipped tick never slows the fade down; once t reaches 1
                         // the card lands exactly on its target and leaves the active list.
-                        double t = (_clk.ElapsedMilliseconds - c._hvStart) / (double)HV_DUR;
-                        if (t >= 1.0) { c._hv = c._hvTo; _act.RemoveAt(i); }
+                        double t = (_hvClock.ElapsedMilliseconds - c._hvStart) / (double)HV_DUR;
+                        if (t >= 1.0) { c._hv = c._hvTo; _hvActive.RemoveAt(i); }
                         else c._hv = UIAnim.LerpD(c._hvFrom, c._hvTo, UIAnim.EaseOut(t));
                         c.Invalidate();
                     }
                     // A single static timer drives the fades of every card and stops once no card
                     // is animating, so idle dialogs cost no ticks.
-                    if (_act.Count == 0) _tmr.Stop();
+                    if (_hvActive.Count == 0) _hvTimer.Stop();
                 };
             }
 
@@ -203,12 +203,12 @@ namespace ResSync
                 // If the card is already fading toward the same target, the call is ignored so the
                 // fade does not restart. If the fade has already finished, it restarts from the
                 // current value, which is a no-op visually.
-                if (Math.Abs(target - _hvTo) < 0.001 && _act.Contains(this)) return;
+                if (Math.Abs(target - _hvTo) < 0.001 && _hvActive.Contains(this)) return;
                 // A new fade starts from the current _hv rather than from 0 or 1, so reversing
                 // mid-hover (leave at 40%) fades smoothly back from 0.4 instead of jumping.
-                _hvFrom = _hv; _hvTo = target; _hvStart = _clk.ElapsedMilliseconds;
-                if (!_act.Contains(this)) _act.Add(this);
-                _tmr.Start();
+                _hvFrom = _hv; _hvTo = target; _hvStart = _hvClock.ElapsedMilliseconds;
+                if (!_hvActive.Contains(this)) _hvActive.Add(this);
+                _hvTimer.Start();
             }
 
             /// <summary>
