@@ -211,9 +211,9 @@ namespace ResSync
                 head.MouseEnter += delegate { head.ForeColor = ValTheme.ACCENT; };
                 head.MouseLeave += delegate { head.ForeColor = ValTheme.TEXT; };
 
-                // Layout runs before SetOpen because SetOpen sizes the row from body.Bottom, which
+                // LayoutItem runs before SetOpen because SetOpen sizes the row from body.Bottom, which
                 // needs the answer label already placed and filled.
-                Layout(width);
+                LayoutItem(width);
                 SetOpen(false);
             }
 
@@ -228,7 +228,7 @@ namespace ResSync
             }
 
             // 答案文字换行受控制宽度限制,控件随文字高度变化
-            public void Layout(int width)
+            public void LayoutItem(int width)
             {
                 try
                 {
