@@ -20,7 +20,7 @@ namespace ResSync
         static readonly Color TextCol = Color.FromArgb(232, 235, 240);
         static readonly Color DimCol = Color.FromArgb(148, 154, 165);
 
-        const float Scale = 3.2f;
+        const float CrosshairScale = 3.2f;
 
         static readonly int[] Sizes = { 15, 21, 29 };
         static readonly int[] Counts = { 1, 2, 3 };
@@ -661,9 +661,9 @@ namespace ResSync
                     // Drawn at the same 42% point that aiming and hit tests use.
                     float cx = w * 0.5f, cy = h * 0.42f;
                     if (CrosshairView.CanDraw(cross))
-                        CrosshairView.DrawAt(g, cx, cy, cross, Scale);
+                        CrosshairView.DrawAt(g, cx, cy, cross, CrosshairScale);
                     else
-                        CrosshairView.DrawFallback(g, cx, cy, Scale);
+                        CrosshairView.DrawFallback(g, cx, cy, CrosshairScale);
                 }
 
                 // hud
